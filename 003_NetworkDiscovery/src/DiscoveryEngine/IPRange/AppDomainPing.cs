@@ -1,0 +1,341 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Net.NetworkInformation;
+using System.Threading;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Diagnostics;
+using NetworkDiscovery.UnmanagedInterface;
+
+namespace NetworkDiscovery.DiscoveryEngine.IPRange
+{
+	/// <summary>
+	/// Runs batched asynchronous pings, up to 256 in flight. Dictionaries passed in are changed in
+	/// place to hold the results.
+	/// </summary>
+	class AppDomainPing : MarshalByRefObject, IDisposable   
+	{
+		// Remote Object
+		protected  AutoResetEvent       m_oEvent               = null;
+		protected  int                  m_iCurrentPingCount    = 0;
+		protected  Ping[]               m_oPingAarry           = null;
+		protected  Dictionary<IPAddress, string>  m_onLineList; 
+		protected  Dictionary<string, IPAddress>  m_onLineListForAD; 
+		protected  Dictionary<string, string>     m_OnLineListForAD;
+		protected Mutex               m_oMutex               = null;
+		int m_iMaxSizeForPing ;
+		protected IPAddress[]         m_oAddressToCheckArray = null;
+		protected string[]            m_ComputersToCheckArray= null;
+		protected bool                m_bReturnMode          = false;
+		protected bool                m_bIsADMode            = false;
+
+		public AppDomainPing()
+		{
+			Log4cplus.InitLogger();
+			Log4cplus.DEBUG_LogMessage( "Enter AppDomainPing::Constructor");
+			m_oEvent = new AutoResetEvent( false);
+			m_iCurrentPingCount = 0;
+			// The size of this array is the batch size; every batch reuses the same Ping objects,
+			// so a batch must finish before the next one starts.
+			m_oPingAarry = new Ping[256];
+			for ( int iIndex = 0; iIndex < m_oPingAarry.Length; iIndex++)
+            {
+                m_oPingAarry[iIndex] = new Ping();
+                m_oPingAarry[iIndex].PingCompleted += new PingCompletedEventHandler(PingCompleted);
+            }
+
+            m_iMaxSizeForPing = m_oPingAarry.Length;
+            m_oMutex = new Mutex();
+			Log4cplus.DEBUG_LogMessage( "Exit AppDomainPing::Constructor");
+		}
+		~AppDomainPing()
+		{
+			Log4cplus.DEBUG_LogMessage( "Enter  in AppDomainPing::~AppDomainPing");
+			try
+			{
+			    Dispose();	
+			}
+			catch ( System.Exception oEx)
+			{
+				Log4cplus.ERROR_LogMessage( String.Format( "Exception in ~AppDomainPing System description {0}",oEx.Message));
+			}
+			Log4cplus.DEBUG_LogMessage( "Exit  in AppDomainPing::~AppDomainPing");
+		}
+
+        #region IDisposable Members
+
+        public void Dispose()
+		{
+			Log4cplus.DEBUG_LogMessage( "Enter  in AppDomainPing::~Dispose");
+            if ( m_oPingAarry != null)
+			{
+				for ( int iIndex = 0; iIndex < m_oPingAarry.Length; iIndex++)
+				{
+					try
+					{
+						((Component)m_oPingAarry[iIndex]).Dispose();
+						((IDisposable)m_oPingAarry[iIndex]).Dispose();
+						m_oPingAarry[iIndex] = null;
+                    }
+					catch ( System.Exception)
+					{
+					}
+				}
+                m_oPingAarry = null;
+				if ( m_oMutex != null  )
+				{
+					m_oMutex.Close();
+					m_oMutex = null;
+                }
+            }
+            Log4cplus.DEBUG_LogMessage( "Exit  in AppDomainPing::~Dispose");
+        }
+        #endregion
+
+        protected void PingCompleted( object sender, PingCompletedEventArgs e)
+		{
+			IPStatus oStatus;
+			if ( e.Reply != null)
+			{
+				oStatus = e.Reply.Status;
+			}
+			else
+			{
+				oStatus = IPStatus.IcmpError;
+			}
+
+			// UserState carries the index into the array of addresses or names being checked.
+			int iIndex = ( int)e.UserState;
+			if ( !m_bIsADMode )
+			{
+				lock(m_onLineList)
+				{
+					m_iCurrentPingCount--;
+					// In return mode, entries that fail are removed and the reachable ones are
+					// left. Otherwise the reachable ones are removed and the unreachable ones are
+					// left.
+					if ( m_bReturnMode )
+					{
+						if (  oStatus != IPStatus.Success)
+						{
+							m_onLineList.Remove( m_oAddressToCheckArray[iIndex]); 
+						}
+					}
+					else
+					{
+						if (  oStatus == IPStatus.Success)
+						{
+							m_onLineList.Remove( m_oAddressToCheckArray[iIndex]); 
+						}
+					}
+				}
+			}
+			else
+			{
+				lock(m_onLineListForAD)
+				{
+					m_iCurrentPingCount--;
+					if (  oStatus == IPStatus.Success)
+					{
+						// Add throws if the same name is reported twice in one run.
+						m_onLineListForAD.Add( m_ComputersToCheckArray[iIndex], e.Reply.Address); 
+					}
+				}
+			}
+			if ( m_oAddressToCheckArray != null)
+			{
+				Log4cplus.DEBUG_LogMessage( String.Format( "Ping Finish {0}",m_oAddressToCheckArray[iIndex]));
+			}
+
+			if ( m_ComputersToCheckArray != null)
+			{
+				Log4cplus.DEBUG_LogMessage( String.Format( "Ping Finish {0}",m_ComputersToCheckArray[iIndex]));
+			}
+			// The last reply in a batch wakes the thread waiting in PingRange or PingRangeForAD.
+			if ( m_iCurrentPingCount == 0)
+			{
+				m_oEvent.Set();
+			}
+		}
+
+		protected void PingRange( int a_StartIndex, int a_iLength, int a_TimeOut)
+		{
+			Log4cplus.DEBUG_LogMessage( "Enter AppDomainPing::PingRange");
+            try
+			{
+                // The count must be set before any send, because replies decrement it from other
+                // threads.
+                m_iCurrentPingCount = a_iLength;
+				int iIndex = a_StartIndex;
+				for ( int i = 0; i < a_iLength ; i++)
+				{
+					Log4cplus.DEBUG_LogMessage( String.Format( "Start Ping To {0}", m_oAddressToCheckArray[iIndex]));
+
+                    // Ping slot i is paired with array position iIndex. a_iLength must not exceed
+                    // the pool size.
+                    m_oPingAarry[i].SendAsync( m_oAddressToCheckArray[iIndex], a_TimeOut, iIndex); 
+					iIndex++;
+				}
+				// Waits with no timeout; if any send throws before all replies arrive, the count
+				// never reaches zero.
+				m_oEvent.WaitOne();
+			}
+			catch ( System.Exception oEx)
+			{
+				Log4cplus.DEBUG_LogMessage( String.Format( "Error Happend in  AppDomainPing::PingRange System Description {0}",oEx.Message));
+            }
+			Log4cplus.DEBUG_LogMessage( "Exit AppDomainPing::PingRange");
+        }
+
+		protected void PingRangeForAD( int a_StartIndex, int a_iLength, int a_TimeOut)
+		{
+			Log4cplus.DEBUG_LogMessage( "Enter AppDomainPing::PingRangeForAD");
+			try
+			{
+				m_iCurrentPingCount = a_iLength;
+				int iIndex = a_StartIndex;
+				for ( int i = 0; i < a_iLength ; i++)
+				{
+					Log4cplus.DEBUG_LogMessage( String.Format( "Start Ping To {0}", m_ComputersToCheckArray[iIndex]));
+					m_oPingAarry[i].SendAsync( m_ComputersToCheckArray[iIndex], a_TimeOut, iIndex); 
+					iIndex++;
+				}
+				m_oEvent.WaitOne();
+			}
+			catch ( System.Exception oEx)
+			{
+				Log4cplus.DEBUG_LogMessage( String.Format( "Error Happend in  AppDomainPing::PingRangeForAD System Description {0}",oEx.Message));
+			}
+			Log4cplus.DEBUG_LogMessage( "Exit AppDomainPing::PingRangeForAD");
+		}
+
+		public void FastPing ( ref Dictionary<IPAddress, string> a_oAddressToCheck, Int32 a_iTimeOut, bool a_bRunMode)
+		{
+			Log4cplus.DEBUG_LogMessage( "Enter AppDomainPing::FastPing");
+			int iIndexLabel    = 0;
+			int iIndexLeft	   = 0;
+			m_bIsADMode = false;
+			try
+			{
+				m_oAddressToCheckArray = new IPAddress[a_oAddressToCheck.Count];
+				a_oAddressToCheck.Keys.CopyTo( m_oAddressToCheckArray, 0);
+				m_onLineList = a_oAddressToCheck;
+				m_bReturnMode = a_bRunMode;
+				
+				iIndexLabel = 0;
+				iIndexLeft  = 0;
+                // Whole batches first, then the remainder; e.g. 600 addresses run as 256, 256 and
+                // 88.
+                iIndexLabel = m_oAddressToCheckArray.Length / m_iMaxSizeForPing;
+				iIndexLeft = m_oAddressToCheckArray.Length % m_iMaxSizeForPing;
+				for ( int i = 0; i < iIndexLabel; i++)
+				{
+					PingRange( i * m_iMaxSizeForPing, m_iMaxSizeForPing, a_iTimeOut);
+				}
+				if ( iIndexLeft > 0)
+				{
+					PingRange( iIndexLabel * m_iMaxSizeForPing, iIndexLeft, a_iTimeOut);
+				}
+				
+			}
+			catch ( System.Exception oEx)
+			{
+				Log4cplus.DEBUG_LogMessage( String.Format( "Error Happend in  AppDomainPing::FastPing System Description {0}",oEx.Message));
+                // Any failure clears the caller's dictionary, so a failed run reports no results.
+                a_oAddressToCheck.Clear();
+			}
+			Log4cplus.DEBUG_LogMessage( "Exit AppDomainPing::FastPing");
+		}
+
+		public void FastPing ( List<string> a_oComputeToCheck, ref Dictionary<IPAddress, string> a_OnLineList, Int32 a_iTimeOut, ref bool m_bIsRuning )
+		{
+			// The caller's dictionary is rebuilt from DNS results; names that fail to resolve are
+			// skipped.
+			a_OnLineList.Clear();
+			foreach ( string addr in a_oComputeToCheck )
+			{
+				try
+				{
+					if ( ! m_bIsRuning )
+					{
+						break;
+					}
+					IPHostEntry hostEntry = Dns.GetHostEntry( addr);
+					for (int iIndex = 0; iIndex < hostEntry.AddressList.Length; iIndex++)
+					{
+						if (hostEntry.AddressList[iIndex].AddressFamily == AddressFamily.InterNetwork)
+						{
+							// Add throws when two names resolve to the same address, and the catch
+							// then drops the rest of that name's addresses.
+							a_OnLineList.Add(hostEntry.AddressList[iIndex],addr);
+						}
+					}
+				}
+				catch ( System.Exception)
+				{
+				}
+			}
+			
+			if ( m_bIsRuning)
+			{
+				// Return mode leaves only the addresses that answered.
+				FastPing ( ref a_OnLineList, a_iTimeOut, true);
+			}	
+		}
+
+		public void FastPingForAD ( Dictionary<string, string> a_oComputeToCheck, ref Dictionary<string,IPAddress> a_OnLineList, Int32 a_iTimeOut)
+		{
+			Log4cplus.DEBUG_LogMessage( "Enter AppDomainPing::FastPingForAD");
+			int iIndexLabel    = 0;
+			int iIndexLeft	   = 0;
+			m_bIsADMode = true;
+			try
+			{
+				m_ComputersToCheckArray = new string[a_oComputeToCheck.Count];
+                a_oComputeToCheck.Keys.CopyTo( m_ComputersToCheckArray, 0);
+				m_onLineListForAD = a_OnLineList;
+				
+				iIndexLabel = 0;
+				iIndexLeft  = 0;
+                iIndexLabel = m_ComputersToCheckArray.Length / m_iMaxSizeForPing;
+                iIndexLeft = m_ComputersToCheckArray.Length % m_iMaxSizeForPing;
+				for ( int i = 0; i < iIndexLabel; i++)
+				{
+					PingRangeForAD( i * m_iMaxSizeForPing, m_iMaxSizeForPing, a_iTimeOut);
+				}
+				if ( iIndexLeft > 0)
+				{
+					PingRangeForAD( iIndexLabel * m_iMaxSizeForPing, iIndexLeft, a_iTimeOut);
+				}
+				
+			}
+			catch ( System.Exception oEx)
+			{
+				Log4cplus.DEBUG_LogMessage( String.Format( "Error Happend in  AppDomainPing::FastPingForAD System Description {0}",oEx.Message));
+			}
+			Log4cplus.DEBUG_LogMessage( "Exit AppDomainPing::FastPingForAD");
+		}
+		
+		public void SetProsessAndThreadProitey( System.Threading.ThreadPriority  a_eThreadPriority)
+		{
+			Process oProcess = System.Diagnostics.Process.GetCurrentProcess();
+			Thread.CurrentThread.Priority= a_eThreadPriority;
+		}
+
+		/// <summary>
+		/// Returning null keeps this remote object alive across app domains instead of letting the
+		/// lease expire.
+		/// </summary>
+		public override Object InitializeLifetimeService()
+		{
+			return null;
+		}
+		
+	}
+	internal class AppDomainObjectHold
+	{
+		public AppDomain  AppDomainObject;
+		public AppDomainPing PingEngine ;
+	}
+}

@@ -1,0 +1,120 @@
+using System;
+using System.Text;
+using System.Runtime.InteropServices;
+using System.IO;
+using System.Reflection;
+
+
+namespace NetworkDiscovery.UnmanagedInterface
+{
+    /// <summary>
+    /// Static bridge to the native logging DLL; until InitLogger succeeds every log call does
+    /// nothing.
+    /// </summary>
+    class Log4cplus
+    {
+        protected static IntPtr m_hInst = IntPtr.Zero;
+
+        static InitLoggerDelegate m_pInitLoggerProc = null;
+        static TraceLogMessageDelegate m_pTraceLogMessageProc = null;
+        static DebugLogMessageDelegate m_pDebugLogMessageProc = null;
+        static InfoLogMessageDelegate m_pInfoLogMessageProc = null;
+        static WarnLogMessageDelegate m_pWarnLogMessageProc = null;
+        static ErrorLogMessageDelegate m_pErrorLogMessageProc = null;
+        static FatalLogMessageDelegate m_pFatalLogMessageProc = null;
+
+        private delegate void DebugLogMessageDelegate(Byte[] a_szMessage);
+        private delegate void ErrorLogMessageDelegate(Byte[] a_szMessage);
+        private delegate void FatalLogMessageDelegate(Byte[] a_szMessage);
+        private delegate void InfoLogMessageDelegate(Byte[] a_szMessage);
+        private delegate void InitLoggerDelegate();
+        private delegate void TraceLogMessageDelegate(Byte[] a_szMessage);
+        private delegate void WarnLogMessageDelegate(Byte[] a_szMessage);
+
+        public static void InitLogger()
+        {
+            IntPtr p1 = IntPtr.Zero;
+            IntPtr p2 = IntPtr.Zero;
+            IntPtr p3 = IntPtr.Zero;
+            IntPtr p4 = IntPtr.Zero;
+            IntPtr p5 = IntPtr.Zero;
+            IntPtr p6 = IntPtr.Zero;
+            IntPtr p7 = IntPtr.Zero;
+
+            string DllFolderPath = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            string DllFilePath = System.IO.Path.Combine(DllFolderPath, "SALog4cplus.dll");
+
+            // If SALog4cplus.dll cannot be loaded the delegates stay null and logging stays off
+            // without an error.
+            m_hInst = ExternCalls.LoadLibrary(DllFilePath);
+        
+            if (m_hInst == IntPtr.Zero)
+                return;
+
+            p1 = ExternCalls.GetProcAddress(m_hInst, "InitLogger");
+            p2 = ExternCalls.GetProcAddress(m_hInst, "TraceMessage");
+		    p3 = ExternCalls.GetProcAddress(m_hInst, "DebugMessage");
+            p4 = ExternCalls.GetProcAddress(m_hInst, "InfoMessage");
+            p5 = ExternCalls.GetProcAddress(m_hInst, "WarnMessage");
+            p6 = ExternCalls.GetProcAddress(m_hInst, "ErrorMessage");
+            p7 = ExternCalls.GetProcAddress(m_hInst, "FatalMessage");
+
+                 
+
+            // The export addresses are not checked for zero before they are turned into delegates.
+            m_pInitLoggerProc = (InitLoggerDelegate)Marshal.GetDelegateForFunctionPointer(p1, typeof(InitLoggerDelegate));
+            m_pTraceLogMessageProc = (TraceLogMessageDelegate)Marshal.GetDelegateForFunctionPointer(p2, typeof(TraceLogMessageDelegate));
+            m_pDebugLogMessageProc = (DebugLogMessageDelegate)Marshal.GetDelegateForFunctionPointer(p3, typeof(DebugLogMessageDelegate));
+            m_pInfoLogMessageProc = (InfoLogMessageDelegate)Marshal.GetDelegateForFunctionPointer(p4, typeof(InfoLogMessageDelegate));
+            m_pWarnLogMessageProc = (WarnLogMessageDelegate)Marshal.GetDelegateForFunctionPointer(p5, typeof(WarnLogMessageDelegate));
+            m_pErrorLogMessageProc = (ErrorLogMessageDelegate)Marshal.GetDelegateForFunctionPointer(p6, typeof(ErrorLogMessageDelegate));
+            m_pFatalLogMessageProc = (FatalLogMessageDelegate)Marshal.GetDelegateForFunctionPointer(p7, typeof(FatalLogMessageDelegate));
+        
+        
+            // The native logger is set up only after all delegates are bound.
+            m_pInitLoggerProc();
+        }
+
+
+        /// <summary>
+        /// An instance method although the handle is static; the handle is not reset after freeing.
+        /// </summary>
+        public void close()
+        {
+            if (m_hInst != IntPtr.Zero)
+                ExternCalls.FreeLibrary(m_hInst);
+        }
+
+        //used for log4cplus log messages
+        public static void TRACE_LogMessage(string a_szMessage)    
+        {
+            if (m_pTraceLogMessageProc != null)
+                m_pTraceLogMessageProc(Encoding.ASCII.GetBytes(a_szMessage));
+        }
+        public static void DEBUG_LogMessage(string a_szMessage)    
+        {
+            if (m_pDebugLogMessageProc != null)
+                m_pDebugLogMessageProc(Encoding.ASCII.GetBytes(a_szMessage));
+        }
+        public static void INFO_LogMessage(string a_szMessage)    
+        {
+            if (m_pInfoLogMessageProc != null)
+                m_pInfoLogMessageProc(Encoding.ASCII.GetBytes(a_szMessage));
+        }
+        public static void WARN_LogMessage(string a_szMessage)    
+        {
+            if (m_pWarnLogMessageProc != null)
+                m_pWarnLogMessageProc(Encoding.ASCII.GetBytes(a_szMessage));
+        }
+        public static void ERROR_LogMessage(string a_szMessage)    
+        {
+            if (m_pErrorLogMessageProc != null)
+                m_pErrorLogMessageProc(Encoding.ASCII.GetBytes(a_szMessage));
+        }
+        public static void FATAL_LogMessage(string a_szMessage)    
+        {
+            if (m_pFatalLogMessageProc != null)
+                m_pFatalLogMessageProc(Encoding.ASCII.GetBytes(a_szMessage));
+        }
+    }
+}
