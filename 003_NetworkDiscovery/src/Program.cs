@@ -11,7 +11,6 @@ using System.DirectoryServices.ActiveDirectory;
 
 using NetworkDiscovery.UnmanagedInterface;
 using NetworkDiscovery.Manager;
-using NetworkDiscovery.Notify;
 
 
 namespace NetworkDiscovery

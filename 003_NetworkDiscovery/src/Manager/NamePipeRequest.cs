@@ -11,11 +11,9 @@ using System.Text;
 using System.Net;
 using System.Configuration;
 
-using NetworkDiscovery.DiscoveryEngine.Domain;
 using NetworkDiscovery.DiscoveryEngine.IPRange;
 using NetworkDiscovery.SmartList;
 using NetworkDiscovery.UnmanagedInterface;
-using NetworkDiscovery.DiscoveryEngine.Domain.OSD_Analize;
 
 #endregion Using Directives
 

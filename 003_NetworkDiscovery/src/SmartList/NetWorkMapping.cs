@@ -278,7 +278,7 @@ namespace NetworkDiscovery.SmartList
 		}
 
 		// Read Timeout value from config
-		protected int ReadTimeOutVaueFromConfig(string a_szConfigKey, int a_iDefaultValue)
+		internal static int ReadTimeOutVaueFromConfig(string a_szConfigKey, int a_iDefaultValue)
 		{
 			Int32 l_outInt = 0;
 

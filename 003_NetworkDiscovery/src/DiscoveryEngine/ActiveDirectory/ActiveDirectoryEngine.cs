@@ -177,7 +177,7 @@ namespace NetworkDiscovery.DiscoveryEngine.ActiveDirectory
             Log4cplus.INFO_LogMessage(string.Format("Asset That Found {0}", oComputerNameList.Count));
             szDomain = oXSDNdsRequest.GetHostsByDomain.credentials.domain.ToUpper();
             szUserName = oXSDNdsRequest.GetHostsByDomain.credentials.user;
-            szPassword = DecryptPassword(Convert.FromBase64String(oXSDNdsRequest.GetHostsByDomain.credentials.password));
+            szPassword = EncryptionTools.DecryptPassword(Convert.FromBase64String(oXSDNdsRequest.GetHostsByDomain.credentials.password));
             
             if (szPassword != null)
             {
