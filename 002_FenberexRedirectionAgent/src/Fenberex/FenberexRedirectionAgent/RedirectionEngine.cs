@@ -441,9 +441,7 @@ namespace Fenberex.FenberexRedirectionAgent
             bool bRetStatus = true;
             m_oAgentServiceController = null;
             Process[] Processes = null;
-            // These names carry ".exe", but ProcessName never includes the extension, so the
-            // compare below only matches a process whose name really contains ".exe".
-            string[] szAgentsName = { "IliAS.exe", "ilimess.exe", "IliTask.exe", "FenbeRexRCC.exe" };
+            string[] szAgentsName = { "IliAS", "ilimess", "IliTask", "FenbeRexRCC" };
             ServiceController sharedProcessService = null;
             //Stop services first
             bool bIlasServiceAlreadyStop = false;
