@@ -1,5 +1,5 @@
 // Stand-in for the agent's server: answers the login check of a redirect on 127.0.0.1.
-// /deploylogin?accountID=...&serial=... gets "OK" when both equal the account and serial given at
+// .../deploylogin?accountID=...&serial=... gets "OK" when both equal the account and serial given at
 // the start, and a refusal otherwise. Runs until it is ended.
 // Usage: AgentServer.exe <port> <account> <serial>
 using System;
@@ -23,7 +23,7 @@ class Program
         {
             HttpListenerContext oContext = oListener.GetContext();
             string szReply;
-            if (oContext.Request.Url.AbsolutePath != "/deploylogin")
+            if (!oContext.Request.Url.AbsolutePath.EndsWith("/deploylogin"))
             {
                 oContext.Response.StatusCode = 404;
                 szReply = "Not found";
