@@ -96,6 +96,7 @@ namespace NetworkDiscovery.DiscoveryEngine.IPRange
         protected void PingCompleted( object sender, PingCompletedEventArgs e)
 		{
 			IPStatus oStatus;
+			int iLeftPingCount;
 			if ( e.Reply != null)
 			{
 				oStatus = e.Reply.Status;
@@ -111,7 +112,7 @@ namespace NetworkDiscovery.DiscoveryEngine.IPRange
 			{
 				lock(m_onLineList)
 				{
-					m_iCurrentPingCount--;
+					iLeftPingCount = --m_iCurrentPingCount;
 					// In return mode, entries that fail are removed and the reachable ones are
 					// left. Otherwise the reachable ones are removed and the unreachable ones are
 					// left.
@@ -135,7 +136,7 @@ namespace NetworkDiscovery.DiscoveryEngine.IPRange
 			{
 				lock(m_onLineListForAD)
 				{
-					m_iCurrentPingCount--;
+					iLeftPingCount = --m_iCurrentPingCount;
 					if (  oStatus == IPStatus.Success)
 					{
 						// Add throws if the same name is reported twice in one run.
@@ -152,8 +153,9 @@ namespace NetworkDiscovery.DiscoveryEngine.IPRange
 			{
 				Log4cplus.DEBUG_LogMessage( String.Format( "Ping Finish {0}",m_ComputersToCheckArray[iIndex]));
 			}
-			// The last reply in a batch wakes the thread waiting in PingRange or PingRangeForAD.
-			if ( m_iCurrentPingCount == 0)
+			// The last reply in a batch wakes the thread waiting in PingRange or PingRangeForAD; the
+			// count is taken under the lock, so only that one reply sets the event.
+			if ( iLeftPingCount == 0)
 			{
 				m_oEvent.Set();
 			}

@@ -1,0 +1,155 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.NetworkInformation;
+using System.Reflection;
+using System.Threading;
+using NetworkDiscovery;
+using NetworkDiscovery.DiscoveryEngine;
+using NetworkDiscovery.DiscoveryEngine.ARPEngine;
+using NetworkDiscovery.DiscoveryEngine.IPRange;
+using NetworkDiscovery.DiscoveryEngine.NetEnumResource;
+using NetworkDiscovery.DiscoveryEngine.NetServerEnum;
+using NetworkDiscovery.DiscoveryEngine.Sinffer;
+using NetworkDiscovery.SmartList;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// Each engine as EnginesManager builds it, on the stand-ins, in the tests' network namespace:
+    /// what it hands to the mapping through NetWorkMapping.Enqueue. The stand-in network is the
+    /// tests' own network.txt, whose names tests/hosts resolves.
+    /// </summary>
+    public class EngineTests : IDisposable
+    {
+        readonly NetWorkMapping m_oMapping;
+        INetWorkSanner m_oEngine;
+
+        public EngineTests()
+        {
+            Environment.SetEnvironmentVariable("NETWORK_STANDIN_FILE", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "network.txt"));
+            m_oMapping = PipeCommandTests.MappingFromBackup(null);
+        }
+
+        public void Dispose()
+        {
+            m_oEngine.PreparationToStop();
+            m_oEngine.Stop();
+        }
+
+        /// <summary>The computers handed to the mapping so far; its own thread is not started, so they wait in its queue.</summary>
+        ComputerInfo[] Handed()
+        {
+            Queue<ComputerInfo> oQueue = (Queue<ComputerInfo>)typeof(NetWorkMapping).GetField("m_oIncomingComparerQueue", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(m_oMapping);
+            lock (oQueue)
+            {
+                return oQueue.ToArray();
+            }
+        }
+
+        ComputerInfo[] WaitForHanded(params string[] a_szAddresses)
+        {
+            for (int i = 0; i < 300 && !a_szAddresses.All(a => Handed().Any(c => c.IP.ToString() == a)); i++)
+            {
+                Thread.Sleep(100);
+            }
+            return Handed();
+        }
+
+        static void Ip(string a_szArguments)
+        {
+            using (Process oProcess = Process.Start(new ProcessStartInfo("ip", a_szArguments) { UseShellExecute = false }))
+            {
+                oProcess.WaitForExit();
+            }
+        }
+
+        [Fact]
+        public void NetServerEnumHandsOnTheListedHostsOfEachDomainAndReportsSuccess()
+        {
+            NetServerEnumEngine oEngine = new NetServerEnumEngine(m_oMapping);
+            bool bSucceeded = false;
+            oEngine.OnSuccessOperation += () => bSucceeded = true;
+            (m_oEngine = oEngine).Start();
+
+            ComputerInfo[] oHanded = WaitForHanded("10.203.0.10", "10.203.0.11");
+
+            Assert.True(bSucceeded);
+            Assert.Equal(new[] { "CORPDC", "WIN1" }, oHanded.Select(c => c.Name));
+            Assert.All(oHanded, c => Assert.Equal("CORP", c.Domain));
+            Assert.All(oHanded, c => Assert.Equal(OSDFilterType.eWindows, c.PlatformID));
+            Assert.All(oHanded, c => Assert.Equal("NetServerEnumEngine", c.EngineName));
+            // Only the last host of the last domain asks the mapping to save.
+            Assert.Equal(new[] { false, true }, oHanded.Select(c => c.SignalToSave));
+        }
+
+        [Fact]
+        public void NetEnumResourceHandsOnTheMachinesOfEachDomainOfTheWindowsNetwork()
+        {
+            (m_oEngine = new NetEnumResource(m_oMapping)).Start();
+
+            ComputerInfo[] oHanded = WaitForHanded("10.203.0.10", "10.203.0.11");
+
+            Assert.Equal(new[] { "CORPDC", "WIN1" }, oHanded.Select(c => c.Name));
+            Assert.All(oHanded, c => Assert.Equal("CORP", c.Domain));
+        }
+
+        [Fact]
+        public void ArpHandsOnTheAnsweringNeighboursOfEachInterfaceSubnet()
+        {
+            Ip("link add nv0 type veth peer name nv1");
+            Ip("addr add 10.203.0.1/24 dev nv0");
+            Ip("link set nv0 up");
+            Ip("link set nv1 up");
+            Ip("neigh replace 10.203.0.7 lladdr 02:00:00:00:00:07 dev nv0 nud permanent");
+            Ip("neigh replace 10.204.0.7 lladdr 02:00:00:00:00:08 dev nv0 nud permanent");
+            ARPEngine oEngine = new ARPEngine(m_oMapping);
+            oEngine.AppDomainManager = new AppDomainPingManager();
+            (m_oEngine = oEngine).Start();
+
+            ComputerInfo[] oHanded = WaitForHanded("10.203.0.7");
+
+            // 10.204.0.7 is no neighbour of the 10.203.0.0/24 interface.
+            Assert.Equal(new[] { "10.203.0.7" }, oHanded.Select(c => c.IP.ToString()));
+        }
+
+        [Fact]
+        public void IPRangePingsTheRangesOfTheMappedComputersAndHandsOnWhatAnswers()
+        {
+            NetWorkMapping oMapping = PipeCommandTests.MappingFromBackup(
+                "<ComputersList><CORP><Computer IP=\"10.203.0.10\" Name=\"CORPDC\" ComputerPlatform=\"eWindows\" OSName=\"\" /></CORP></ComputersList>");
+            IPRangeEngines oEngine = new IPRangeEngines(oMapping);
+            oEngine.AppDomainManager = new AppDomainPingManager();
+            (m_oEngine = oEngine).Start();
+
+            Queue<ComputerInfo> oQueue = (Queue<ComputerInfo>)typeof(NetWorkMapping).GetField("m_oIncomingComparerQueue", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(oMapping);
+            for (int i = 0; i < 300 && oQueue.Count < 64; i++)
+            {
+                Thread.Sleep(100);
+            }
+
+            // The first piece of the range: 10.203.0.0 to 10.203.0.63, which all answer here.
+            Assert.Equal(Enumerable.Range(0, 64).Select(i => "10.203.0." + i), oQueue.ToArray().Take(64).Select(c => c.IP.ToString()));
+        }
+
+        [Fact]
+        public void SnifferHandsOnTheSourcesOfTheTrafficItSaw()
+        {
+            (m_oEngine = new SinfferUnManageEngine(m_oMapping, false)).Start();
+            Thread.Sleep(500);
+            using (Ping oPing = new Ping())
+            {
+                Assert.Equal(IPStatus.Success, oPing.Send("10.203.0.9", 1000).Status);
+            }
+            // Another process's signal makes the sniffer hand on at once, instead of after a minute.
+            new EventWaitHandle(false, EventResetMode.AutoReset, "Global\\FenbeRexNetworkDiscoveryEvent").Set();
+
+            ComputerInfo[] oHanded = WaitForHanded("10.203.0.9");
+
+            Assert.Contains(oHanded, c => c.IP.ToString() == "10.203.0.9" && c.EngineName == "SinfferUnManageEngine");
+        }
+    }
+}
