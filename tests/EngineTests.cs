@@ -25,7 +25,7 @@ namespace Tests
     /// </summary>
     public class EngineTests : IDisposable
     {
-        readonly NetWorkMapping m_oMapping;
+        NetWorkMapping m_oMapping;
         INetWorkSanner m_oEngine;
 
         public EngineTests()
@@ -52,10 +52,7 @@ namespace Tests
 
         ComputerInfo[] WaitForHanded(params string[] a_szAddresses)
         {
-            for (int i = 0; i < 300 && !a_szAddresses.All(a => Handed().Any(c => c.IP.ToString() == a)); i++)
-            {
-                Thread.Sleep(100);
-            }
+            PipeCommandTests.WaitFor(() => a_szAddresses.All(a => Handed().Any(c => c.IP.ToString() == a)));
             return Handed();
         }
 
@@ -119,20 +116,16 @@ namespace Tests
         [Fact]
         public void IPRangePingsTheRangesOfTheMappedComputersAndHandsOnWhatAnswers()
         {
-            NetWorkMapping oMapping = PipeCommandTests.MappingFromBackup(
+            m_oMapping = PipeCommandTests.MappingFromBackup(
                 "<ComputersList><CORP><Computer IP=\"10.203.0.10\" Name=\"CORPDC\" ComputerPlatform=\"eWindows\" OSName=\"\" /></CORP></ComputersList>");
-            IPRangeEngines oEngine = new IPRangeEngines(oMapping);
+            IPRangeEngines oEngine = new IPRangeEngines(m_oMapping);
             oEngine.AppDomainManager = new AppDomainPingManager();
             (m_oEngine = oEngine).Start();
 
-            Queue<ComputerInfo> oQueue = (Queue<ComputerInfo>)typeof(NetWorkMapping).GetField("m_oIncomingComparerQueue", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(oMapping);
-            for (int i = 0; i < 300 && oQueue.Count < 64; i++)
-            {
-                Thread.Sleep(100);
-            }
+            ComputerInfo[] oHanded = WaitForHanded("10.203.0.63");
 
             // The first piece of the range: 10.203.0.0 to 10.203.0.63, which all answer here.
-            Assert.Equal(Enumerable.Range(0, 64).Select(i => "10.203.0." + i), oQueue.ToArray().Take(64).Select(c => c.IP.ToString()));
+            Assert.Equal(Enumerable.Range(0, 64).Select(i => "10.203.0." + i), oHanded.Take(64).Select(c => c.IP.ToString()));
         }
 
         [Fact]

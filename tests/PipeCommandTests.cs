@@ -110,7 +110,7 @@ namespace Tests
             return oConnection;
         }
 
-        static void WaitFor(Func<bool> a_oCondition)
+        internal static void WaitFor(Func<bool> a_oCondition)
         {
             for (int i = 0; i < 300 && !a_oCondition(); i++)
             {
