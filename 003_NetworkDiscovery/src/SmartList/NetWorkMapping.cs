@@ -320,6 +320,9 @@ namespace NetworkDiscovery.SmartList
 		private void ConfigFileChanged(object sender, FileSystemEventArgs e)
 		{
 			Log4cplus.DEBUG_LogMessage("Enter NetWorkMapping::ConfigFileChanged");
+			// One write can raise two Changed events; their handlers run one at a time.
+			lock (m_oFileSystemWatcher)
+			{
 			Configuration configurationFile = null;
 			string l_szForceAcvtion = null;
 			bool l_bforceReset = false;
@@ -371,6 +374,7 @@ namespace NetworkDiscovery.SmartList
 				// Whatever fails, watching is turned back on so later edits to the config are
 				// still seen.
 				m_oFileSystemWatcher.EnableRaisingEvents = true;
+			}
 			}
 			Log4cplus.DEBUG_LogMessage("Exit NetWorkMapping::ConfigFileChanged");
 		}
