@@ -43,7 +43,12 @@ namespace Tests
         /// <summary>The computers handed to the mapping so far; its own thread is not started, so they wait in its queue.</summary>
         ComputerInfo[] Handed()
         {
-            Queue<ComputerInfo> oQueue = (Queue<ComputerInfo>)typeof(NetWorkMapping).GetField("m_oIncomingComparerQueue", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(m_oMapping);
+            return Handed(m_oMapping);
+        }
+
+        internal static ComputerInfo[] Handed(NetWorkMapping a_oMapping)
+        {
+            Queue<ComputerInfo> oQueue = (Queue<ComputerInfo>)typeof(NetWorkMapping).GetField("m_oIncomingComparerQueue", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(a_oMapping);
             lock (oQueue)
             {
                 return oQueue.ToArray();

@@ -52,6 +52,13 @@ namespace Tests
 
         internal static NetWorkMapping MappingFromBackup(string a_szBackup)
         {
+            UseBackup(a_szBackup);
+            return new NetWorkMapping();
+        }
+
+        /// <summary>Points the next NetWorkMapping at a new config folder that holds the given backup, if any.</summary>
+        internal static void UseBackup(string a_szBackup)
+        {
             string szConfig = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
             Directory.CreateDirectory(Path.Combine(szConfig, "NetworkDiscovery"));
             if (a_szBackup != null)
@@ -60,10 +67,9 @@ namespace Tests
             }
             // Mono takes ApplicationData, where the backup lives, from XDG_CONFIG_HOME.
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", szConfig);
-            return new NetWorkMapping();
         }
 
-        class Connection
+        internal class Connection
         {
             public string Path;
             public int RequestLength;
@@ -99,6 +105,11 @@ namespace Tests
 
         Connection Connect(string a_szRequest)
         {
+            return Connect(m_oRequest, a_szRequest);
+        }
+
+        internal static Connection Connect(NamePipeRequest a_oRequest, string a_szRequest)
+        {
             Connection oConnection = new Connection { Path = System.IO.Path.GetTempFileName() };
             File.WriteAllText(oConnection.Path, a_szRequest);
             oConnection.RequestLength = Encoding.UTF8.GetByteCount(a_szRequest);
@@ -106,7 +117,7 @@ namespace Tests
             // The server closes the handle itself, so this stream must never close it again.
             oConnection.Handle = oStream.SafeFileHandle.DangerousGetHandle();
             oStream.SafeFileHandle.SetHandleAsInvalid();
-            m_oRequest.EnqueuePipe(oConnection.Handle);
+            a_oRequest.EnqueuePipe(oConnection.Handle);
             return oConnection;
         }
 
@@ -122,12 +133,17 @@ namespace Tests
         /// <summary>Sends one request and waits until the server has hung up.</summary>
         getNdsResp Send(string a_szRequest)
         {
-            Connection oConnection = Connect(a_szRequest);
+            return Send(m_oRequest, a_szRequest);
+        }
+
+        internal static getNdsResp Send(NamePipeRequest a_oRequest, string a_szRequest)
+        {
+            Connection oConnection = Connect(a_oRequest, a_szRequest);
             WaitFor(() => oConnection.IsClosed);
             return oConnection.Reply;
         }
 
-        static string Request(string a_szCommand, string a_szBody = "")
+        internal static string Request(string a_szCommand, string a_szBody = "")
         {
             return "<getNds xmlns=\"http://telvero.com/server/conf/getNds\"><command>" + a_szCommand + "</command>" + a_szBody + "</getNds>";
         }

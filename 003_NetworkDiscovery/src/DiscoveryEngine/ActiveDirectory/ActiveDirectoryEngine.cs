@@ -251,7 +251,7 @@ namespace NetworkDiscovery.DiscoveryEngine.ActiveDirectory
                 // Search the current DirectoryEntry using a 
                 // directory object searcher.
                 oSearcher = new DirectorySearcher(oDirectoryEntry);
-                oSearcher.Filter = "(&ObjectCategory=computer)";
+                oSearcher.Filter = "(&(ObjectCategory=computer))";
                 // Get everything found with the search and put it into the SearchResultCollection object.
                 oAllComputers = oSearcher.FindAll();
 
