@@ -33,9 +33,8 @@ namespace Sort
             {
                 // Do Left
                 x = elements[i].Trim();
-                // IndexOf is taken on the untrimmed line but Substring on the trimmed one, so
-                // leading spaces shift the cut point.
-                if (elements[i].IndexOf('=') > 0)
+                // As for the pivot, the key is cut where '=' stands in the trimmed line.
+                if (elements[i].Trim().IndexOf('=') > 0)
                 {
                     x = elements[i].Trim().Substring(0, elements[i].Trim().IndexOf('='));
                 }
@@ -46,7 +45,7 @@ namespace Sort
                     {
                         i++;
                         x = elements[i].Trim();
-                        if (elements[i].IndexOf('=') > 0)
+                        if (elements[i].Trim().IndexOf('=') > 0)
                         {
                             x = elements[i].Trim().Substring(0, elements[i].Trim().IndexOf('='));
                         }
@@ -59,7 +58,7 @@ namespace Sort
                 }
                 // Do Right
                 y = elements[j].Trim();
-                if (elements[j].IndexOf('=') > 0)
+                if (elements[j].Trim().IndexOf('=') > 0)
                 {
                     y = elements[j].Trim().Substring(0, elements[j].Trim().IndexOf('='));
                 }
@@ -69,7 +68,7 @@ namespace Sort
                     {
                         j--;
                         y = elements[j].Trim();
-                        if (elements[j].IndexOf('=') > 0)
+                        if (elements[j].Trim().IndexOf('=') > 0)
                         {
                             y = elements[j].Trim().Substring(0, elements[j].Trim().IndexOf('='));
                         }
@@ -82,10 +81,8 @@ namespace Sort
                 // Swap
                 if (i <= j)
                 {
-                    // Both swapped lines are stored trimmed, so the written file loses leading and
-                    // trailing whitespace on moved lines.
-                    string temp = elements[i].Trim();
-                    elements[i] = elements[j].Trim();
+                    string temp = elements[i];
+                    elements[i] = elements[j];
                     elements[j] = temp;
 
                     i++;
