@@ -135,6 +135,18 @@ namespace Tests
             Assert.Equal("Running", AgentService);
         }
 
+        [Fact]
+        public void AWriteThatFailsPartwayFailsTheRedirectAndRestoresTheOldSettings()
+        {
+            Answer("OK");
+
+            // With no serial the write of the new settings stops partway, at the serial.
+            Assert.False(new RedirectionEngine().DoRedirection(Command(NewServer().Replace("<serverSerial>ser2</serverSerial>", ""))));
+
+            Assert.Equal("acct1", Setting("Account"));
+            Assert.Equal("ser1", Setting("Serial"));
+        }
+
         [Theory]
         [InlineData(false, "")]
         [InlineData(true, "<proxyUrl>proxy.local</proxyUrl>")]

@@ -39,10 +39,8 @@ namespace Fenberex.FenberexRedirectionAgent
             }
             catch (Exception e)
             {
-                // GetLastWin32Error may hold a code left by an earlier, unrelated call, not the
-                // one that threw.
-                string szMessage = string.Format("Exception Happened when try to Redirection Agent,System Error {0},System Description {1}",
-                      Marshal.GetLastWin32Error(), e.Message);
+                string szMessage = string.Format("Exception Happened when try to Redirection Agent,System Description {0}",
+                      e.Message);
                 SimpleLoger.WriteToLog(szMessage);
             }
             SimpleLoger.WriteToLog("-----------------------------  Finish To Redirecting Agent-------------");

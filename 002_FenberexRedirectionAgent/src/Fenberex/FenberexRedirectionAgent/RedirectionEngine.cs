@@ -40,8 +40,8 @@ namespace Fenberex.FenberexRedirectionAgent
         protected string m_szCompID;
         protected ServiceController m_oAgentServiceController;
         /// <summary>
-        /// Set only once the new settings are in the registry, so RollBack knows whether the old
-        /// values must be written back.
+        /// Set once new settings may be in the registry, so RollBack knows whether the old values
+        /// must be written back.
         /// </summary>
         protected bool m_bRegistryRoolBackNeeds;
 
@@ -220,6 +220,8 @@ namespace Fenberex.FenberexRedirectionAgent
             {
                 SimpleLoger.WriteToLog("Failed Apply new Server info in registry");
                 bRetStatus = false;
+                // A write that failed partway may have left some new values in the registry.
+                m_bRegistryRoolBackNeeds = true;
             }
             else
             {
@@ -368,9 +370,9 @@ namespace Fenberex.FenberexRedirectionAgent
                         Proxy.BypassProxyOnLocal = true;
                         httpRequest.Proxy = Proxy;
                     }
-                    // This adds one more handler on the process-wide callback each try; it accepts
-                    // only certificates with no policy errors.
-                    ServicePointManager.ServerCertificateValidationCallback += new RemoteCertificateValidationCallback(ValidateRemoteCertificate);
+                    // The process-wide callback holds this one handler, however many tries run; it
+                    // accepts only certificates with no policy errors.
+                    ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(ValidateRemoteCertificate);
                     using (httpResponse = (HttpWebResponse)httpRequest.GetResponse())
                     {
                         if (!httpRequest.HaveResponse)
@@ -582,8 +584,7 @@ namespace Fenberex.FenberexRedirectionAgent
                 }
                 else
                 {
-                    // A null value makes SetValue throw. The catch below logs it but leaves
-                    // bRetStatus true, so a partial write can still report success.
+                    // A null value makes SetValue throw; the catch below then fails the write.
                     oRegKey.SetValue("Account", a_oRedirectingSchema.Account);
                     oRegKey.SetValue("MsgURL", a_oRedirectingSchema.MsgURL);
                     oRegKey.SetValue("ProxyPort", a_oRedirectingSchema.ProxyPort);
@@ -603,6 +604,7 @@ namespace Fenberex.FenberexRedirectionAgent
                 string szMessage = string.Format("Exception Happened when try Apply Schema In Registry,System Error {0},System Description {1} ",
                      Marshal.GetLastWin32Error(), e.Message);
                 SimpleLoger.WriteToLog(szMessage);
+                bRetStatus = false;
             }
             if (oRegKey != null)
                 oRegKey.Close();
