@@ -1,14 +1,12 @@
 /*
  * Stand-in for SALog4cplus.dll, the native logger of NetworkDiscovery (Log4cplus.cs): InitLogger and
  * the six *Message exports append timestamped lines with their level to NetworkDiscovery.log beside
- * this library. A message arrives as the data of a managed byte array with no terminating zero; its
- * length is the element count that Mono (and the .NET runtime) keep in the 8 bytes before the data.
+ * this library. A message arrives as a zero-terminated string.
  */
 #define _GNU_SOURCE
 #include <dlfcn.h>
 #include <libgen.h>
 #include <pthread.h>
-#include <stdint.h>
 #include <stdio.h>
 #include <string.h>
 #include <sys/time.h>
@@ -34,15 +32,14 @@ static void write_line(const char *level, const unsigned char *message)
 {
     struct timeval now;
     struct tm local;
-    uint32_t length = message ? *(const uint32_t *)(message - 8) : 0;
     if (!log_file)
         return;
     gettimeofday(&now, NULL);
     localtime_r(&now.tv_sec, &local);
     pthread_mutex_lock(&lock);
-    fprintf(log_file, "%04d-%02d-%02d %02d:%02d:%02d.%03d %-5s %.*s\n", local.tm_year + 1900, local.tm_mon + 1,
+    fprintf(log_file, "%04d-%02d-%02d %02d:%02d:%02d.%03d %-5s %s\n", local.tm_year + 1900, local.tm_mon + 1,
             local.tm_mday, local.tm_hour, local.tm_min, local.tm_sec, (int)(now.tv_usec / 1000), level,
-            (int)length, (const char *)message);
+            message ? (const char *)message : "");
     fflush(log_file);
     pthread_mutex_unlock(&lock);
 }

@@ -210,7 +210,7 @@ typedef struct {
     wchar16 *local_name, *remote_name, *comment, *provider;
 } NETRESOURCEW;
 
-typedef struct { int level; char parent[64]; int done; } enumeration_t; /* level 0: root, 1: domains, 2: hosts */
+typedef struct { int level; char parent[64]; int next; } enumeration_t; /* level 0: root, 1: domains, 2: hosts */
 
 int WNetOpenEnum(uint32_t scope, uint32_t type, uint32_t usage, const NETRESOURCEW *resource, void **handle)
 {
@@ -226,14 +226,12 @@ int WNetOpenEnum(uint32_t scope, uint32_t type, uint32_t usage, const NETRESOURC
 int WNetEnumResource(void *handle, uint32_t *count, void *buffer, uint32_t *size)
 {
     enumeration_t *e = handle;
-    int hosts_count = load(), i, n = 0;
-    uint32_t needed;
+    int hosts_count = load(), i, n = 0, first;
+    uint32_t entry_size = sizeof(NETRESOURCEW) + 2 * 320 * sizeof(wchar16) + sizeof PROVIDER * sizeof(wchar16);
     const char *names[MAX_HOSTS], *comments[MAX_HOSTS];
     char unc[MAX_HOSTS][68];
     NETRESOURCEW *out = buffer;
     char *space;
-    if (e->done)
-        return ERROR_NO_MORE_ITEMS;
     if (e->level == 0) {
         names[n] = PROVIDER;
         comments[n++] = "";
@@ -248,23 +246,30 @@ int WNetEnumResource(void *handle, uint32_t *count, void *buffer, uint32_t *size
             comments[n++] = hosts[i].os;
         }
     }
-    needed = n * (sizeof *out + 2 * 320 * sizeof(wchar16) + sizeof PROVIDER * sizeof(wchar16));
-    if (needed > *size) {
-        *size = needed;
+    /* As many entries as the buffer holds, from where the last call stopped. */
+    if (e->next >= n)
+        return ERROR_NO_MORE_ITEMS;
+    if (entry_size > *size) {
+        *size = entry_size;
         return ERROR_MORE_DATA;
     }
-    space = (char *)(out + n);
-    for (i = 0; i < n; i++) {
-        memset(&out[i], 0, sizeof out[i]);
-        out[i].scope = 2;                                           /* RESOURCE_GLOBALNET */
-        out[i].display_type = e->level == 0 ? 6 : e->level == 1 ? 1 : 2; /* network, domain, server */
-        out[i].usage = 2;                                           /* RESOURCEUSAGE_CONTAINER */
-        out[i].remote_name = widen(names[i], &space);
-        out[i].comment = widen(comments[i], &space);
-        out[i].provider = widen(PROVIDER, &space);
+    first = e->next;
+    if (n > first + (int)(*size / entry_size))
+        n = first + (int)(*size / entry_size);
+    if (*count != 0xFFFFFFFFu && first + (int)*count < n)
+        n = first + (int)*count;
+    space = (char *)(out + (n - first));
+    for (i = first; i < n; i++, out++) {
+        memset(out, 0, sizeof *out);
+        out->scope = 2;                                           /* RESOURCE_GLOBALNET */
+        out->display_type = e->level == 0 ? 6 : e->level == 1 ? 1 : 2; /* network, domain, server */
+        out->usage = 2;                                           /* RESOURCEUSAGE_CONTAINER */
+        out->remote_name = widen(names[i], &space);
+        out->comment = widen(comments[i], &space);
+        out->provider = widen(PROVIDER, &space);
     }
-    *count = (uint32_t)n;
-    e->done = 1;
+    *count = (uint32_t)(n - first);
+    e->next = n;
     return 0;
 }
 

@@ -79,17 +79,20 @@ namespace Tests
             Directory.Delete(m_szDatabase, true);
         }
 
-        /// <summary>The request with the directory's root DN and the password as the program's client sends it.</summary>
-        static string Request(string a_szPassword)
+        /// <summary>The request with the directory's root DN and the password as the program's client sends it, or as it is given.</summary>
+        static string Request(string a_szPassword, bool a_bEncrypt = true)
         {
-            string szPassword;
-            using (TripleDESCryptoServiceProvider oTripleDes = new TripleDESCryptoServiceProvider())
+            string szPassword = a_szPassword;
+            if (a_bEncrypt)
             {
-                oTripleDes.Key = Encoding.ASCII.GetBytes("REPLACE_WITH_24BYTE_KEY!");
-                oTripleDes.Mode = CipherMode.ECB;
-                oTripleDes.Padding = PaddingMode.PKCS7;
-                byte[] oPassword = Encoding.ASCII.GetBytes(a_szPassword);
-                szPassword = Convert.ToBase64String(oTripleDes.CreateEncryptor().TransformFinalBlock(oPassword, 0, oPassword.Length));
+                using (TripleDESCryptoServiceProvider oTripleDes = new TripleDESCryptoServiceProvider())
+                {
+                    oTripleDes.Key = Encoding.ASCII.GetBytes("REPLACE_WITH_24BYTE_KEY!");
+                    oTripleDes.Mode = CipherMode.ECB;
+                    oTripleDes.Padding = PaddingMode.PKCS7;
+                    byte[] oPassword = Encoding.ASCII.GetBytes(a_szPassword);
+                    szPassword = Convert.ToBase64String(oTripleDes.CreateEncryptor().TransformFinalBlock(oPassword, 0, oPassword.Length));
+                }
             }
             return PipeCommandTests.Request("GetHostsByDomain",
                 "<GetHostsByDomain><domainName>corp</domainName><ignoreHostsList>win7</ignoreHostsList><listType>1</listType>" +
@@ -106,10 +109,16 @@ namespace Tests
             Assert.Equal(new[] { "LNX5", "WIN5" }, EngineTests.Handed(m_oMapping).Select(c => c.Name).OrderBy(s => s));
         }
 
-        [Fact]
-        public void AWrongPasswordIsRefusedAndTheReplyHoldsTheMapsOwnHosts()
+        [Theory]
+        [InlineData("wrong", true)]
+        [InlineData("no Base64!", false)]
+        public void AWrongPasswordIsRefusedAndTheReplyHoldsTheMapsOwnHosts(string a_szPassword, bool a_bEncrypt)
         {
-            getNdsResp oReply = PipeCommandTests.Send(m_oRequest, Request("wrong"));
+            Stopwatch oWatch = Stopwatch.StartNew();
+            getNdsResp oReply = PipeCommandTests.Send(m_oRequest, Request(a_szPassword, a_bEncrypt));
+
+            // Refused at once, not after the engine's wait for its search (ten seconds) runs out.
+            Assert.InRange(oWatch.ElapsedMilliseconds, 0, 5000);
 
             Assert.Equal(new[] { "WIN1" }, oReply.ndsRespList);
             Assert.Empty(EngineTests.Handed(m_oMapping));

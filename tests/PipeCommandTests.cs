@@ -90,16 +90,21 @@ namespace Tests
             /// <summary>What the server wrote after the request, or null.</summary>
             public getNdsResp Reply
             {
-                get
+                get { return ReplyAt(RequestLength); }
+            }
+
+            /// <summary>What the server wrote from the given place of the file on, or null.</summary>
+            public getNdsResp ReplyAt(int a_iOffset)
+            {
+                byte[] data = File.ReadAllBytes(Path);
+                string text = Encoding.UTF8.GetString(data, a_iOffset, data.Length - a_iOffset);
+                if (text.Length == 0)
                 {
-                    byte[] data = File.ReadAllBytes(Path);
-                    string text = Encoding.UTF8.GetString(data, RequestLength, data.Length - RequestLength).TrimEnd('\0');
-                    if (text.Length == 0)
-                    {
-                        return null;
-                    }
-                    return (getNdsResp)new XmlSerializer(typeof(getNdsResp)).Deserialize(new StringReader(text));
+                    return null;
                 }
+                // The reply is the XML alone, with nothing after it.
+                Assert.DoesNotContain('\0', text);
+                return (getNdsResp)new XmlSerializer(typeof(getNdsResp)).Deserialize(new StringReader(text));
             }
         }
 
@@ -159,6 +164,13 @@ namespace Tests
             // The registered client keeps its pipe for the updates to come.
             Thread.Sleep(300);
             Assert.False(oRegistered.IsClosed);
+            // A second client under the same name is refused and hung up on.
+            Assert.Null(Send(Request("GetDomains", "<discoveryServiceName>agent1</discoveryServiceName>")));
+
+            // A change of the domains reaches the registered client as one whole reply.
+            int iUpdateAt = (int)new FileInfo(oRegistered.Path).Length;
+            Assert.True(m_oServer.DomainListChange(new getNdsResp { ndsRespList = new[] { "NEW" } }));
+            Assert.Equal(new[] { "NEW" }, oRegistered.ReplyAt(iUpdateAt).ndsRespList);
 
             Assert.Null(Send(Request("unregister", "<discoveryServiceName>agent1</discoveryServiceName>")));
             Assert.True(oRegistered.IsClosed);
@@ -203,10 +215,27 @@ namespace Tests
         }
 
         [Fact]
-        public void ClosePipeAndARequestThatIsNoXmlHangUpWithoutReply()
+        public void ClosePipeAndARequestThatIsNoXmlOrHasNoCommandHangUpWithoutReply()
         {
+            Assert.Null(Send("<getNds xmlns=\"http://telvero.com/server/conf/getNds\"></getNds>"));
             Assert.Null(Send(Request("ClosePipe")));
             Assert.Null(Send("this is no request"));
+        }
+
+        [Fact]
+        public void AClientThatCannotTakeItsReplyIsHungUpOnAndTheNextIsServed()
+        {
+            string szPath = Path.GetTempFileName();
+            File.WriteAllText(szPath, Request("GetXml"));
+            // A handle that only reads, so writing the reply fails, as to a client already gone.
+            FileStream oStream = new FileStream(szPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            IntPtr hReadOnly = oStream.SafeFileHandle.DangerousGetHandle();
+            oStream.SafeFileHandle.SetHandleAsInvalid();
+            Connection oGone = new Connection { Path = szPath, Handle = hReadOnly };
+            m_oRequest.EnqueuePipe(hReadOnly);
+            WaitFor(() => oGone.IsClosed);
+
+            Assert.Single(Send(Request("GetXml")).ndsRespList);
         }
 
         [Theory]

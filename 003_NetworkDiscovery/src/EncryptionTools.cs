@@ -58,7 +58,7 @@ namespace NetworkDiscovery
                     using (SHA1CryptoServiceProvider l_SHA1CryptoServiceProviderObject = new System.Security.Cryptography.SHA1CryptoServiceProvider())
                     {
                         l_Serializer.Serialize(l_MemoryStreamObject, a_Obj);
-                        l_szResult = Convert.ToBase64String(l_SHA1CryptoServiceProviderObject.ComputeHash(l_MemoryStreamObject.GetBuffer(), 0, l_MemoryStreamObject.GetBuffer().Length));
+                        l_szResult = Convert.ToBase64String(l_SHA1CryptoServiceProviderObject.ComputeHash(l_MemoryStreamObject.GetBuffer(), 0, (int)l_MemoryStreamObject.Length));
                     }
                 }
             }

@@ -239,7 +239,7 @@ namespace NetworkDiscovery.Manager
                     Disconnect();
                     oGetDomainsResp = null;
                 }
-                else if (oXSDNdsRequest.command.ToLower() == "unregister")
+                else if (oXSDNdsRequest.command != null && oXSDNdsRequest.command.ToLower() == "unregister")
                 {
                     OnUnunregisterDomainListPipe(oXSDNdsRequest.discoveryServiceName);
 
@@ -434,9 +434,8 @@ namespace NetworkDiscovery.Manager
 
             VerifyOnLineListManager m_VerifyOnLineListManager = new VerifyOnLineListManager(m_oNetWorkMapping.PingTimeOut, m_oAppDomainPingManager);
 
-            // Each pass checks the whole list again. If a host shows up online in two passes,
-            // SortedList.Add throws on the duplicate key, and the caller's catch then returns an
-            // empty list.
+            // Each pass checks the hosts still left: VerifyOnLine takes every host that answers out
+            // of the list, so no host is added twice.
             for (int j = 0; j < m_IPRangeTestsCount; j++)
             {
                 m_VerifyOnLineListManager.VerifyOnLine(a_oNeedToChakeOnLineList, false, false);
@@ -473,19 +472,24 @@ namespace NetworkDiscovery.Manager
             {
                 oDomainComputersList = m_oNetWorkMapping.GetDomainComputers(a_oXSDNdsRequest);
 
-                foreach (ComputerInfo oComputerInfo in oDomainComputersList)
+                // A directory search that outlived its wait may still add to the list, under
+                // this same lock.
+                lock (oDomainComputersList)
                 {
-                    TimeSpan span = DateTime.Now - oComputerInfo.LastAcessTime;
-                    // Hosts seen within the last minute are returned as they are, and only staler
-                    // ones are pinged. The comparison is inclusive here, while the IP range path
-                    // uses strictly more than one minute.
-                    if (span.TotalMinutes <= 1)
+                    foreach (ComputerInfo oComputerInfo in oDomainComputersList)
                     {
-                        oLastActiveTime.Add(oComputerInfo);
-                    }
-                    else
-                    {
-                        oNeedToChakeOnLineList.Add(oComputerInfo);
+                        TimeSpan span = DateTime.Now - oComputerInfo.LastAcessTime;
+                        // Hosts seen within the last minute are returned as they are, and only staler
+                        // ones are pinged. The comparison is inclusive here, while the IP range path
+                        // uses strictly more than one minute.
+                        if (span.TotalMinutes <= 1)
+                        {
+                            oLastActiveTime.Add(oComputerInfo);
+                        }
+                        else
+                        {
+                            oNeedToChakeOnLineList.Add(oComputerInfo);
+                        }
                     }
                 }
                 
@@ -506,8 +510,8 @@ namespace NetworkDiscovery.Manager
                     }
                 }
 
-				// Hosts found online in more than one pass are added to oLastActiveTime again on
-				// each pass.
+				// VerifyOnLine takes every host that answers out of the list to check, so a later
+				// pass adds no host twice.
 				oGetNdsResp = m_VerifyOnLineListManager.BuildDNSList(oLastActiveTime);
             }
             catch (Exception oEx)
@@ -548,9 +552,8 @@ namespace NetworkDiscovery.Manager
 
                 Log4cplus.INFO_LogMessage(string.Format("Get Buffer from Client:\r\n {0}", szTmp));
 
-                // This wraps the full 4096-byte buffer, not just nReadCount bytes, so trailing
-                // zero bytes follow the XML document.
-                oMemoryStream = new MemoryStream(Buffer);
+                // Only the nReadCount bytes read, so no zero bytes of the buffer follow the XML.
+                oMemoryStream = new MemoryStream(Buffer, 0, nReadCount);
 
                 oXmlSerializer = new XmlSerializer(typeof(getNds));
 
@@ -598,10 +601,8 @@ namespace NetworkDiscovery.Manager
             try
             {
                 oXmlSerializer.Serialize(oXmlTextWriter, a_oGetDomainsResp);
-                // GetBuffer returns the stream's whole internal array, which can be longer than
-                // Length. Unused zero bytes past the XML can therefore be logged and written to
-                // the pipe.
-                buffer = oMemoryStream.GetBuffer();
+                // Only the written bytes, not the unused end of the stream's internal array.
+                buffer = oMemoryStream.ToArray();
 
                 Log4cplus.INFO_LogMessage(string.Format("Send Buffer To Client \r\n{0}", System.Text.Encoding.UTF8.GetString(buffer)));
                 // This assumes ndsRespList is not null. Otherwise it throws, after the buffer is
@@ -613,6 +614,12 @@ namespace NetworkDiscovery.Manager
 
 
                 Log4cplus.DEBUG_LogMessage("Exit NamePipeRequest::TransmitToServer");
+            }
+            catch (Exception ex)
+            {
+                // A client gone before its reply leaves this pipe to the next read, which fails
+                // and disconnects it; the worker goes on with the other pipes.
+                Log4cplus.ERROR_LogMessage(string.Format("Error In Send Buffer To Client System Message: {0}", ex.Message));
             }
             finally
             {

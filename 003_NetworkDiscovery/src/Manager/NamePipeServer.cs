@@ -228,6 +228,8 @@ namespace NetworkDiscovery.Manager
                 if (m_bIsRun == false)
                 {
                     Log4cplus.INFO_LogMessage("Stop Accept Connect");
+                    ExternCalls.DisconnectNamedPipe(m_hNamedPipe);
+                    ExternCalls.CloseHandle(m_hNamedPipe);
                     break;
                 }
                 Log4cplus.ERROR_LogMessage(string.Format("Accept New Connect", PIPE_NAME));
@@ -266,8 +268,9 @@ namespace NetworkDiscovery.Manager
             {
                 l_bRV = false;
             }
-            // The keep-alive thread is started when the first entry has been added.
-            if (m_oUpDataDomainsPipeDictionary.Count == 1)
+            // The keep-alive thread is started when the first entry has been added, once: a Thread
+            // can be started only once.
+            if (m_oUpDataDomainsPipeDictionary.Count == 1 && m_oKeepPipeLiveThread.ThreadState == ThreadState.Unstarted)
             {
                 m_oKeepPipeLiveThread.Start();
             }
@@ -309,19 +312,20 @@ namespace NetworkDiscovery.Manager
                         l_oXmlTextWriter = new XmlTextWriter(l_oSrcMemoryStream, null);
                         l_oXmlSerializer = new System.Xml.Serialization.XmlSerializer(typeof(getNdsResp));
                         l_oXmlSerializer.Serialize(l_oXmlTextWriter, a_oGetDomainsResp);
-                        l_oParsesRecdByteArray = l_oSrcMemoryStream.GetBuffer();
+                        // Only the written bytes, not the unused end of the stream's internal array.
+                        l_oParsesRecdByteArray = l_oSrcMemoryStream.ToArray();
                         Log4cplus.INFO_LogMessage(string.Format("Send Buffer To clint {0} \r\n{1}", l_szServiceName, UTF8Encoding.UTF8.GetString(l_oParsesRecdByteArray)));
                
                         l_oNamePipeStream.Write(l_oParsesRecdByteArray, 0, l_oParsesRecdByteArray.Length);
                         l_oNamePipeStream.Flush();
                         l_oSrcMemoryStream.Dispose();
                         l_oXmlTextWriter.Close();
+                        l_bRV = true;
                     }
                     catch (System.Exception)
                     {
                         l_bRV = false;
                     }
-                    l_bRV = true;
                 }
             }
             Log4cplus.DEBUG_LogMessage("Exit NamePipeServer::DomainListChange");
@@ -376,10 +380,11 @@ namespace NetworkDiscovery.Manager
                         // entry here is allowed.
                         OnUnunregisterDomainListPipe(l_szServiceName);
                     }
-                    if (m_bIsRun)
-                    {
-                        m_KeepPipeLiveEvent.WaitOne(5000);
-                    }
+                }
+                // The wait is outside the lock, so broadcasts and registrations go on meanwhile.
+                if (m_bIsRun)
+                {
+                    m_KeepPipeLiveEvent.WaitOne(5000);
                 }
             } while (m_bIsRun);
             Log4cplus.DEBUG_LogMessage("Exit NamePipeServer::KeepPipeLiveEvent");

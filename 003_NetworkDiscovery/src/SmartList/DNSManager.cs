@@ -55,7 +55,10 @@ namespace NetworkDiscovery.SmartList
 			IAsyncResult[] l_arrIAsyncResultDelegate = null;
 			if (m_oDNSQuery.Count != 0)
 			{
-				l_arrIAsyncResultDelegate = m_oDNSQuery.ToArray();
+				lock (m_oDNSQuery)
+				{
+					l_arrIAsyncResultDelegate = m_oDNSQuery.ToArray();
+				}
 				for (int i = 0; i < l_arrIAsyncResultDelegate.Length; i++)
 				{
 					if (l_arrIAsyncResultDelegate[i].IsCompleted)

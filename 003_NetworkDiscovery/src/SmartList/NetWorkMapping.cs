@@ -358,15 +358,15 @@ namespace NetworkDiscovery.SmartList
 					ConfigurationManager.RefreshSection("appSettings");
 					l_szForceAcvtion = System.Configuration.ConfigurationManager.AppSettings["ForceBackup"];
 					m_oFileSystemWatcher.EnableRaisingEvents = false;
-					// This only changes the in-memory settings collection, not the file, and the
-					// RefreshSection that follows reloads from disk.
-					System.Configuration.ConfigurationManager.AppSettings["ForceBackup"] = "0";
-					ConfigurationManager.RefreshSection("appSettings");
-					m_oFileSystemWatcher.EnableRaisingEvents = true;
 					if (l_szForceAcvtion == "1")
 					{
 						this.SaveXml(true);
 					}
+					// The in-memory settings collection is read-only, so this write throws and the
+					// catch below turns watching back on.
+					System.Configuration.ConfigurationManager.AppSettings["ForceBackup"] = "0";
+					ConfigurationManager.RefreshSection("appSettings");
+					m_oFileSystemWatcher.EnableRaisingEvents = true;
 				}
 			}
 			catch (System.Exception l_oSaveException)
@@ -662,6 +662,7 @@ namespace NetworkDiscovery.SmartList
 					}
 					catch (System.Exception l_oException)
 					{
+						Log4cplus.ERROR_LogMessage(string.Format("Exception happened in Save Backup file System Description: {0}", l_oException.Message));
 					}
 				}
 			}
@@ -693,8 +694,11 @@ namespace NetworkDiscovery.SmartList
 					if (!this.IsValidIPAddress(l_oComputerInfo.IP.GetAddressBytes()))
 					{
 						// Computers with an address that fails IsValidIPAddress are removed here,
-						// without a ping.
-						m_oIncomingComparerDictionary.Remove(l_oComputerInfo.IP.ToString());
+						// without a ping, under the lock that the mapping thread adds under.
+						lock (m_oIncomingComparerDictionary)
+						{
+							m_oIncomingComparerDictionary.Remove(l_oComputerInfo.IP.ToString());
+						}
 						Log4cplus.INFO_LogMessage(string.Format("Remove Computer {0} {1} From {2}", l_oComputerInfo.Name, l_oComputerInfo.IP.ToString(), l_oComputerInfo.Domain));
 					}
 					else
@@ -1041,11 +1045,12 @@ namespace NetworkDiscovery.SmartList
 					// address in the range with that host number.
 					l_oIgnorIPList[l_iIgnorIP] = IPAddress.Parse(a_oXSDNdsRequest.GetHostsByIp.ignoreIpList[l_iIgnorIP]).GetAddressBytes()[3];
 				}
+				// BinarySearch below needs the ignore octets sorted ascending, whatever the
+				// request's order.
+				Array.Sort(l_oIgnorIPList);
 			}
 			else
 			{
-				// BinarySearch requires the ignore octets sorted ascending; they are taken in
-				// request order.
 				l_oIgnorIPList = new Byte[0];
 			}
 
@@ -1150,7 +1155,7 @@ namespace NetworkDiscovery.SmartList
 			// Stop gives the keep-alive thread one second to finish, because its final
 			// SaveXml(true) and any pending VerifyOnlineComputers can run long; after that the
 			// thread is aborted, so the last backup may not be written.
-			if (!m_oVerifyKeepLiveThread.Join(1000))
+			if (m_oVerifyKeepLiveThread != null && !m_oVerifyKeepLiveThread.Join(1000))
 			{
 				Log4cplus.INFO_LogMessage("Stop KeepLiveThread Has TimeOut");
 				try

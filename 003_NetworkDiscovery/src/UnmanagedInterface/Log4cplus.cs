@@ -77,44 +77,54 @@ namespace NetworkDiscovery.UnmanagedInterface
 
 
         /// <summary>
-        /// An instance method although the handle is static; the handle is not reset after freeing.
+        /// An instance method although the handle is static. Logging is off again afterwards, as
+        /// before InitLogger.
         /// </summary>
         public void close()
         {
             if (m_hInst != IntPtr.Zero)
+            {
+                m_pTraceLogMessageProc = null;
+                m_pDebugLogMessageProc = null;
+                m_pInfoLogMessageProc = null;
+                m_pWarnLogMessageProc = null;
+                m_pErrorLogMessageProc = null;
+                m_pFatalLogMessageProc = null;
                 ExternCalls.FreeLibrary(m_hInst);
+                m_hInst = IntPtr.Zero;
+            }
         }
 
-        //used for log4cplus log messages
+        //used for log4cplus log messages; the native side takes a zero-terminated string
         public static void TRACE_LogMessage(string a_szMessage)    
         {
             if (m_pTraceLogMessageProc != null)
-                m_pTraceLogMessageProc(Encoding.ASCII.GetBytes(a_szMessage));
+                m_pTraceLogMessageProc(Encoding.ASCII.GetBytes(a_szMessage + "\0"));
         }
         public static void DEBUG_LogMessage(string a_szMessage)    
         {
             if (m_pDebugLogMessageProc != null)
-                m_pDebugLogMessageProc(Encoding.ASCII.GetBytes(a_szMessage));
+                m_pDebugLogMessageProc(Encoding.ASCII.GetBytes(a_szMessage + "\0"));
         }
         public static void INFO_LogMessage(string a_szMessage)    
         {
             if (m_pInfoLogMessageProc != null)
-                m_pInfoLogMessageProc(Encoding.ASCII.GetBytes(a_szMessage));
+                m_pInfoLogMessageProc(Encoding.ASCII.GetBytes(a_szMessage + "\0"));
         }
         public static void WARN_LogMessage(string a_szMessage)    
         {
             if (m_pWarnLogMessageProc != null)
-                m_pWarnLogMessageProc(Encoding.ASCII.GetBytes(a_szMessage));
+                m_pWarnLogMessageProc(Encoding.ASCII.GetBytes(a_szMessage + "\0"));
         }
         public static void ERROR_LogMessage(string a_szMessage)    
         {
             if (m_pErrorLogMessageProc != null)
-                m_pErrorLogMessageProc(Encoding.ASCII.GetBytes(a_szMessage));
+                m_pErrorLogMessageProc(Encoding.ASCII.GetBytes(a_szMessage + "\0"));
         }
         public static void FATAL_LogMessage(string a_szMessage)    
         {
             if (m_pFatalLogMessageProc != null)
-                m_pFatalLogMessageProc(Encoding.ASCII.GetBytes(a_szMessage));
+                m_pFatalLogMessageProc(Encoding.ASCII.GetBytes(a_szMessage + "\0"));
         }
     }
 }

@@ -113,6 +113,7 @@ namespace NetworkDiscovery.UnmanagedInterface
                     if (m_pSSHCreateInstanceProc(pShhServerAddress, pUserName, pPassword, ref m_SeesionID, ref pErrorDescription) == 0)
                     {
                         string szErrorDescription = Marshal.PtrToStringAnsi(pErrorDescription);
+                        Log4cplus.ERROR_LogMessage(String.Format("Error: Failed to create SSH instance, {0}", szErrorDescription));
                         m_pSSHFreeMemoryProc(pErrorDescription);
                         pErrorDescription = IntPtr.Zero;
                         bResult = false;
@@ -120,11 +121,22 @@ namespace NetworkDiscovery.UnmanagedInterface
                     else if (m_pSSHConnectProc(m_SeesionID, ref pErrorDescription) == 0)
                     {
                         string szErrorDescription = Marshal.PtrToStringAnsi(pErrorDescription);
+                        Log4cplus.ERROR_LogMessage(String.Format("Error: Failed to connect SSH, {0}", szErrorDescription));
                         m_pSSHFreeMemoryProc(pErrorDescription);
                         pErrorDescription = IntPtr.Zero;
+                        // No session is connected, so a later Connect tries again.
+                        m_SeesionID = 0;
                         bResult = false;
                     }
                 }
+            }
+            catch (Exception l_Ex)
+            {
+                Log4cplus.ERROR_LogMessage(String.Format("Unexpected exception occurred, system description {0}", l_Ex.Message));
+                bResult = false;
+            }
+            finally 
+            {
                 if (pErrorDescription != IntPtr.Zero)
                 {
                     m_pSSHFreeMemoryProc(pErrorDescription);
@@ -141,14 +153,6 @@ namespace NetworkDiscovery.UnmanagedInterface
                 {
                     Marshal.FreeCoTaskMem(pPassword);
                 }
-            }
-            catch (Exception l_Ex)
-            {
-                Log4cplus.ERROR_LogMessage(String.Format("Unexpected exception occurred, system description {0}", l_Ex.Message));
-                bResult = false;
-            }
-            finally 
-            {
                 l_EndTime = DateTime.Now;
                 Log4cplus.INFO_LogMessage(String.Format("SHH total work time on {0}: {1} Milliseconds", a_szShhServerAddress, (l_EndTime - l_StartTime).TotalMilliseconds));
             }
@@ -294,6 +298,12 @@ namespace NetworkDiscovery.UnmanagedInterface
             if (m_SeesionID != 0)
             {
                 Disconnect();
+            }
+            // Loaded without a session, or kept by a failed Disconnect, the library is freed here.
+            if (m_hHHApiModule != IntPtr.Zero)
+            {
+                FreeLibrary(m_hHHApiModule);
+                m_hHHApiModule = IntPtr.Zero;
             }
             Log4cplus.DEBUG_LogMessage("Leave SHHClientWrapper:Dispose");
         }

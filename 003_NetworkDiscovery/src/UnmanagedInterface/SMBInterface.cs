@@ -73,6 +73,8 @@ namespace NetworkDiscovery.UnmanagedInterface {
                     pDomainName = Marshal.AllocHGlobal(1024);
                     pOSName = Marshal.AllocHGlobal(1024);
                     nRet = m_pSMBProc(a_szName, a_target , 500, pDomainName,pOSName);
+                    // Keeps the finalizer, which frees the module, from running during the call.
+                    GC.KeepAlive(this);
                     if (nRet) {
                         szDomainName = Marshal.PtrToStringAnsi(pDomainName);
                         a_osName.Append(Marshal.PtrToStringAnsi(pOSName));

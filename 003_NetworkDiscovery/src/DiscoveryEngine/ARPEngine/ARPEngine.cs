@@ -104,7 +104,11 @@ namespace NetworkDiscovery.DiscoveryEngine.ARPEngine
 				m_szAppDomainKey = m_oAppDomainPingManager.CreateAppDomain(this.GetType().Name);
 				RunArp();	 
 				m_oAppDomainPingManager.UnLoadAppDomain(m_szAppDomainKey);
-				m_oEvent.WaitOne(m_iSpainSleepTime);
+				// A stop signal may already have been taken by the wait in GetArpAccess.
+				if (m_bIsRuning)
+				{
+					m_oEvent.WaitOne(m_iSpainSleepTime);
+				}
 			}  while (m_bIsRuning);
 			Log4cplus.DEBUG_LogMessage("Exit ARPEngine::Run");
 		}
@@ -129,7 +133,7 @@ namespace NetworkDiscovery.DiscoveryEngine.ARPEngine
 						if(l_iLocalIP.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork && l_iMaskIP != null)
 						{
 							l_SubNetAddress = this.GetSubNetAddress(l_iLocalIP, l_iMaskIP);
-							RunArp(l_SubNetAddress);
+							RunArp(l_SubNetAddress, l_iMaskIP);
 						}
 					}
 					if(m_bIsRuning == false)
@@ -156,7 +160,7 @@ namespace NetworkDiscovery.DiscoveryEngine.ARPEngine
 			return new IPAddress(l_arrSubNetAddress);
 		}
 
-		protected void RunArp(IPAddress a_BaseAddress)
+		protected void RunArp(IPAddress a_BaseAddress, IPAddress a_MaskIP)
 		{
 			Log4cplus.DEBUG_LogMessage("Enter ARPEngine::RunArp");
 			MIB_IPNETROW[] l_arrArpTable = null;
@@ -179,6 +183,7 @@ namespace NetworkDiscovery.DiscoveryEngine.ARPEngine
 			}
 			IPAddress l_arpIP = null;
 			byte[] l_arrNetWorkAddressInbytes = a_BaseAddress.GetAddressBytes();
+			byte[] l_arrMaskInbytes = a_MaskIP.GetAddressBytes();
 			byte[] l_arrARPAddressInbytes = null;
 			bool l_bIsNetWokrClient = false;
 			ComputerInfo l_ComputerInfo = null;
@@ -188,7 +193,7 @@ namespace NetworkDiscovery.DiscoveryEngine.ARPEngine
 			{
 				l_arpIP = new IPAddress(l_arrArpTable[i].dwAddr);
 				l_arrARPAddressInbytes = l_arpIP.GetAddressBytes();
-				l_bIsNetWokrClient = bIsNetWorkAddress(l_arrNetWorkAddressInbytes, l_arrARPAddressInbytes);
+				l_bIsNetWokrClient = bIsNetWorkAddress(l_arrNetWorkAddressInbytes, l_arrARPAddressInbytes, l_arrMaskInbytes);
 				if(l_bIsNetWokrClient == true)
 				{
 					// Several ARP rows for one address are logged and counted only once.
@@ -256,13 +261,14 @@ namespace NetworkDiscovery.DiscoveryEngine.ARPEngine
 			IntPtr l_hBuffer1 = IntPtr.Zero;
 			int l_iBuffSZ = 0;
 			// The first call, with a size of zero, only reports the size the buffer needs; the
-			// second call fills the buffer.
+			// second call fills the buffer. Unless it succeeds (an empty table, or one that grew
+			// in between), the buffer holds no rows.
 			GetIpNetTable(l_hBuffer1, ref l_iBuffSZ, true);
 			l_hBuffer1 = Marshal.AllocHGlobal(l_iBuffSZ);
-			ARPEngine.GetIpNetTable(l_hBuffer1, ref l_iBuffSZ, true);
+			int l_iResult = ARPEngine.GetIpNetTable(l_hBuffer1, ref l_iBuffSZ, true);
 			IntPtr l_hBuffer2 = l_hBuffer1;
 			// The buffer starts with a 32-bit entry count, and the rows follow it.
-			int l_iEntries = Marshal.ReadInt32(l_hBuffer2);
+			int l_iEntries = (l_iResult == 0) ? Marshal.ReadInt32(l_hBuffer2) : 0;
 			l_hBuffer2 = new IntPtr(l_hBuffer2.ToInt64() + 4);
 			l_arrARpList = new MIB_IPNETROW[l_iEntries];
 			for (int i = 0; i < l_iEntries; i++)
@@ -275,19 +281,18 @@ namespace NetworkDiscovery.DiscoveryEngine.ARPEngine
 			Log4cplus.DEBUG_LogMessage("Exit ARPEngine::GetArpTable");
 			return l_arrARpList;
 		}
-		protected bool bIsNetWorkAddress(byte[] a_pNetWorkAddressInByte, byte[] a_pARPAddressInByte)
+		protected bool bIsNetWorkAddress(byte[] a_pNetWorkAddressInByte, byte[] a_pARPAddressInByte, byte[] a_pMaskInByte)
 		{
 			Log4cplus.DEBUG_LogMessage("Enter ARPEngine::bIsNetWorkAddress");
 			bool l_bIsNetWorkClient = true;
 			for (int i = 0; i < a_pNetWorkAddressInByte.Length; i++)
 			{
-				if (a_pNetWorkAddressInByte[i] != 0 )
+				// Under the mask the address must give the network's own bytes, so a mask such as
+				// /20 that splits a byte keeps the hosts of its partial byte.
+				if (a_pNetWorkAddressInByte[i] != (a_pARPAddressInByte[i] & a_pMaskInByte[i]))
 				{
-					if (a_pNetWorkAddressInByte[i] != a_pARPAddressInByte[i])
-					{
-						l_bIsNetWorkClient = false;
-						break;
-					}
+					l_bIsNetWorkClient = false;
+					break;
 				}
 			}
 			Log4cplus.DEBUG_LogMessage("Exit ARPEngine::bIsNetWorkAddress");
@@ -306,6 +311,9 @@ namespace NetworkDiscovery.DiscoveryEngine.ARPEngine
 			if (this.m_bIsRuning == false)
 			{
 				this.m_bIsRuning = true;
+				// A new thread each time, so a Start after Stop runs again, and waits again.
+				this.m_oEvent.Reset();
+				this.m_oWoringThread = new Thread(Run);
 				this.m_oWoringThread.Start();
 			}
 			Log4cplus.DEBUG_LogMessage("Exit ARPEngine::Start");

@@ -55,7 +55,10 @@ namespace NetworkDiscovery.DiscoveryEngine.ActiveDirectory
                 {
                     foreach (string szKey in arrDomainKey)
                     {
-                        oOffLineList = m_OffLineList[szKey];
+                        lock (m_OffLineList)
+                        {
+                            oOffLineList = m_OffLineList[szKey];
+                        }
                         ChakeOffLinePerDomain(szKey, oOffLineList);
                         if (m_bIsRuning == false)
                         {
@@ -177,7 +180,15 @@ namespace NetworkDiscovery.DiscoveryEngine.ActiveDirectory
             Log4cplus.INFO_LogMessage(string.Format("Asset That Found {0}", oComputerNameList.Count));
             szDomain = oXSDNdsRequest.GetHostsByDomain.credentials.domain.ToUpper();
             szUserName = oXSDNdsRequest.GetHostsByDomain.credentials.user;
-            szPassword = EncryptionTools.DecryptPassword(Convert.FromBase64String(oXSDNdsRequest.GetHostsByDomain.credentials.password));
+            try
+            {
+                szPassword = EncryptionTools.DecryptPassword(Convert.FromBase64String(oXSDNdsRequest.GetHostsByDomain.credentials.password));
+            }
+            catch (FormatException oException)
+            {
+                // A password that is no Base64 is refused like one that does not decrypt.
+                Log4cplus.ERROR_LogMessage(string.Format("Error happed in DecryptPassword System Description {0}", oException.Message));
+            }
             
             if (szPassword != null)
             {
@@ -284,7 +295,11 @@ namespace NetworkDiscovery.DiscoveryEngine.ActiveDirectory
                         {
                             exc.Message.ToString();
                         }
-                        oDomainComputers.Add(szChildName, szPlatformId);
+                        // Computers of one name in several containers are listed once.
+                        if (!oDomainComputers.ContainsKey(szChildName))
+                        {
+                            oDomainComputers.Add(szChildName, szPlatformId);
+                        }
                     }
                 }
             }
@@ -431,7 +446,11 @@ namespace NetworkDiscovery.DiscoveryEngine.ActiveDirectory
 
                         if ((a_eOSFilter == OSDFilterType.eAll) || (a_eOSFilter == oComputerInfo.PlatformID))
                         {
-                            a_oComputerNameList.Add(oComputerInfo);
+                            // The caller may already read the list after its wait timed out.
+                            lock (a_oComputerNameList)
+                            {
+                                a_oComputerNameList.Add(oComputerInfo);
+                            }
                         }
                         m_oNetWorkMapping.Enqueue(oComputerInfo, GetType().Name);
                     }
@@ -468,6 +487,8 @@ namespace NetworkDiscovery.DiscoveryEngine.ActiveDirectory
             }
             Log4cplus.DEBUG_LogMessage("Enter ActiveDirectoryEngine::Start");
             m_bIsRuning = true;
+            // The stop signal of an earlier stop is cleared, so the waits wait again.
+            m_oAutoResetEvent.Reset();
             m_oWoringThread = new Thread(RunActiveDirectoryEngine);
             if(this.m_bActiveDirectoryDeadIPRecheck !=0)
             {

@@ -88,6 +88,7 @@ namespace NetworkDiscovery.DiscoveryEngine.IPRange
 					m_oMutex.Close();
 					m_oMutex = null;
                 }
+				m_oEvent.Close();
             }
             Log4cplus.DEBUG_LogMessage( "Exit  in AppDomainPing::~Dispose");
         }
@@ -144,12 +145,13 @@ namespace NetworkDiscovery.DiscoveryEngine.IPRange
 					}
 				}
 			}
-			if ( m_oAddressToCheckArray != null)
+			// The mode tells which array the index belongs to; the other may be left from an
+			// earlier run of this object, with fewer entries.
+			if ( !m_bIsADMode )
 			{
 				Log4cplus.DEBUG_LogMessage( String.Format( "Ping Finish {0}",m_oAddressToCheckArray[iIndex]));
 			}
-
-			if ( m_ComputersToCheckArray != null)
+			else
 			{
 				Log4cplus.DEBUG_LogMessage( String.Format( "Ping Finish {0}",m_ComputersToCheckArray[iIndex]));
 			}
@@ -179,13 +181,15 @@ namespace NetworkDiscovery.DiscoveryEngine.IPRange
                     m_oPingAarry[i].SendAsync( m_oAddressToCheckArray[iIndex], a_TimeOut, iIndex); 
 					iIndex++;
 				}
-				// Waits with no timeout; if any send throws before all replies arrive, the count
-				// never reaches zero.
+				// Waits with no timeout for the last reply of the batch.
 				m_oEvent.WaitOne();
 			}
 			catch ( System.Exception oEx)
 			{
 				Log4cplus.DEBUG_LogMessage( String.Format( "Error Happend in  AppDomainPing::PingRange System Description {0}",oEx.Message));
+				// A send that failed leaves its address unchecked and pings of the batch still
+				// busy, so the run ends here and FastPing reports no results.
+				throw;
             }
 			Log4cplus.DEBUG_LogMessage( "Exit AppDomainPing::PingRange");
         }
@@ -268,9 +272,11 @@ namespace NetworkDiscovery.DiscoveryEngine.IPRange
 					{
 						if (hostEntry.AddressList[iIndex].AddressFamily == AddressFamily.InterNetwork)
 						{
-							// Add throws when two names resolve to the same address, and the catch
-							// then drops the rest of that name's addresses.
-							a_OnLineList.Add(hostEntry.AddressList[iIndex],addr);
+							// An address that another name already resolved to stays under that name.
+							if (!a_OnLineList.ContainsKey(hostEntry.AddressList[iIndex]))
+							{
+								a_OnLineList.Add(hostEntry.AddressList[iIndex],addr);
+							}
 						}
 					}
 				}

@@ -495,8 +495,10 @@ namespace NetworkDiscovery.DiscoveryEngine.IPRange
             if (false == m_bIsRuning)
             {
                 m_bIsRuning = true;
-                // The thread is created once in the constructor, so a second Start after Stop
-                // would fail on the same thread object.
+                // A new thread each time, since a Thread can be started only once, and a stop
+                // signal left from an earlier Stop is cleared.
+                m_oEvent.Reset();
+                m_oWoringThread = new Thread(new ThreadStart( Run ));
                 m_oWoringThread.Start();
             }
             Log4cplus.DEBUG_LogMessage("Exit IPRangeEngines::Start");

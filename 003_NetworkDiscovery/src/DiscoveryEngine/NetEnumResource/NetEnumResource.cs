@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Runtime.InteropServices;
 
 namespace NetworkDiscovery.DiscoveryEngine.NetEnumResource
@@ -37,7 +38,7 @@ namespace NetworkDiscovery.DiscoveryEngine.NetEnumResource
 		}
 
 		/// <summary>
-		/// The thread is created here but only started by Start, and Start runs it only once while
+		/// The thread is created here but only started by Start, and Start runs it only while
 		/// m_bIsRuning is false.
 		/// </summary>
 		public NetEnumResource(NetworkDiscovery.SmartList.NetWorkMapping a_oNetWorkMapping)
@@ -163,8 +164,8 @@ namespace NetworkDiscovery.DiscoveryEngine.NetEnumResource
 		}
 
 		/// <summary>
-		/// Gets a single buffer of children of RegKey; an empty NETRESOURCE enumerates the
-		/// top-level network providers.
+		/// Gets every child of RegKey, a buffer of them at a time; an empty NETRESOURCE enumerates
+		/// the top-level network providers.
 		/// </summary>
 		protected void EnumResource(NETRESOURCE RegKey,out NETRESOURCE[] pRsrcArray)
 		{
@@ -247,7 +248,17 @@ namespace NetworkDiscovery.DiscoveryEngine.NetEnumResource
 				case ErrorCodes.NO_ERROR: 
 					if(pBuffer != IntPtr.Zero)
 					{
-						CopyArray(pBuffer, ResultCount, out pRsrcArray);//output LPNETRESOURCE array
+						// Each call returns the entries that fit in the buffer; the next call on
+						// the same enumeration goes on after them, until no more are left.
+						List<NETRESOURCE> AllResources = new List<NETRESOURCE>();
+						while(ret == ErrorCodes.NO_ERROR)
+						{
+							CopyArray(pBuffer, ResultCount, out pRsrcArray);//output LPNETRESOURCE array
+							AllResources.AddRange(pRsrcArray);
+							ResultCount = 0xffffffff;
+							ret = WNetEnumResource(hEnumeration, ref ResultCount, pBuffer, ref BufSize);
+						}
+						pRsrcArray = AllResources.ToArray();
 					}
 
 					break;
@@ -305,6 +316,9 @@ namespace NetworkDiscovery.DiscoveryEngine.NetEnumResource
 			if(!m_bIsRuning)
 			{
 				m_bIsRuning = true; 
+				// A new thread each time, so a Start after Stop runs again, and waits again.
+				m_StopEvent.Reset();
+				m_oWoringThread = new System.Threading.Thread(new System.Threading.ThreadStart(Run));
 				m_oWoringThread.Start();
 			}
 			UnmanagedInterface.Log4cplus.DEBUG_LogMessage("Exit NetEnumResource::Start");

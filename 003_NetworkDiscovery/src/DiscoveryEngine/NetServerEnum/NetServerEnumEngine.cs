@@ -15,7 +15,7 @@ namespace NetworkDiscovery.DiscoveryEngine.NetServerEnum
         /// <summary>
         /// The dictionary only grows; domains stay listed even after they vanish from the network.
         /// </summary>
-        private Dictionary<String, String> m_DomainList;  //Pay Attanation - This is not thread safe
+        private Dictionary<String, String> m_DomainList;  // Adding and copying lock on the dictionary
         private Thread m_WoringThread;
         private ManualResetEvent m_oEvent;
         private SmartList.NetWorkMapping m_oNetWorkMapping;
@@ -135,9 +135,12 @@ namespace NetworkDiscovery.DiscoveryEngine.NetServerEnum
                     for (int i = 0; i < arrServerInfo.Length; i++)
                     {
                         // Both key and value are the domain name, so duplicates are ignored.
-                        if (false == m_DomainList.ContainsKey(arrServerInfo[i].sv102_name))
+                        lock (m_DomainList)
                         {
-                            m_DomainList.Add(arrServerInfo[i].sv102_name, arrServerInfo[i].sv102_name);
+                            if (false == m_DomainList.ContainsKey(arrServerInfo[i].sv102_name))
+                            {
+                                m_DomainList.Add(arrServerInfo[i].sv102_name, arrServerInfo[i].sv102_name);
+                            }
                         }
                         if (false == m_bIsRuning)
                         {
@@ -205,15 +208,18 @@ namespace NetworkDiscovery.DiscoveryEngine.NetServerEnum
             Log4cplus.DEBUG_LogMessage("Exit NetServerEnumEngine::GetComputersList");
         }
        /// <summary>
-       /// Returns a copy of the names; not guarded against the worker adding domains meanwhile.
+       /// Returns a copy of the names, taken under the lock that the worker adds domains under.
        /// </summary>
        public String [] DomainsList
        {
            get
            {
-               String[] szReturnValue = new String[m_DomainList.Count];
-               m_DomainList.Values.CopyTo(szReturnValue, 0);
-               return szReturnValue;
+               lock (m_DomainList)
+               {
+                   String[] szReturnValue = new String[m_DomainList.Count];
+                   m_DomainList.Values.CopyTo(szReturnValue, 0);
+                   return szReturnValue;
+               }
            }
        }
         public override void Start()
@@ -224,6 +230,8 @@ namespace NetworkDiscovery.DiscoveryEngine.NetServerEnum
             }
             Log4cplus.DEBUG_LogMessage("Enter NetServerEnumEngine::Start");
             m_bIsRuning = true;
+            // The stop signal of an earlier Stop is cleared, so the waits between passes wait again.
+            m_oEvent.Reset();
             // A new thread per Start, so Start after Stop can run again.
             m_WoringThread = new Thread(new ThreadStart(this.RunNetServerEnum));
             m_WoringThread.Start();

@@ -97,8 +97,8 @@ namespace NetworkDiscovery.DiscoveryEngine.Sinffer
     }
 
     /// <summary>
-    /// An 8-byte option: 16-bit Type, 16-bit Length, then a 16-bit Value with the last 2 bytes
-    /// always left zero.
+    /// A 6-byte option: 16-bit Type, 16-bit Length, then the 16-bit Value that its Length of 2
+    /// declares.
     /// </summary>
     class PIM_Option_Hold
     {
@@ -106,7 +106,7 @@ namespace NetworkDiscovery.DiscoveryEngine.Sinffer
 
         public PIM_Option_Hold()
         {
-            m_PimHeade = new BitArray(64);
+            m_PimHeade = new BitArray(48);
         }
 
         public int Type
@@ -145,8 +145,7 @@ namespace NetworkDiscovery.DiscoveryEngine.Sinffer
             {
                 BitArray a_Temp = new BitArray(System.BitConverter.GetBytes(value));
                 int iTotal = 32;
-                // Only 16 bits of Value are written, so bits 48 to 63 keep their zero default and
-                // the buffer always stays 8 bytes long.
+                // Only 16 bits of Value are written, filling bytes 4 and 5.
                 for (int i = 0; i < 16; i++)
                 {
                     m_PimHeade[iTotal] = a_Temp[i];
@@ -157,7 +156,7 @@ namespace NetworkDiscovery.DiscoveryEngine.Sinffer
 
         public byte[] GetBuffer()
         {
-            byte[] a_bytsArray = new byte[8];
+            byte[] a_bytsArray = new byte[6];
             m_PimHeade.CopyTo(a_bytsArray, 0);
             return a_bytsArray;
         }
@@ -274,7 +273,7 @@ namespace NetworkDiscovery.DiscoveryEngine.Sinffer
             byte[] hold = m_hold.GetBuffer();
             byte[] gen = m_generationID.GetBuffer();
 
-            // Fixed total of 4 + 8 + 8 = 20 bytes; the order of the copies below sets the wire
+            // Fixed total of 4 + 6 + 8 = 18 bytes; the order of the copies below sets the wire
             // order.
             byte[] Pim = new byte[head.Length + hold.Length + gen.Length];
 

@@ -38,9 +38,9 @@ namespace NetworkDiscovery.DiscoveryEngine.Sinffer
 
                 checkSum += (uint)subTotal;
             }
-            //If payLoad has odd number of bytes, then add the last byte
+            //If payLoad has odd number of bytes, then add the last byte as the high byte of a halfword
             if ((payLoad.Length % 2) != 0)
-                checkSum += (uint)(payLoad[payLoad.Length - 1]);
+                checkSum += (uint)(payLoad[payLoad.Length - 1] << 8);
 
             /*
                 * Now, add the higher order bits with the lower order ones till everything is squashed into 16 bits.

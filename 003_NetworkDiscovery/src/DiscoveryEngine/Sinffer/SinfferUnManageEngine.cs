@@ -176,6 +176,8 @@ namespace NetworkDiscovery.DiscoveryEngine.Sinffer
             PacketObject.GenerationID.Length = IPAddress.HostToNetworkOrder((short)4);
             PacketObject.GenerationID.Value = IPAddress.HostToNetworkOrder((int)564);
 
+            // The checksum covers the whole hello, taken with its own field zero.
+            PacketObject.Header.Checksum = IPAddress.HostToNetworkOrder((short)ProtocolHeader.ComputeChecksum(PacketObject.GetBuffer()));
             Retvan = PacketObject.GetBuffer();
            Log4cplus.DEBUG_LogMessage("Exit SinfferUnManageEngine::BuildGIM");
             return Retvan;
@@ -253,11 +255,16 @@ namespace NetworkDiscovery.DiscoveryEngine.Sinffer
         public override void Start()
         {
             Log4cplus.DEBUG_LogMessage("Enter SinfferUnManageEngine::Start");
-            // Starting twice is ignored, since a Thread can be started only once.
+            // Starting twice is ignored. A start after Stop gets new threads, since a Thread can
+            // be started only once, and a stop event that waits again.
             if (m_bIsRuning)
                 return;
 
             m_bIsRuning = true;
+            m_WaiteEvent.Reset();
+            m_EventSignalThread.Reset();
+            m_oSendSignalThread = new Thread(SendSignalToNetWork);
+            m_WoringThread = new Thread(Run);
             m_oSendSignalThread.Start();
             m_WoringThread.Start();
             Log4cplus.DEBUG_LogMessage("Exit SinfferUnManageEngine::Start");

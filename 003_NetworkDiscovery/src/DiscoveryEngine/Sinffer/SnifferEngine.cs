@@ -143,9 +143,9 @@ namespace NetworkDiscovery.DiscoveryEngine.Sinffer
             }
             catch (Exception)
             {
-                // When EndReceive fails, the whole buffer is parsed as if full.
-                ReceivedBytes = m_NetWorkBuffer[BufferIndex].Array.Length;
-                IPHeader = Ipv4Header.Create(m_NetWorkBuffer[BufferIndex].Array, ref ReceivedBytes);
+                // A receive that failed, as when Stop closes the socket, brought no packet: the
+                // buffer still holds an old one.
+                IPHeader = null;
             }
 
 
@@ -270,13 +270,12 @@ namespace NetworkDiscovery.DiscoveryEngine.Sinffer
             {
                 this.m_oSignalToNetWorkTime = DateTime.Now;
 
-                for (int i = 0; i < this.m_iLoopCount; ++i)
+                for (int i = 0; i < this.m_iLoopCount && m_bIsScanNetWork; ++i)
                 {
                     this.SendSignalV4(this.BuildPIM(), "224.0.0.13", 103);
                     this.SendSignalV4(this.BuildIGMP(), "224.0.0.1", 2);
-                    // Thread.Sleep is not woken by Stop, so Stop's Join can wait for the remaining
-                    // minutes of a round.
-                    Thread.Sleep(1000 * 60);
+                    // Stop sets the event, which ends this wait and, through the flag, the rounds.
+                    m_WaiteEvent.WaitOne(1000 * 60);
                 }
                 
 
@@ -379,6 +378,7 @@ namespace NetworkDiscovery.DiscoveryEngine.Sinffer
                     {
                         oSocket.Bind(new IPEndPoint(IPAddress.Any, 0));
                         oSocket.SendTo(a_pBufferToSend, RemoteEndPoint);
+                        bResult = true;
                     }
                 }
                 catch (Exception e)
@@ -517,6 +517,13 @@ namespace NetworkDiscovery.DiscoveryEngine.Sinffer
             {
                 Log4cplus.DEBUG_LogMessage("Enter SinfferEngine::Start");
                 this.m_bIsScanNetWork = true;
+                // A Stop closed the socket and set the event: a new start opens a new socket and
+                // waits again.
+                if (this.m_SinfferSocket == null)
+                {
+                    this.InitSocket();
+                }
+                this.m_WaiteEvent.Reset();
 
                 if (this.m_SinfferSocket != null)
                 {
@@ -540,6 +547,7 @@ namespace NetworkDiscovery.DiscoveryEngine.Sinffer
             if (this.m_SinfferSocket != null)
             {
                 this.m_SinfferSocket.Close();
+                this.m_SinfferSocket = null;
                 this.m_WaiteEvent.Set();
 
             }    

@@ -258,7 +258,7 @@ namespace NetworkDiscovery.DiscoveryEngine.Sinffer
                 {
                     oSocket.Bind(new IPEndPoint(IPAddress.Any, 0));
                     oSocket.SendTo(a_pBufferToSend, RemoteEndPoint);
-                    
+                    bResult = true;
                 }
             }
             catch (Exception e)
@@ -275,8 +275,8 @@ namespace NetworkDiscovery.DiscoveryEngine.Sinffer
         }
 
         /// <summary>
-        /// Both threads are created in the constructor, and a Thread can be started only once, so
-        /// an instance can be started a single time.
+        /// A Thread can be started only once, so each start after a Stop gets new threads, and a
+        /// stop event that waits again.
         /// </summary>
         public override void Start()
         {
@@ -287,6 +287,10 @@ namespace NetworkDiscovery.DiscoveryEngine.Sinffer
             }
            
             m_bIsRuning = true;
+            this.m_WaiteEvent.Reset();
+            this.m_EventSignalThread.Reset();
+            this.m_oSendSignalThread = new Thread(new ThreadStart(this.SendSignalToNetWork));
+            this.m_WoringThread = new Thread(new ThreadStart(this.Run));
             this.m_oSendSignalThread.Start();
             this.m_WoringThread.Start();
 
