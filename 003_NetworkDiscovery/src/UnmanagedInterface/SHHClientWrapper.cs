@@ -129,14 +129,6 @@ namespace NetworkDiscovery.UnmanagedInterface
                         bResult = false;
                     }
                 }
-            }
-            catch (Exception l_Ex)
-            {
-                Log4cplus.ERROR_LogMessage(String.Format("Unexpected exception occurred, system description {0}", l_Ex.Message));
-                bResult = false;
-            }
-            finally 
-            {
                 if (pErrorDescription != IntPtr.Zero)
                 {
                     m_pSSHFreeMemoryProc(pErrorDescription);
@@ -153,6 +145,14 @@ namespace NetworkDiscovery.UnmanagedInterface
                 {
                     Marshal.FreeCoTaskMem(pPassword);
                 }
+            }
+            catch (Exception l_Ex)
+            {
+                Log4cplus.ERROR_LogMessage(String.Format("Unexpected exception occurred, system description {0}", l_Ex.Message));
+                bResult = false;
+            }
+            finally 
+            {
                 l_EndTime = DateTime.Now;
                 Log4cplus.INFO_LogMessage(String.Format("SHH total work time on {0}: {1} Milliseconds", a_szShhServerAddress, (l_EndTime - l_StartTime).TotalMilliseconds));
             }

@@ -370,9 +370,9 @@ namespace Fenberex.FenberexRedirectionAgent
                         Proxy.BypassProxyOnLocal = true;
                         httpRequest.Proxy = Proxy;
                     }
-                    // The process-wide callback holds this one handler, however many tries run; it
-                    // accepts only certificates with no policy errors.
-                    ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(ValidateRemoteCertificate);
+                    // This adds one more handler on the process-wide callback each try; it accepts
+                    // only certificates with no policy errors.
+                    ServicePointManager.ServerCertificateValidationCallback += new RemoteCertificateValidationCallback(ValidateRemoteCertificate);
                     using (httpResponse = (HttpWebResponse)httpRequest.GetResponse())
                     {
                         if (!httpRequest.HaveResponse)
