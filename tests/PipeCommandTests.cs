@@ -113,12 +113,13 @@ namespace Tests
             return Connect(m_oRequest, a_szRequest);
         }
 
-        internal static Connection Connect(NamePipeRequest a_oRequest, string a_szRequest)
+        /// <summary>Hands the server a handle on a file that holds the request; one that only reads fails every write, as to a client already gone.</summary>
+        internal static Connection Connect(NamePipeRequest a_oRequest, string a_szRequest, FileAccess a_eAccess = FileAccess.ReadWrite)
         {
             Connection oConnection = new Connection { Path = System.IO.Path.GetTempFileName() };
             File.WriteAllText(oConnection.Path, a_szRequest);
             oConnection.RequestLength = Encoding.UTF8.GetByteCount(a_szRequest);
-            FileStream oStream = new FileStream(oConnection.Path, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite);
+            FileStream oStream = new FileStream(oConnection.Path, FileMode.Open, a_eAccess, FileShare.ReadWrite);
             // The server closes the handle itself, so this stream must never close it again.
             oConnection.Handle = oStream.SafeFileHandle.DangerousGetHandle();
             oStream.SafeFileHandle.SetHandleAsInvalid();
@@ -225,14 +226,7 @@ namespace Tests
         [Fact]
         public void AClientThatCannotTakeItsReplyIsHungUpOnAndTheNextIsServed()
         {
-            string szPath = Path.GetTempFileName();
-            File.WriteAllText(szPath, Request("GetXml"));
-            // A handle that only reads, so writing the reply fails, as to a client already gone.
-            FileStream oStream = new FileStream(szPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-            IntPtr hReadOnly = oStream.SafeFileHandle.DangerousGetHandle();
-            oStream.SafeFileHandle.SetHandleAsInvalid();
-            Connection oGone = new Connection { Path = szPath, Handle = hReadOnly };
-            m_oRequest.EnqueuePipe(hReadOnly);
+            Connection oGone = Connect(m_oRequest, Request("GetXml"), FileAccess.Read);
             WaitFor(() => oGone.IsClosed);
 
             Assert.Single(Send(Request("GetXml")).ndsRespList);
