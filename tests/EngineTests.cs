@@ -51,7 +51,7 @@ namespace Tests
 
         internal static ComputerInfo[] Handed(NetWorkMapping a_oMapping)
         {
-            Queue<ComputerInfo> oQueue = (Queue<ComputerInfo>)typeof(NetWorkMapping).GetField("m_oIncomingComparerQueue", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(a_oMapping);
+            Queue<ComputerInfo> oQueue = (Queue<ComputerInfo>)typeof(NetWorkMapping).GetField("m_oIncomingComputerQueue", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(a_oMapping);
             lock (oQueue)
             {
                 return oQueue.ToArray();

@@ -33,7 +33,7 @@ namespace NetworkDiscovery.SmartList
 		protected string  m_szAdditionalName = null;
 		protected string  m_EngineName;
 		/// <summary>
-		/// Default age in hours after which IsComparerLive reports the asset as expired.
+		/// Default age in hours after which IsComputerLive reports the asset as expired.
 		/// </summary>
 		protected int     m_AssetMaintainTimeIntervalHours=(6);
 		
@@ -55,7 +55,7 @@ namespace NetworkDiscovery.SmartList
 		{
 			m_szName =a_szNetBiosName; 
 			m_Domain=a_szDomain;
-			// No address yet; GetComparerInfo resolves it from the name before doing anything
+			// No address yet; GetComputerInfo resolves it from the name before doing anything
 			// else.
 			m_oIPAddress = null;
 			m_oLastAcessTime =System.DateTime.Now;
@@ -85,7 +85,7 @@ namespace NetworkDiscovery.SmartList
 		/// Fills in address, name and domain as needed. It returns false only when the address
 		/// cannot be resolved from the name.
 		/// </summary>
-		public bool GetComparerInfo()
+		public bool GetComputerInfo()
 		{
 			bool bSucceeded = false;
 			bool bIsWinOS   = false;
@@ -251,7 +251,7 @@ namespace NetworkDiscovery.SmartList
 		}
 
 		
-		public bool IsComparerLive()
+		public bool IsComputerLive()
 		{
 			bool bLive = false;
 			System.TimeSpan oDelat;

@@ -5,6 +5,6 @@ namespace NetworkDiscovery.SmartList
     /// </summary>
     internal interface INetWorkMapping
     {
-        void Enqueue(ComputerInfo a_oNewComparer, string a_EngineName);
+        void Enqueue(ComputerInfo a_oNewComputer, string a_EngineName);
     }
 }

@@ -32,9 +32,9 @@ namespace NetworkDiscovery.SmartList
 		public event InvolekActiveDirtorey OnInvolekActiveDirtorey;
 
 		/// <summary>Saved mapping result queue reference</summary>
-		protected Queue<ComputerInfo> m_oIncomingComparerQueue;
+		protected Queue<ComputerInfo> m_oIncomingComputerQueue;
 		/// <summary>Computers mapping Dictionary</summary>
-		protected Dictionary<string, ComputerInfo> m_oIncomingComparerDictionary;
+		protected Dictionary<string, ComputerInfo> m_oIncomingComputerDictionary;
 		/// <summary>Mapping thread reference</summary>	
 		protected Thread m_oMappingThread;
 		/// <summary>Thread that checks the life time of computers who had found</summary>
@@ -53,10 +53,10 @@ namespace NetworkDiscovery.SmartList
 		protected int m_iPingTimeOut;
 		/// <summary>Dns TimeOut</summary>
 		protected int m_iDNSTimeOut;
-		/// <summary>Time to check on the computer how is busy from last comparer found</summary>
+		/// <summary>Time to check on the computer how is busy from last computer found</summary>
 		protected int m_AssetMaintainTimeIntervalHours;
 		/// <summary>Computers count at the last DNS resolve</summary>
-		protected int m_iLastIncomingComparerDictionaryCount;
+		protected int m_iLastIncomingComputerDictionaryCount;
 		/// <summary>SMB object reference</summary>
 		protected SMBManager m_oSMBManager;
 		/// <summary>DNS Manager object</summary>
@@ -80,8 +80,8 @@ namespace NetworkDiscovery.SmartList
 			m_AssetMaintainTimeIntervalHours = ReadTimeOutVaueFromConfig("ASSET_MAINTAIN_TIME_INTERVAL_HOURS", 6);
 
 			// Initilize resource
-			m_oIncomingComparerQueue = new Queue<ComputerInfo>(10);    // Create a queue to saved computers
-			m_oIncomingComparerDictionary = new Dictionary<string, ComputerInfo>(10);	// Create Dictionary to saved computers
+			m_oIncomingComputerQueue = new Queue<ComputerInfo>(10);    // Create a queue to saved computers
+			m_oIncomingComputerDictionary = new Dictionary<string, ComputerInfo>(10);	// Create Dictionary to saved computers
 
 			// Create event to control threads
 			m_Event = new ManualResetEvent(false); // Create mapper Event
@@ -175,9 +175,9 @@ namespace NetworkDiscovery.SmartList
 
 
 						// The first entry for an IP wins; later duplicates are only logged.
-						if (!m_oIncomingComparerDictionary.ContainsKey(l_oIPAddress.ToString()))
+						if (!m_oIncomingComputerDictionary.ContainsKey(l_oIPAddress.ToString()))
 						{
-							m_oIncomingComparerDictionary.Add(l_oIPAddress.ToString(), l_oNewComputer);
+							m_oIncomingComputerDictionary.Add(l_oIPAddress.ToString(), l_oNewComputer);
 						}
 						else
 						{
@@ -205,7 +205,7 @@ namespace NetworkDiscovery.SmartList
 			// list interfaces 
 			NetworkInterface[] l_oNetworkInterfaces = NetworkInterface.GetAllNetworkInterfaces();
 			IPAddress l_oMyIpadrees = null;
-			ComputerInfo l_oMyComparer = null;
+			ComputerInfo l_oMyComputer = null;
 
 			// Get a valid Ipv4 Address from any interfaces
 			for (int Adapters = 0; Adapters < l_oNetworkInterfaces.Length; Adapters++)
@@ -228,10 +228,10 @@ namespace NetworkDiscovery.SmartList
 
 			if (l_oMyIpadrees != null)
 			{
-				l_oMyComparer = new ComputerInfo(l_oMyIpadrees, m_iPingTimeOut, m_iDNSTimeOut);
+				l_oMyComputer = new ComputerInfo(l_oMyIpadrees, m_iPingTimeOut, m_iDNSTimeOut);
 				// Get System Information
-				l_oMyComparer.OSName = Environment.OSVersion.VersionString;
-				l_oMyComparer.Name = Environment.MachineName;
+				l_oMyComputer.OSName = Environment.OSVersion.VersionString;
+				l_oMyComputer.Name = Environment.MachineName;
 
 				// Find autenitcted domain
 				try
@@ -241,17 +241,17 @@ namespace NetworkDiscovery.SmartList
 					int l_Retuen = 0;
 					// Level 100 asks for WKSTA_INFO_100; the buffer is freed with NetApiBufferFree
 					// only after the structure has been copied out.
-					l_Retuen = ExternCalls.NetWkstaGetInfo(l_oMyComparer.Name, 100, ref l_oWKSTA_INFO_100Ptr);
+					l_Retuen = ExternCalls.NetWkstaGetInfo(l_oMyComputer.Name, 100, ref l_oWKSTA_INFO_100Ptr);
 					if (l_oWKSTA_INFO_100Ptr != IntPtr.Zero)
 					{
 						WKSTA_INFO_100 wkstObj = (WKSTA_INFO_100)Marshal.PtrToStructure(l_oWKSTA_INFO_100Ptr, typeof(WKSTA_INFO_100));
 
-						l_oMyComparer.Domain = wkstObj.wki100_langroup;
+						l_oMyComputer.Domain = wkstObj.wki100_langroup;
 						ExternCalls.NetApiBufferFree(l_oWKSTA_INFO_100Ptr);
 					}
 					else
 					{
-						l_oMyComparer.Domain = null;
+						l_oMyComputer.Domain = null;
 						Log4cplus.INFO_LogMessage(string.Format("Not Found Domain Error Code {0}", l_Retuen));
 					}
 
@@ -259,16 +259,16 @@ namespace NetworkDiscovery.SmartList
 				catch (System.Exception l_oError)
 				{
 					Log4cplus.ERROR_LogMessage(string.Format("Error in get Connected Domain System Description {0}", l_oError.Message));
-					l_oMyComparer.Domain = null;
+					l_oMyComputer.Domain = null;
 				}
 
-				l_oMyComparer.PlatformID = OSDFilterType.eWindows;
-				l_oMyComparer.LastAcessTime = DateTime.Now;
+				l_oMyComputer.PlatformID = OSDFilterType.eWindows;
+				l_oMyComputer.LastAcessTime = DateTime.Now;
 
-				l_oMyComparer.SMB = m_oSMBManager;
-				l_oMyComparer.DNSManagerObjet = m_oDNSManager;
+				l_oMyComputer.SMB = m_oSMBManager;
+				l_oMyComputer.DNSManagerObjet = m_oDNSManager;
 
-				m_oIncomingComparerDictionary.Add(l_oMyIpadrees.ToString(), l_oMyComparer);
+				m_oIncomingComputerDictionary.Add(l_oMyIpadrees.ToString(), l_oMyComputer);
 
 			}
 
@@ -381,25 +381,25 @@ namespace NetworkDiscovery.SmartList
 
 
 
-		// From Client Engines insert ne comparer
-		public void Enqueue(ComputerInfo a_oNewComparer, string a_EngineName)
+		// From Client Engines insert ne computer
+		public void Enqueue(ComputerInfo a_oNewComputer, string a_EngineName)
 		{
 			// Save compario to Queue and signal mapping thread.
 
 			Log4cplus.DEBUG_LogMessage("Enter NetWorkMapping::Enqueue");
-			a_oNewComparer.DNSManagerObjet = m_oDNSManager;
+			a_oNewComputer.DNSManagerObjet = m_oDNSManager;
 			// A computer with no IP is dropped unless its address can be looked up by name;
 			// everything later keys on IP.ToString().
-			if (a_oNewComparer.IP == null && !a_oNewComparer.GetAddAddressByName())
+			if (a_oNewComputer.IP == null && !a_oNewComputer.GetAddAddressByName())
 			{
 				Log4cplus.DEBUG_LogMessage("Exit NetWorkMapping::Enqueue");
 				return;
 			}
-			a_oNewComparer.EngineName = a_EngineName;
+			a_oNewComputer.EngineName = a_EngineName;
 
-			lock (m_oIncomingComparerQueue)
+			lock (m_oIncomingComputerQueue)
 			{
-				m_oIncomingComparerQueue.Enqueue(a_oNewComparer);
+				m_oIncomingComputerQueue.Enqueue(a_oNewComputer);
 			}
 
 			// The queue lock is released before signalling so the mapping thread can dequeue at
@@ -410,22 +410,22 @@ namespace NetworkDiscovery.SmartList
 
 		}
 
-		/// <summary>Insert comparer ffrom Queeu to Dictionary</summary>
+		/// <summary>Insert computer ffrom Queeu to Dictionary</summary>
 		protected void MappingThreadProcess()
 		{
 			Log4cplus.DEBUG_LogMessage("Enter NetWorkMapping::MappingThreadProcess");
-			ComputerInfo l_oNewComparer = null;
+			ComputerInfo l_oNewComputer = null;
 
 			do
 			{
-				l_oNewComparer = null;
+				l_oNewComputer = null;
 				// Count is read outside the lock; this is tolerated because only this thread
 				// dequeues, so a positive count cannot drop to zero before the Dequeue below.
-				if (m_oIncomingComparerQueue.Count > 0)
+				if (m_oIncomingComputerQueue.Count > 0)
 				{
-					lock (m_oIncomingComparerQueue)
+					lock (m_oIncomingComputerQueue)
 					{
-						l_oNewComparer = m_oIncomingComparerQueue.Dequeue();
+						l_oNewComputer = m_oIncomingComputerQueue.Dequeue();
 					}
 				}
 				else
@@ -437,15 +437,15 @@ namespace NetworkDiscovery.SmartList
 					m_Event.Reset();
 				}
 
-				if (l_oNewComparer != null)
+				if (l_oNewComputer != null)
 				{
 
 					// The null test can never hold here because Enqueue drops entries without an
 					// IP; addresses that fail IsValidIPAddress are silently discarded.
-					if (l_oNewComparer.IP == null || this.IsValidIPAddress(l_oNewComparer.IP.GetAddressBytes()))
+					if (l_oNewComputer.IP == null || this.IsValidIPAddress(l_oNewComputer.IP.GetAddressBytes()))
 					{
-						l_oNewComparer.AssetMaintainTimeIntervalHours = m_AssetMaintainTimeIntervalHours;
-						this.MappingNetWorkProcess(l_oNewComparer);
+						l_oNewComputer.AssetMaintainTimeIntervalHours = m_AssetMaintainTimeIntervalHours;
+						this.MappingNetWorkProcess(l_oNewComputer);
 					}
 				}
 
@@ -461,20 +461,20 @@ namespace NetworkDiscovery.SmartList
 			string l_szIPAddress = a_oNewComputer.IP.ToString();
 			ComputerInfo l_oOldComputer = null;
 
-			lock (m_oIncomingComparerDictionary)
+			lock (m_oIncomingComputerDictionary)
 			{
 				// An already known IP keeps its existing object and takes the new data through
 				// ApplayInfo, so references handed out earlier stay current.
-				if (m_oIncomingComparerDictionary.ContainsKey(l_szIPAddress))
+				if (m_oIncomingComputerDictionary.ContainsKey(l_szIPAddress))
 				{
-					l_oOldComputer = m_oIncomingComparerDictionary[l_szIPAddress];
+					l_oOldComputer = m_oIncomingComputerDictionary[l_szIPAddress];
 					l_oOldComputer.ApplayInfo(a_oNewComputer);
 				}
 				else
 				{
 					a_oNewComputer.SMB = m_oSMBManager;
 					a_oNewComputer.DNSManagerObjet = m_oDNSManager;
-					m_oIncomingComparerDictionary.Add(l_szIPAddress, a_oNewComputer);
+					m_oIncomingComputerDictionary.Add(l_szIPAddress, a_oNewComputer);
 					Log4cplus.INFO_LogMessage(string.Format("{0:15} {1} Was Add Into {2} From {3}",a_oNewComputer.IP.ToString(), a_oNewComputer.Name,a_oNewComputer.Domain,a_oNewComputer.EngineName));
 				}
 			}
@@ -494,18 +494,18 @@ namespace NetworkDiscovery.SmartList
 		public ComputerInfo GetComputerInfo(ref IPAddress a_oIPAddress)
 		{
 			ComputerInfo l_oComputer = null;
-			// Get Comparer From IP Address
+			// Get Computer From IP Address
 			if (a_oIPAddress.AddressFamily != AddressFamily.InterNetwork)
 			{
 				l_oComputer = new ComputerInfo(a_oIPAddress, 0, 0);
 				a_oIPAddress = l_oComputer.IP;
 				l_oComputer = null;
 			}
-			lock (m_oIncomingComparerDictionary)
+			lock (m_oIncomingComputerDictionary)
 			{
-				if (m_oIncomingComparerDictionary.ContainsKey(a_oIPAddress.ToString()))
+				if (m_oIncomingComputerDictionary.ContainsKey(a_oIPAddress.ToString()))
 				{
-					l_oComputer = m_oIncomingComparerDictionary[a_oIPAddress.ToString()];
+					l_oComputer = m_oIncomingComputerDictionary[a_oIPAddress.ToString()];
 				}
 			}
 			return l_oComputer;
@@ -695,15 +695,15 @@ namespace NetworkDiscovery.SmartList
 					{
 						// Computers with an address that fails IsValidIPAddress are removed here,
 						// without a ping, under the lock that the mapping thread adds under.
-						lock (m_oIncomingComparerDictionary)
+						lock (m_oIncomingComputerDictionary)
 						{
-							m_oIncomingComparerDictionary.Remove(l_oComputerInfo.IP.ToString());
+							m_oIncomingComputerDictionary.Remove(l_oComputerInfo.IP.ToString());
 						}
 						Log4cplus.INFO_LogMessage(string.Format("Remove Computer {0} {1} From {2}", l_oComputerInfo.Name, l_oComputerInfo.IP.ToString(), l_oComputerInfo.Domain));
 					}
 					else
 					{
-						if (!l_oComputerInfo.IsComparerLive())
+						if (!l_oComputerInfo.IsComputerLive())
 						{
 							if (!l_oPingList.ContainsKey(l_oComputerInfo.IP))
 							{
@@ -732,14 +732,14 @@ namespace NetworkDiscovery.SmartList
 					// Update Life Time to Found Computers
 					foreach (IPAddress l_oIpAddress in l_oPingListCopy.Keys)
 					{
-						lock (m_oIncomingComparerDictionary)
+						lock (m_oIncomingComputerDictionary)
 						{
-							l_oFoundComputer = m_oIncomingComparerDictionary[l_oIpAddress.ToString()];
+							l_oFoundComputer = m_oIncomingComputerDictionary[l_oIpAddress.ToString()];
 							// An address still in the list after the ping did not answer and is
 							// removed; the rest have their access time renewed.
 							if (l_oPingList.ContainsKey(l_oIpAddress))
 							{
-								m_oIncomingComparerDictionary.Remove(l_oIpAddress.ToString());
+								m_oIncomingComputerDictionary.Remove(l_oIpAddress.ToString());
 								Log4cplus.INFO_LogMessage(string.Format("Remove Computer {0} {1} From {2}", l_oFoundComputer.Name, l_oFoundComputer.IP.ToString(), l_oFoundComputer.Domain));
 							}
 							else
@@ -764,16 +764,16 @@ namespace NetworkDiscovery.SmartList
 
 		}
 
-		// Create XML file from register comparer list
+		// Create XML file from register computer list
 		protected XmlDocument GenerateXmlStateReport()
 		{
 			Log4cplus.DEBUG_LogMessage("Enter NetWorkMapping::GenerateXmlStateReport");
 			XmlDocument l_oSaveXmlDocument = new XmlDocument();
 
-			// Create Comparers Report Element
-			XmlElement l_oComparersReportXml = l_oSaveXmlDocument.CreateElement("ComputersList");
+			// Create Computers Report Element
+			XmlElement l_oComputersReportXml = l_oSaveXmlDocument.CreateElement("ComputersList");
 
-			l_oSaveXmlDocument.AppendChild(l_oComparersReportXml);
+			l_oSaveXmlDocument.AppendChild(l_oComputersReportXml);
 
 			// Computers Information
 			ComputerInfo[] l_oComputerList = ComputerInfoList;
@@ -787,7 +787,7 @@ namespace NetworkDiscovery.SmartList
 			return l_oSaveXmlDocument;
 		}
 
-		// Create Xml compario for with data from comparer
+		// Create Xml compario for with data from computer
 		protected void AppendComputersToXmlList(XmlDocument a_ComputersXmlList, ComputerInfo a_oComputerInfo)
 		{
 			Log4cplus.DEBUG_LogMessage(string.Format("Enter NetWorkMapping::AppendComputersToXmlList {0} {1}", a_oComputerInfo.IP, a_oComputerInfo.Name));
@@ -795,7 +795,7 @@ namespace NetworkDiscovery.SmartList
 			string l_szDomainName = null;
 			XmlElement l_oDomainXmlRoot = null;
 
-			// Create new comparer
+			// Create new computer
 			XmlElement l_szComputerXml = a_ComputersXmlList.CreateElement("Computer");
 			XmlAttribute l_oXmlAttribute = null;
 
@@ -872,31 +872,31 @@ namespace NetworkDiscovery.SmartList
 		{
 			Log4cplus.DEBUG_LogMessage("Enter NetWorkMapping::ResolveDNS");
 			double l_fFlag = 0.0;
-			int l_iNewValueOfComparers = 0;
+			int l_iNewValueOfComputers = 0;
 			Dictionary<string, string> l_oCheckDomainDictionay = new Dictionary<string, string>();
 			ComputerInfo[] l_oCurrentComputerInfoList = null;
 
 			// The first pass only records the baseline count; if the dictionary is empty the
 			// baseline stays zero and this branch repeats, avoiding a division by zero.
-			if (m_iLastIncomingComparerDictionaryCount == 0)
+			if (m_iLastIncomingComputerDictionaryCount == 0)
 			{
-				m_iLastIncomingComparerDictionaryCount = m_oIncomingComparerDictionary.Count;
+				m_iLastIncomingComputerDictionaryCount = m_oIncomingComputerDictionary.Count;
 			}
 			else
 			{
-				l_iNewValueOfComparers = m_oIncomingComparerDictionary.Count;
+				l_iNewValueOfComputers = m_oIncomingComputerDictionary.Count;
 				// Growth in percent since the last pass, e.g. 110 computers after 100 gives 10 and
 				// still resolves, 111 gives 11 and skips; a shrinking list gives a negative value
 				// and always resolves. The count is refreshed either way, so a skip only lasts one
 				// pass.
-				l_fFlag = (((double)l_iNewValueOfComparers / m_iLastIncomingComparerDictionaryCount) - 1) * 100;
-				m_iLastIncomingComparerDictionaryCount = l_iNewValueOfComparers;
+				l_fFlag = (((double)l_iNewValueOfComputers / m_iLastIncomingComputerDictionaryCount) - 1) * 100;
+				m_iLastIncomingComputerDictionaryCount = l_iNewValueOfComputers;
 				if (l_fFlag <= 10)
 				{
 					l_oCurrentComputerInfoList = ComputerInfoList;
 					foreach (ComputerInfo l_oComputerInfo in l_oCurrentComputerInfoList)
 					{
-						l_oComputerInfo.GetComparerInfo();
+						l_oComputerInfo.GetComputerInfo();
 						if (!m_bIsRuniung)
 						{
 							break;
@@ -946,7 +946,7 @@ namespace NetworkDiscovery.SmartList
 			return l_GetNdsResp;
 		}
 
-		// Get all comparer that in the give domain
+		// Get all computer that in the give domain
 		public List<ComputerInfo> GetDomainComputers(getNds a_oXSDNdsRequest)
 		{
 			Log4cplus.DEBUG_LogMessage("Enter NetWorkMapping::GetDomainComputers");
@@ -980,7 +980,7 @@ namespace NetworkDiscovery.SmartList
 						// ignored.
 						if (l_szComputerNetBios == null || !l_IgnorDictionaryList.ContainsKey(l_szComputerNetBios))
 						{
-							// Add Comparer
+							// Add Computer
 							l_ComputerList.Add(l_oComputerList[i]);
 						}
 					}
@@ -1092,11 +1092,11 @@ namespace NetworkDiscovery.SmartList
 			Log4cplus.DEBUG_LogMessage("Enter NetWorkMapping::GetComputer");
 			ComputerInfo l_oComputer = null;
 
-			lock (m_oIncomingComparerDictionary)
+			lock (m_oIncomingComputerDictionary)
 			{
-				if (m_oIncomingComparerDictionary.ContainsKey(a_oIPAddress.ToString()))
+				if (m_oIncomingComputerDictionary.ContainsKey(a_oIPAddress.ToString()))
 				{
-					l_oComputer = m_oIncomingComparerDictionary[a_oIPAddress.ToString()];
+					l_oComputer = m_oIncomingComputerDictionary[a_oIPAddress.ToString()];
 				}
 			}
 			Log4cplus.DEBUG_LogMessage("Exit NetWorkMapping::GetComputer");
@@ -1187,12 +1187,12 @@ namespace NetworkDiscovery.SmartList
 			get
 			{
 				ComputerInfo[] l_oComputersList = null;
-				lock (m_oIncomingComparerDictionary)
+				lock (m_oIncomingComputerDictionary)
 				{
 					// The values are copied under the lock so callers can iterate the snapshot
 					// while the dictionary changes.
-					l_oComputersList = new ComputerInfo[m_oIncomingComparerDictionary.Values.Count];
-					m_oIncomingComparerDictionary.Values.CopyTo(l_oComputersList, 0);
+					l_oComputersList = new ComputerInfo[m_oIncomingComputerDictionary.Values.Count];
+					m_oIncomingComputerDictionary.Values.CopyTo(l_oComputersList, 0);
 				}
 				return l_oComputersList;
 			}

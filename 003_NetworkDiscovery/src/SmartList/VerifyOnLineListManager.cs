@@ -269,14 +269,14 @@ namespace NetworkDiscovery.SmartList
         /// Called by scanning engines as they find machines; the lock guards against the engine
         /// threads adding at the same time, and a machine already present is ignored.
         /// </summary>
-        public void Enqueue(ComputerInfo a_oNewComparer, string  a_EngineName)
+        public void Enqueue(ComputerInfo a_oNewComputer, string  a_EngineName)
         {
-            a_oNewComparer.EngineName = a_EngineName;
+            a_oNewComputer.EngineName = a_EngineName;
 
             lock (m_oOnlineComputersList)
             {
-                if (!m_oOnlineComputersList.ContainsKey(a_oNewComparer))
-                    m_oOnlineComputersList.Add(a_oNewComparer, a_oNewComparer);
+                if (!m_oOnlineComputersList.ContainsKey(a_oNewComputer))
+                    m_oOnlineComputersList.Add(a_oNewComputer, a_oNewComputer);
             }
         }
 

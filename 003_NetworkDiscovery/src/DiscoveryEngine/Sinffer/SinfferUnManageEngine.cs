@@ -100,16 +100,16 @@ namespace NetworkDiscovery.DiscoveryEngine.Sinffer
         {
            Log4cplus.DEBUG_LogMessage("Enter SinfferUnManageEngine::Enqueue");
             IPAddress IPAdress = null;
-            ComputerInfo l_oComparer = null;
+            ComputerInfo l_oComputer = null;
             for (int i = 0;  i < Cont; i++)
             {
                 // Each uint from the native side is turned into an IPAddress through the long
                 // constructor.
                 IPAdress = new IPAddress((long)a_AddressesArray[i]);
 
-                l_oComparer = new ComputerInfo(IPAdress, m_iPingTimeOut,m_iDNSTimeOut);
+                l_oComputer = new ComputerInfo(IPAdress, m_iPingTimeOut,m_iDNSTimeOut);
 
-                m_oNetWorkSanner.Enqueue(l_oComparer, GetType().Name);
+                m_oNetWorkSanner.Enqueue(l_oComputer, GetType().Name);
             }
            Log4cplus.DEBUG_LogMessage("Exit SinfferUnManageEngine::Enqueue");
         }
