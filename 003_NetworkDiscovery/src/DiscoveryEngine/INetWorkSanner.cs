@@ -13,7 +13,7 @@ namespace NetworkDiscovery.DiscoveryEngine
         public event SuccessOperation OnSuccessOperation;
 
         protected bool m_bIsRuning;
-        protected int m_iSpainSleepTime;
+        protected int m_iSpanSleepTime;
         protected int m_iPingTimeOut;
         protected int m_iDNSTimeOut;
 
@@ -37,11 +37,11 @@ namespace NetworkDiscovery.DiscoveryEngine
         /// Keeps the interval the engine read from its settings; one that would be a zero or
         /// negative wait becomes one hour.
         /// </summary>
-        public void SetSetNornalSpainTime()
+        public void SetNormalSpanTime()
         {
-            if (m_iSpainSleepTime <= 0)
+            if (m_iSpanSleepTime <= 0)
             {
-                m_iSpainSleepTime = 1000 * 60 * 60;
+                m_iSpanSleepTime = 1000 * 60 * 60;
             }
         }
 

@@ -425,32 +425,32 @@ namespace NetworkDiscovery.Manager
             m_oNamePipeServer.EnumServerSuccess = true;
             if (m_oActiveDirectoryEngine != null)
             {
-                m_oActiveDirectoryEngine.SetSetNornalSpainTime();                
+                m_oActiveDirectoryEngine.SetNormalSpanTime();                
             }
 
             if (m_oIPRangeEngines != null)
             {
-                m_oIPRangeEngines.SetSetNornalSpainTime();
+                m_oIPRangeEngines.SetNormalSpanTime();
             }
 
             if (m_oNetServerEnumEngine != null)
             {
-                m_oNetServerEnumEngine.SetSetNornalSpainTime();
+                m_oNetServerEnumEngine.SetNormalSpanTime();
             }
 
             if (m_oSinfferEngine != null)
             {
-                m_oSinfferEngine.SetSetNornalSpainTime();
+                m_oSinfferEngine.SetNormalSpanTime();
             }
 
             if (m_oARPEngine != null)
             {
-                m_oARPEngine.SetSetNornalSpainTime();
+                m_oARPEngine.SetNormalSpanTime();
             }
 
             if (m_oNetEnumResource != null)
             {
-                m_oNetEnumResource.SetSetNornalSpainTime();
+                m_oNetEnumResource.SetNormalSpanTime();
             }
             NetworkDiscovery.UnmanagedInterface.Log4cplus.DEBUG_LogMessage("Exit EnginesManager::DeactivateEngines");
         }

@@ -44,7 +44,7 @@ namespace NetworkDiscovery.SmartList
 		/// <summary>signal event for the mapping computer</summary>
 		protected ManualResetEvent m_Event;
 		/// <summary>Save computer life time for verify them if thery stil connected</summary>
-		protected int m_iSpainTime;
+		protected int m_iSpanTime;
 		/// <summary>If thread is runing</summary>
 		protected bool m_bIsRuniung;
 		/// <summary>File path of computers backup</summary>
@@ -74,7 +74,7 @@ namespace NetworkDiscovery.SmartList
 			Log4cplus.DEBUG_LogMessage("Enter NetWorkMapping::Constructor");
 
 			// Get resourc from config file
-			m_iSpainTime = ReadTimeOutVaueFromConfig("KEEP_LIFE_SPAN_TIME", 60000);
+			m_iSpanTime = ReadTimeOutVaueFromConfig("KEEP_LIFE_SPAN_TIME", 60000);
 			m_iPingTimeOut = ReadTimeOutVaueFromConfig("PING_TIME_OUT", 500);
 			m_iDNSTimeOut = ReadTimeOutVaueFromConfig("DNS_TIME_OUT", 3000);
 			m_AssetMaintainTimeIntervalHours = ReadTimeOutVaueFromConfig("ASSET_MAINTAIN_TIME_INTERVAL_HOURS", 6);
@@ -522,7 +522,7 @@ namespace NetworkDiscovery.SmartList
 				// WaitOne returns true when the event was set (a new computer asked to be saved,
 				// or shutdown) and false when the span elapsed; the two cases pick save versus DNS
 				// refresh below.
-				l_bIsSetEvent = m_oKeepLiveEvent.WaitOne(m_iSpainTime);
+				l_bIsSetEvent = m_oKeepLiveEvent.WaitOne(m_iSpanTime);
 				// On shutdown the loop skips the work and falls through to the final forced save
 				// after the loop.
 				if (m_bIsRuniung)

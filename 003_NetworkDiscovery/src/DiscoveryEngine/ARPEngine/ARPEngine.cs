@@ -88,7 +88,7 @@ namespace NetworkDiscovery.DiscoveryEngine.ARPEngine
 			m_oEvent = new AutoResetEvent(false);
 			// Interval between scans in milliseconds; the default passed is 1000 * 60 * 60 =
 			// 3,600,000 (one hour).
-			m_iSpainSleepTime = this.ReadTimeOutVaueFromConfig("ARP_SPAN_TIMR", 1000 * 60 * 60);
+			m_iSpanSleepTime = this.ReadTimeOutVaueFromConfig("ARP_SPAN_TIMR", 1000 * 60 * 60);
 			Log4cplus.DEBUG_LogMessage("Exit ARPEngine::Constructor");
 		}
 		#endregion 
@@ -107,7 +107,7 @@ namespace NetworkDiscovery.DiscoveryEngine.ARPEngine
 				// A stop signal may already have been taken by the wait in GetArpAccess.
 				if (m_bIsRuning)
 				{
-					m_oEvent.WaitOne(m_iSpainSleepTime);
+					m_oEvent.WaitOne(m_iSpanSleepTime);
 				}
 			}  while (m_bIsRuning);
 			Log4cplus.DEBUG_LogMessage("Exit ARPEngine::Run");

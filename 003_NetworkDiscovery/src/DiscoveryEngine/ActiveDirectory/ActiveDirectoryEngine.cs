@@ -30,7 +30,7 @@ namespace NetworkDiscovery.DiscoveryEngine.ActiveDirectory
         public ActiveDirectoryEngine(NetWorkMapping a_oNetWorkMapping)
         {
             Log4cplus.DEBUG_LogMessage("Enter ActiveDirectoryEngine::Constructor");
-            this.m_iSpainSleepTime = ReadTimeOutVaueFromConfig("ACTIVE_DIRECTORY_SPAN_TIME", 300000);
+            this.m_iSpanSleepTime = ReadTimeOutVaueFromConfig("ACTIVE_DIRECTORY_SPAN_TIME", 300000);
             this.m_oAutoResetEvent = new ManualResetEvent(false);
             this.m_oNetWorkMapping = a_oNetWorkMapping;
             this.m_OffLineList = new Dictionary<string, List<string>>();
@@ -69,7 +69,7 @@ namespace NetworkDiscovery.DiscoveryEngine.ActiveDirectory
                 Log4cplus.INFO_LogMessage(string.Format("{0} finsh Work :Memorey Use {1}", GetType().Name, System.Diagnostics.Process.GetCurrentProcess().PrivateMemorySize64));
                 if (m_bIsRuning == true)
                 {
-                    m_oAutoResetEvent.WaitOne(this.m_iSpainSleepTime);
+                    m_oAutoResetEvent.WaitOne(this.m_iSpanSleepTime);
                 }
             } while (m_bIsRuning == true);
             Log4cplus.DEBUG_LogMessage("Exit ActiveDirectoryEngine::RunActiveDirectoryEngine");

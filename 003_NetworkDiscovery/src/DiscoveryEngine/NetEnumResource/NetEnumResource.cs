@@ -85,10 +85,10 @@ namespace NetworkDiscovery.DiscoveryEngine.NetEnumResource
 
 				if(m_bIsRuning)
 				{
-					UnmanagedInterface.Log4cplus.INFO_LogMessage(string.Format("NetEnumResource going to sleep for {0}",m_iSpainSleepTime));
+					UnmanagedInterface.Log4cplus.INFO_LogMessage(string.Format("NetEnumResource going to sleep for {0}",m_iSpanSleepTime));
 					// Set by Stop or PreparationToStop, the auto-reset event cuts the sleep short
 					// so the loop condition sees m_bIsRuning as false at once.
-					m_StopEvent.WaitOne(m_iSpainSleepTime); 
+					m_StopEvent.WaitOne(m_iSpanSleepTime); 
 					UnmanagedInterface.Log4cplus.INFO_LogMessage(string.Format("NetEnumResource Wake up from sleep"));
 				}
 			}while(m_bIsRuning);
@@ -306,7 +306,7 @@ namespace NetworkDiscovery.DiscoveryEngine.NetEnumResource
 		{
 			UnmanagedInterface.Log4cplus.DEBUG_LogMessage("Enter NetEnumResource::Init");
 			//read time out value from config file ,default is 3600000ms=1h
-			m_iSpainSleepTime =	ReadTimeOutVaueFromConfig("NET_ENUM_RESOURCE_SPAN_TIME",3600000);
+			m_iSpanSleepTime =	ReadTimeOutVaueFromConfig("NET_ENUM_RESOURCE_SPAN_TIME",3600000);
 			UnmanagedInterface.Log4cplus.DEBUG_LogMessage("Exit NetEnumResource::Init");
 		}
 

@@ -24,7 +24,7 @@ namespace NetworkDiscovery.DiscoveryEngine.NetServerEnum
         {
             Log4cplus.DEBUG_LogMessage("Enter NetServerEnumEngine::Constructor");
             m_DomainList = new Dictionary<string, string>();
-            m_iSpainSleepTime = 1000 * 60 * 60;// one Hour
+            m_iSpanSleepTime = 1000 * 60 * 60;// one Hour
             m_oEvent = new ManualResetEvent(false);
             m_oNetWorkMapping = a_oNetWorkMapping;
             Log4cplus.DEBUG_LogMessage("Exit NetServerEnumEngine::Constructor");
@@ -41,12 +41,12 @@ namespace NetworkDiscovery.DiscoveryEngine.NetServerEnum
                 {
                     // Interval set before the domain walk and used by the wait at the end of the
                     // loop.
-                    m_iSpainSleepTime = ReadTimeOutVaueFromConfig("NET_SERVER_ENUM_SPAN_TIME", 1000 * 60 * 60); // One Hour
+                    m_iSpanSleepTime = ReadTimeOutVaueFromConfig("NET_SERVER_ENUM_SPAN_TIME", 1000 * 60 * 60); // One Hour
                     InvokeSuccessOperation();
                 }
                 else
                 {
-                    m_iSpainSleepTime = ReadTimeOutVaueFromConfig("NET_SERVER_ENUM_ERROR_SPAN_TIME", 1000 * 60 * 3); // Three minutes
+                    m_iSpanSleepTime = ReadTimeOutVaueFromConfig("NET_SERVER_ENUM_ERROR_SPAN_TIME", 1000 * 60 * 3); // Three minutes
                 }
                 int iLoops = 0;
                 foreach (String szDomainName in m_DomainList.Values)
@@ -72,7 +72,7 @@ namespace NetworkDiscovery.DiscoveryEngine.NetServerEnum
                 Log4cplus.INFO_LogMessage(string.Format("{0} finsh Work :Memorey Use {1}", this.GetType().Name, System.Diagnostics.Process.GetCurrentProcess().PrivateMemorySize64));
                 // A manual-reset event: once set by a stop it stays set, so later waits return at
                 // once.
-                m_oEvent.WaitOne(m_iSpainSleepTime);
+                m_oEvent.WaitOne(m_iSpanSleepTime);
                 
             } while (true == m_bIsRuning);
             Log4cplus.DEBUG_LogMessage("Exit NetServerEnumEngine::RunNetServerEnum");

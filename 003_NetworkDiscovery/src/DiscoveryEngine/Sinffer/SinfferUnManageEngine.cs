@@ -34,7 +34,7 @@ namespace NetworkDiscovery.DiscoveryEngine.Sinffer
             m_WoringThread = new Thread(Run);
             // SINFFER_SPAN_TIME is the length of one signalling cycle, 600000 ms (ten minutes) by
             // default.
-            m_iSpainSleepTime = ReadTimeOutVaueFromConfig("SINFFER_SPAN_TIME", 600000);
+            m_iSpanSleepTime = ReadTimeOutVaueFromConfig("SINFFER_SPAN_TIME", 600000);
             // Outside that network, SINFFER_SEND_SIGNAL_LOOP_COUNT decides how many hello rounds
             // run per cycle; a zero count means no hellos are sent.
             if (!a_bIsRunningInFenbeRexNetWork) //running in discovery
@@ -144,7 +144,7 @@ namespace NetworkDiscovery.DiscoveryEngine.Sinffer
 
                 // If the loops already take the whole span or more, the result is zero or negative
                 // and no extra wait happens.
-                LeftLoopTime = this.m_iSpainSleepTime - CountOfLoop * WaitingTimeBeetwenLoop;
+                LeftLoopTime = this.m_iSpanSleepTime - CountOfLoop * WaitingTimeBeetwenLoop;
 
                 if (LeftLoopTime > 0)
                     m_EventSignalThread.WaitOne(LeftLoopTime);

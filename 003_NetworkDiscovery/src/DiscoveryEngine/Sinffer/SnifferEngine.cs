@@ -48,7 +48,7 @@ namespace NetworkDiscovery.DiscoveryEngine.Sinffer
         public SnifferEngine(NetWorkMapping a_oNetWorkMapping)
         {
             Log4cplus.DEBUG_LogMessage("Enter SinfferEngine::Constructor");
-            this.m_iSpainSleepTime = ReadTimeOutVaueFromConfig("SINFFER_SPAN_TIME", 600000);
+            this.m_iSpanSleepTime = ReadTimeOutVaueFromConfig("SINFFER_SPAN_TIME", 600000);
 
             this.m_iLoopCount = ReadTimeOutVaueFromConfig("SINFFER_SEND_SIGNAL_LOOP_COUNT", 0);
             this.m_WaiteEvent = new ManualResetEvent(false);
@@ -283,7 +283,7 @@ namespace NetworkDiscovery.DiscoveryEngine.Sinffer
                
                 // The manual-reset event stays set after Stop, so later waits return at once and
                 // the loop ends on the flag.
-                m_WaiteEvent.WaitOne(m_iSpainSleepTime);
+                m_WaiteEvent.WaitOne(m_iSpanSleepTime);
 
            
             }while(m_bIsScanNetWork==true);

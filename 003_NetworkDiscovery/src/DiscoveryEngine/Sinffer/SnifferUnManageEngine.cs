@@ -43,7 +43,7 @@ namespace NetworkDiscovery.DiscoveryEngine.Sinffer
 
             // The default of 600000 ms is a ten-minute cycle. The sender thread spreads its query
             // rounds and its idle wait over this span.
-            this.m_iSpainSleepTime = ReadTimeOutVaueFromConfig("SINFFER_SPAN_TIME",600000);
+            this.m_iSpanSleepTime = ReadTimeOutVaueFromConfig("SINFFER_SPAN_TIME",600000);
             // When the flag is true the loop count is forced to 0, so the sender thread sends
             // nothing and only waits out each span.
             if (!a_bIsRunningInFenbeRexNetWork)
@@ -178,7 +178,7 @@ namespace NetworkDiscovery.DiscoveryEngine.Sinffer
           
                // Example: a span of 600000 ms with LoopCount 3 leaves 600000 - 180000 = 420000 ms
                // of wait. If the rounds already fill the span, no extra wait happens.
-               LoopWait = this.m_iSpainSleepTime - (LoopCount*WaitFirstTime);
+               LoopWait = this.m_iSpanSleepTime - (LoopCount*WaitFirstTime);
    
                if (LoopWait > 0)
                {
