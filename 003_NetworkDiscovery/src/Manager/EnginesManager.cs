@@ -75,7 +75,7 @@ namespace NetworkDiscovery.Manager
              // Both handlers must be attached before any engine starts. The mapping can raise
              // them, and domain list changes are forwarded to the pipe server.
              m_oNetWorkMapping.OnDomainListChange += new NetworkDiscovery.SmartList.NetWorkMapping.DomainListChangeDelegate(this.OnDomainListChange);
-            m_oNetWorkMapping.OnInvolekActiveDirtorey += new NetworkDiscovery.SmartList.NetWorkMapping.InvolekActiveDirtorey(InvolekActiveDirtorey);
+            m_oNetWorkMapping.OnInvokeActiveDirectory += new NetworkDiscovery.SmartList.NetWorkMapping.InvokeActiveDirectory(InvokeActiveDirectory);
             BuildEngines();
             // The pipe server is created after BuildEngines. If the mapping raised a domain list
             // change before this line, OnDomainListChange would find the pipe server still null.
@@ -83,14 +83,14 @@ namespace NetworkDiscovery.Manager
             NetworkDiscovery.UnmanagedInterface.Log4cplus.DEBUG_LogMessage("Exit EnginesManager::Constructor");
         }
 
-        void InvolekActiveDirtorey(getNds a_oXSDNdsRequest, List<ComputerInfo> l_oComputerNameList, Dictionary<string, string> a_oIgnorDictionaryList)
+        void InvokeActiveDirectory(getNds a_oXSDNdsRequest, List<ComputerInfo> l_oComputerNameList, Dictionary<string, string> a_oIgnorDictionaryList)
         {
-            NetworkDiscovery.UnmanagedInterface.Log4cplus.DEBUG_LogMessage("Enter EnginesManager::InvolekActiveDirtorey");
+            NetworkDiscovery.UnmanagedInterface.Log4cplus.DEBUG_LogMessage("Enter EnginesManager::InvokeActiveDirectory");
             if (m_oActiveDirectoryEngine != null)
             {
-                m_oActiveDirectoryEngine.InvolekActiveDirtoreyThead(a_oXSDNdsRequest, l_oComputerNameList, a_oIgnorDictionaryList);
+                m_oActiveDirectoryEngine.InvokeActiveDirectoryThread(a_oXSDNdsRequest, l_oComputerNameList, a_oIgnorDictionaryList);
             }
-            NetworkDiscovery.UnmanagedInterface.Log4cplus.DEBUG_LogMessage("Exit EnginesManager::InvolekActiveDirtorey");
+            NetworkDiscovery.UnmanagedInterface.Log4cplus.DEBUG_LogMessage("Exit EnginesManager::InvokeActiveDirectory");
         }
 
         bool OnDomainListChange(getNdsResp a_oGetDomainsResp)

@@ -27,9 +27,9 @@ namespace NetworkDiscovery.SmartList
 		public event DomainListChangeDelegate OnDomainListChange;
 
 		/// <summary>Define delegate to handle Active Directory from c#</summary>
-		public delegate void InvolekActiveDirtorey(getNds a_oXSDNdsRequest, List<ComputerInfo> l_oComputerNameList, Dictionary<string, string> a_oIgnorDictionaryList);
+		public delegate void InvokeActiveDirectory(getNds a_oXSDNdsRequest, List<ComputerInfo> l_oComputerNameList, Dictionary<string, string> a_oIgnorDictionaryList);
 		/// <summary>Define a event to handle active directory feath if it's need</summary>
-		public event InvolekActiveDirtorey OnInvolekActiveDirtorey;
+		public event InvokeActiveDirectory OnInvokeActiveDirectory;
 
 		/// <summary>Saved mapping result queue reference</summary>
 		protected Queue<ComputerInfo> m_oIncomingComputerQueue;
@@ -991,9 +991,9 @@ namespace NetworkDiscovery.SmartList
 			// Check If Need update
 			if (a_oXSDNdsRequest.GetHostsByDomain.credentials != null)
 			{
-				if (OnInvolekActiveDirtorey != null)
+				if (OnInvokeActiveDirectory != null)
 				{
-					OnInvolekActiveDirtorey(a_oXSDNdsRequest, l_ComputerList, l_IgnorDictionaryList);
+					OnInvokeActiveDirectory(a_oXSDNdsRequest, l_ComputerList, l_IgnorDictionaryList);
 				}
 			}
 

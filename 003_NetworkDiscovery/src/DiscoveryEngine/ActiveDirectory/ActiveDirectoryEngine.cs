@@ -135,10 +135,10 @@ namespace NetworkDiscovery.DiscoveryEngine.ActiveDirectory
             Log4cplus.DEBUG_LogMessage("Exit ActiveDirectoryEngine::VerifyOnlineOnline");
         }
 
-        public void InvolekActiveDirtoreyThead(getNds a_oXSDNdsRequest, List<ComputerInfo> a_oComputerNameList, Dictionary<string, string> a_oIgnorDictionaryList)
+        public void InvokeActiveDirectoryThread(getNds a_oXSDNdsRequest, List<ComputerInfo> a_oComputerNameList, Dictionary<string, string> a_oIgnorDictionaryList)
         {
-            Log4cplus.DEBUG_LogMessage("Enter ActiveDirectoryEngine::InvolekActiveDirtoreyThead");
-            Thread objWorkingThread = new Thread(new ParameterizedThreadStart(InvolekActiveDirtorey));
+            Log4cplus.DEBUG_LogMessage("Enter ActiveDirectoryEngine::InvokeActiveDirectoryThread");
+            Thread objWorkingThread = new Thread(new ParameterizedThreadStart(InvokeActiveDirectory));
             AutoResetEvent m_oAutoResetEvnet = new AutoResetEvent(false);
             object[] Args = new object[4] { a_oXSDNdsRequest, a_oComputerNameList, a_oIgnorDictionaryList, m_oAutoResetEvnet };
             int iResult = 0;
@@ -148,7 +148,7 @@ namespace NetworkDiscovery.DiscoveryEngine.ActiveDirectory
             switch (iResult)
             {
                 case WaitHandle.WaitTimeout:
-                    Log4cplus.INFO_LogMessage("Thead timeout happed in InvolekActiveDirtoreyThead");
+                    Log4cplus.INFO_LogMessage("Thead timeout happed in InvokeActiveDirectoryThread");
                     break;
                 case 0:
                     Log4cplus.INFO_LogMessage("Thead finish on time");
@@ -159,12 +159,12 @@ namespace NetworkDiscovery.DiscoveryEngine.ActiveDirectory
                 default:
                     break;
             }
-            Log4cplus.DEBUG_LogMessage("Exit ActiveDirectoryEngine::InvolekActiveDirtoreyThead");
+            Log4cplus.DEBUG_LogMessage("Exit ActiveDirectoryEngine::InvokeActiveDirectoryThread");
         }
 
-        public void InvolekActiveDirtorey(object a_Args)
+        public void InvokeActiveDirectory(object a_Args)
         {
-            Log4cplus.DEBUG_LogMessage("Enter ActiveDirectoryEngine::InvolekActiveDirtorey");
+            Log4cplus.DEBUG_LogMessage("Enter ActiveDirectoryEngine::InvokeActiveDirectory");
             object[] Args = (object[])a_Args;
             getNds oXSDNdsRequest = (getNds)Args[0];
             List<ComputerInfo> oComputerNameList = (List<ComputerInfo>)Args[1];
@@ -207,7 +207,7 @@ namespace NetworkDiscovery.DiscoveryEngine.ActiveDirectory
                 }
             }
             m_oAutoResetEvent.Set();
-            Log4cplus.DEBUG_LogMessage("Exit ActiveDirectoryEngine::InvolekActiveDirtorey");
+            Log4cplus.DEBUG_LogMessage("Exit ActiveDirectoryEngine::InvokeActiveDirectory");
         }
 
         protected string DecryptPassword(byte[] a_EncrypPassword)
