@@ -727,7 +727,7 @@ namespace NetworkDiscovery.SmartList
 
 					// Create new computer list from old computer list
 					l_oPingListCopy = new Dictionary<IPAddress, string>(l_oPingList);
-					m_oAppDomainPingManager.InvokeFastPint(l_AppDomainName, ref l_oPingList, false);
+					m_oAppDomainPingManager.InvokeFastPing(l_AppDomainName, ref l_oPingList, false);
 
 					// Update Life Time to Found Computers
 					foreach (IPAddress l_oIpAddress in l_oPingListCopy.Keys)

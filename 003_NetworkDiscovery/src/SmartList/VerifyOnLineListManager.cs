@@ -105,7 +105,7 @@ namespace NetworkDiscovery.SmartList
               
                // The dictionary is passed by ref, and its remaining keys are read afterwards as
                // the addresses that answered.
-               m_oAppDomainPingManager.InvokeFastPint(l_szDomainName, ref dictioney, true);
+               m_oAppDomainPingManager.InvokeFastPing(l_szDomainName, ref dictioney, true);
 
                m_oAppDomainPingManager.UnLoadAppDomain(l_szDomainName);
            }

@@ -216,7 +216,7 @@ namespace NetworkDiscovery.DiscoveryEngine.ARPEngine
 				Log4cplus.INFO_LogMessage(String.Format("Send Address To Check {0}", l_oIPStringsDictionary.Count));
 				// The dictionary is passed by ref; after the call its keys are the addresses that
 				// answered.
-				m_oAppDomainPingManager.InvokeFastPint(m_szAppDomainKey, ref l_oIPStringsDictionary, true);
+				m_oAppDomainPingManager.InvokeFastPing(m_szAppDomainKey, ref l_oIPStringsDictionary, true);
 				Log4cplus.INFO_LogMessage(String.Format(" Address that return Online {0}", l_oIPStringsDictionary.Keys.Count));
 				if (m_bIsRuning)
 				{

@@ -93,7 +93,7 @@ namespace NetworkDiscovery.DiscoveryEngine.ActiveDirectory
                 oVerifyOnLine.Add(szName, szName);
             }
             m_szAppDomainKey = m_oAppDomainPingManager.CreateAppDomain(GetType().Name);
-            m_oAppDomainPingManager.InvokeFastPintForAD(m_szAppDomainKey, oVerifyOnLine, ref oVerifyComputersList, m_iPingTimeOut);
+            m_oAppDomainPingManager.InvokeFastPingForAD(m_szAppDomainKey, oVerifyOnLine, ref oVerifyComputersList, m_iPingTimeOut);
             m_oAppDomainPingManager.UnLoadAppDomain(m_szAppDomainKey);
 
             lock (a_OffLineList)
@@ -113,7 +113,7 @@ namespace NetworkDiscovery.DiscoveryEngine.ActiveDirectory
             Log4cplus.DEBUG_LogMessage("Enter ActiveDirectoryEngine::VerifyOnlineOnline");
             if (m_bIsRuning == true)
             {
-                m_oAppDomainPingManager.InvokeFastPint(m_szAppDomainKey, a_oDNSNames, ref oPingList, m_iPingTimeOut, ref  m_bIsRuning);
+                m_oAppDomainPingManager.InvokeFastPing(m_szAppDomainKey, a_oDNSNames, ref oPingList, m_iPingTimeOut, ref  m_bIsRuning);
                 foreach (IPAddress oIP in oPingList.Keys)
                 {
                     if (m_bIsRuning == false)
@@ -416,7 +416,7 @@ namespace NetworkDiscovery.DiscoveryEngine.ActiveDirectory
             string szAppDomainName = null;
             Log4cplus.DEBUG_LogMessage("Enter ActiveDirectoryEngine::VerifyOnlineOnline");
             szAppDomainName = m_oAppDomainPingManager.CreateAppDomain(GetType().Name);
-            m_oAppDomainPingManager.InvokeFastPintForAD(szAppDomainName, a_oDomainComputers, ref a_OnLineComputersList, m_iPingTimeOut);
+            m_oAppDomainPingManager.InvokeFastPingForAD(szAppDomainName, a_oDomainComputers, ref a_OnLineComputersList, m_iPingTimeOut);
             m_oAppDomainPingManager.UnLoadAppDomain(szAppDomainName);
             m_szAppDomainKey = string.Empty;
             Log4cplus.DEBUG_LogMessage("Exit ActiveDirectoryEngine::VerifyOnlineOnline");

@@ -19,7 +19,7 @@ namespace NetworkDiscovery.DiscoveryEngine.IPRange
 		// Remote Object
 		protected  AutoResetEvent       m_oEvent               = null;
 		protected  int                  m_iCurrentPingCount    = 0;
-		protected  Ping[]               m_oPingAarry           = null;
+		protected  Ping[]               m_oPingArray           = null;
 		protected  Dictionary<IPAddress, string>  m_onLineList; 
 		protected  Dictionary<string, IPAddress>  m_onLineListForAD; 
 		protected  Dictionary<string, string>     m_OnLineListForAD;
@@ -38,14 +38,14 @@ namespace NetworkDiscovery.DiscoveryEngine.IPRange
 			m_iCurrentPingCount = 0;
 			// The size of this array is the batch size; every batch reuses the same Ping objects,
 			// so a batch must finish before the next one starts.
-			m_oPingAarry = new Ping[256];
-			for ( int iIndex = 0; iIndex < m_oPingAarry.Length; iIndex++)
+			m_oPingArray = new Ping[256];
+			for ( int iIndex = 0; iIndex < m_oPingArray.Length; iIndex++)
             {
-                m_oPingAarry[iIndex] = new Ping();
-                m_oPingAarry[iIndex].PingCompleted += new PingCompletedEventHandler(PingCompleted);
+                m_oPingArray[iIndex] = new Ping();
+                m_oPingArray[iIndex].PingCompleted += new PingCompletedEventHandler(PingCompleted);
             }
 
-            m_iMaxSizeForPing = m_oPingAarry.Length;
+            m_iMaxSizeForPing = m_oPingArray.Length;
             m_oMutex = new Mutex();
 			Log4cplus.DEBUG_LogMessage( "Exit AppDomainPing::Constructor");
 		}
@@ -68,21 +68,21 @@ namespace NetworkDiscovery.DiscoveryEngine.IPRange
         public void Dispose()
 		{
 			Log4cplus.DEBUG_LogMessage( "Enter  in AppDomainPing::~Dispose");
-            if ( m_oPingAarry != null)
+            if ( m_oPingArray != null)
 			{
-				for ( int iIndex = 0; iIndex < m_oPingAarry.Length; iIndex++)
+				for ( int iIndex = 0; iIndex < m_oPingArray.Length; iIndex++)
 				{
 					try
 					{
-						((Component)m_oPingAarry[iIndex]).Dispose();
-						((IDisposable)m_oPingAarry[iIndex]).Dispose();
-						m_oPingAarry[iIndex] = null;
+						((Component)m_oPingArray[iIndex]).Dispose();
+						((IDisposable)m_oPingArray[iIndex]).Dispose();
+						m_oPingArray[iIndex] = null;
                     }
 					catch ( System.Exception)
 					{
 					}
 				}
-                m_oPingAarry = null;
+                m_oPingArray = null;
 				if ( m_oMutex != null  )
 				{
 					m_oMutex.Close();
@@ -178,7 +178,7 @@ namespace NetworkDiscovery.DiscoveryEngine.IPRange
 
                     // Ping slot i is paired with array position iIndex. a_iLength must not exceed
                     // the pool size.
-                    m_oPingAarry[i].SendAsync( m_oAddressToCheckArray[iIndex], a_TimeOut, iIndex); 
+                    m_oPingArray[i].SendAsync( m_oAddressToCheckArray[iIndex], a_TimeOut, iIndex); 
 					iIndex++;
 				}
 				// Waits with no timeout for the last reply of the batch.
@@ -204,7 +204,7 @@ namespace NetworkDiscovery.DiscoveryEngine.IPRange
 				for ( int i = 0; i < a_iLength ; i++)
 				{
 					Log4cplus.DEBUG_LogMessage( String.Format( "Start Ping To {0}", m_ComputersToCheckArray[iIndex]));
-					m_oPingAarry[i].SendAsync( m_ComputersToCheckArray[iIndex], a_TimeOut, iIndex); 
+					m_oPingArray[i].SendAsync( m_ComputersToCheckArray[iIndex], a_TimeOut, iIndex); 
 					iIndex++;
 				}
 				m_oEvent.WaitOne();

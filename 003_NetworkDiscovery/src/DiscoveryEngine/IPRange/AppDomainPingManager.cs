@@ -80,17 +80,17 @@ namespace NetworkDiscovery.DiscoveryEngine.IPRange
             }
         }
 
-        public void InvokeFastPint(string a_szKey, ref Dictionary<IPAddress, string> a_oAddressToCheck, bool a_bRunMode)
+        public void InvokeFastPing(string a_szKey, ref Dictionary<IPAddress, string> a_oAddressToCheck, bool a_bRunMode)
         {
             GetPingEngine(a_szKey).FastPing(ref a_oAddressToCheck, m_iPingTimeOut, a_bRunMode);
         }
 
-        public void InvokeFastPint(string a_szKey, List<string> a_oComputeToCheck, ref Dictionary<IPAddress, string> a_OnLineList, int a_iTimeOut, ref bool a_bIsRuning)
+        public void InvokeFastPing(string a_szKey, List<string> a_oComputeToCheck, ref Dictionary<IPAddress, string> a_OnLineList, int a_iTimeOut, ref bool a_bIsRuning)
         {
             GetPingEngine(a_szKey).FastPing(a_oComputeToCheck, ref a_OnLineList, a_iTimeOut, ref a_bIsRuning);
         }
 
-        public void InvokeFastPintForAD(string a_szKey, Dictionary<string, string> a_oComputeToCheck, ref Dictionary<string, IPAddress> a_OnLineList, int a_iTimeOut)
+        public void InvokeFastPingForAD(string a_szKey, Dictionary<string, string> a_oComputeToCheck, ref Dictionary<string, IPAddress> a_OnLineList, int a_iTimeOut)
         {
             GetPingEngine(a_szKey).FastPingForAD(a_oComputeToCheck, ref a_OnLineList, a_iTimeOut);
         }

@@ -400,7 +400,7 @@ namespace NetworkDiscovery.DiscoveryEngine.IPRange
             if (true == m_bIsRuning)
             {
                 // Sign Function to Ping All In parraleal
-                m_oAppDomainPingManager.InvokeFastPint(m_szAppDomainKey, ref m_oAddressToCheck, true);
+                m_oAppDomainPingManager.InvokeFastPing(m_szAppDomainKey, ref m_oAddressToCheck, true);
             }
  
             if (true == m_bIsRuning)

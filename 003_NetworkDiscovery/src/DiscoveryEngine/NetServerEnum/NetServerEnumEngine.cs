@@ -82,9 +82,9 @@ namespace NetworkDiscovery.DiscoveryEngine.NetServerEnum
         /// Copies a count of packed structures from an unmanaged buffer; the buffer must stay valid
         /// until this returns.
         /// </summary>
-        private SERVER_INFO_101 [] ExtractStructAarry( IntPtr a_pBuffer, uint a_uiNmberOfItems)
+        private SERVER_INFO_101 [] ExtractStructArray( IntPtr a_pBuffer, uint a_uiNmberOfItems)
         {
-            Log4cplus.DEBUG_LogMessage("Enter NetServerEnumEngine::ExtractStructAarry");
+            Log4cplus.DEBUG_LogMessage("Enter NetServerEnumEngine::ExtractStructArray");
             SERVER_INFO_101 tTempStruct = new SERVER_INFO_101();
             SERVER_INFO_101 [] a_oSERVER_INFO_ArrayList = null;
 
@@ -99,7 +99,7 @@ namespace NetworkDiscovery.DiscoveryEngine.NetServerEnum
                 // size.
                 _Addr = new IntPtr(_Addr.ToInt64() + iIncrement);
             }
-            Log4cplus.DEBUG_LogMessage("Exit NetServerEnumEngine::ExtractStructAarry");
+            Log4cplus.DEBUG_LogMessage("Exit NetServerEnumEngine::ExtractStructArray");
 
             return a_oSERVER_INFO_ArrayList;
 
@@ -130,7 +130,7 @@ namespace NetworkDiscovery.DiscoveryEngine.NetServerEnum
             {
                 if (IntPtr.Zero != pBuffer)
                 {
-                    arrServerInfo = this.ExtractStructAarry(pBuffer, uiNumOfElements);
+                    arrServerInfo = this.ExtractStructArray(pBuffer, uiNumOfElements);
                     Log4cplus.INFO_LogMessage(string.Format("Found {0} Domains", arrServerInfo.Length));
                     for (int i = 0; i < arrServerInfo.Length; i++)
                     {
@@ -178,7 +178,7 @@ namespace NetworkDiscovery.DiscoveryEngine.NetServerEnum
                 // A stop before parsing skips the work but the buffer is still freed below.
                 if (IntPtr.Zero != pBuffer && true == m_bIsRuning)
                 {
-                    arrServerInfo = this.ExtractStructAarry(pBuffer, uiNumOfElements);
+                    arrServerInfo = this.ExtractStructArray(pBuffer, uiNumOfElements);
                     Log4cplus.INFO_LogMessage(string.Format("Found {0} Computers For Domain {1}", arrServerInfo.Length, a_szDomainName));
                     for (int i = 0; i < arrServerInfo.Length; i++)
                     {

@@ -29,7 +29,7 @@ namespace NetworkDiscovery.DiscoveryEngine.Sinffer
 
         public ArpPacket()
         {
-            // These lengths must match the fixed 6- and 4-byte copies in GetArpPacke.
+            // These lengths must match the fixed 6- and 4-byte copies in GetArpPacket.
             m_LengthHardwareAddress = 6;
             m_LengthProtocolAddress = 4;
             m_SourcePhysicalAddress = new PhysicalAddress(new byte[6]);
@@ -95,7 +95,7 @@ namespace NetworkDiscovery.DiscoveryEngine.Sinffer
         }
 
         //将各个字段转成字节流
-        public byte[] GetArpPacke()
+        public byte[] GetArpPacket()
         {
             // 28 = 2 + 2 + 1 + 1 + 2 + 6 + 4 + 6 + 4, which are the fields in the order they are
             // written below.

@@ -494,7 +494,7 @@ namespace NetworkDiscovery.DiscoveryEngine.Sinffer
                                 ArpOpcode = 1,
                                 SourcePhysicalAddress = Interfaces[i].GetPhysicalAddress(),
                                 SourceIPAddress = AddInfo.Address
-                            }.GetArpPacke();
+                            }.GetArpPacket();
                         }
                     }
                 }
