@@ -6,7 +6,7 @@ namespace NetworkDiscovery.UnmanagedInterface
     using System.Runtime.InteropServices;
     using System.Text.RegularExpressions;
 
-    public class SHHClientWrapper : IDisposable
+    public class SSHClientWrapper : IDisposable
     {
         [DllImport("kernel32.dll", SetLastError = true)]
         public static extern IntPtr LoadLibrary(string dllToLoad);
@@ -17,85 +17,85 @@ namespace NetworkDiscovery.UnmanagedInterface
         [DllImport("kernel32.dll")]
         public static extern bool FreeLibrary(IntPtr hModule);
 
-        protected UInt32 m_SeesionID = 0;
+        protected UInt32 m_SessionID = 0;
 
-        protected IntPtr m_hHHApiModule = IntPtr.Zero;
+        protected IntPtr m_hSSHApiModule = IntPtr.Zero;
 
-        protected SHHClientWrapper.SSHCreateInstanceDelegate m_pSSHCreateInstanceProc;
-        protected SHHClientWrapper.SSHConnectDelegate m_pSSHConnectProc;
-        protected SHHClientWrapper.SSHDisconnectDelegate m_pSSHDisconnectProc;
-        protected SHHClientWrapper.SSHSendFileDelegate m_pSSHSendFileProc;
-        protected SHHClientWrapper.SSHExecuteCommandDelegate m_pSSHExecuteCommandProc;
-        protected SHHClientWrapper.SSHFreeMemoryDelegate m_pSSHFreeMemoryProc;
-
-        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
-
-        protected delegate int SSHCreateInstanceDelegate(IntPtr a_szShhServerAddress, IntPtr a_szUserName, IntPtr a_szPassword, ref UInt32 a_SHHClientID, ref IntPtr a_ErrorDescription);
+        protected SSHClientWrapper.SSHCreateInstanceDelegate m_pSSHCreateInstanceProc;
+        protected SSHClientWrapper.SSHConnectDelegate m_pSSHConnectProc;
+        protected SSHClientWrapper.SSHDisconnectDelegate m_pSSHDisconnectProc;
+        protected SSHClientWrapper.SSHSendFileDelegate m_pSSHSendFileProc;
+        protected SSHClientWrapper.SSHExecuteCommandDelegate m_pSSHExecuteCommandProc;
+        protected SSHClientWrapper.SSHFreeMemoryDelegate m_pSSHFreeMemoryProc;
 
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
-        protected delegate int SSHConnectDelegate(UInt32 a_SHHClientID, ref IntPtr a_ErrorDescription);
+
+        protected delegate int SSHCreateInstanceDelegate(IntPtr a_szSSHServerAddress, IntPtr a_szUserName, IntPtr a_szPassword, ref UInt32 a_SSHClientID, ref IntPtr a_ErrorDescription);
 
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
-        protected delegate int SSHDisconnectDelegate(UInt32 a_SHHClientID, ref IntPtr a_ErrorDescription);
+        protected delegate int SSHConnectDelegate(UInt32 a_SSHClientID, ref IntPtr a_ErrorDescription);
 
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
-        protected delegate int SSHSendFileDelegate(UInt32 a_SHHClientID, IntPtr a_szSourceFilePath, IntPtr a_szSDestinationFilePath, ref IntPtr a_ErrorDescription);
+        protected delegate int SSHDisconnectDelegate(UInt32 a_SSHClientID, ref IntPtr a_ErrorDescription);
 
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
-        protected delegate int SSHExecuteCommandDelegate(UInt32 a_SHHClientID, IntPtr a_szCommand, ref IntPtr a_szCommandResult, ref IntPtr a_ErrorDescription);
+        protected delegate int SSHSendFileDelegate(UInt32 a_SSHClientID, IntPtr a_szSourceFilePath, IntPtr a_szSDestinationFilePath, ref IntPtr a_ErrorDescription);
+
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        protected delegate int SSHExecuteCommandDelegate(UInt32 a_SSHClientID, IntPtr a_szCommand, ref IntPtr a_szCommandResult, ref IntPtr a_ErrorDescription);
 
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
         protected delegate int SSHFreeMemoryDelegate(IntPtr a_pBuffer);
 
-        public SHHClientWrapper()
+        public SSHClientWrapper()
         {
         }
 
         public bool Init()
         {
-            Log4cplus.DEBUG_LogMessage("Enter SHHClientWrapper:Init");
+            Log4cplus.DEBUG_LogMessage("Enter SSHClientWrapper:Init");
             bool bResult = true;
-            string szSHHApiLibraryPath = null;
+            string szSSHApiLibraryPath = null;
             IntPtr pFunctionAddress = IntPtr.Zero;
-            if (m_hHHApiModule == IntPtr.Zero)
+            if (m_hSSHApiModule == IntPtr.Zero)
             {
-                szSHHApiLibraryPath = GetSHHApiLibraryPath();
-                m_hHHApiModule = SHHClientWrapper.LoadLibrary(szSHHApiLibraryPath);
-                if (m_hHHApiModule == IntPtr.Zero)
+                szSSHApiLibraryPath = GetSSHApiLibraryPath();
+                m_hSSHApiModule = SSHClientWrapper.LoadLibrary(szSSHApiLibraryPath);
+                if (m_hSSHApiModule == IntPtr.Zero)
                 {
                     Log4cplus.ERROR_LogMessage(String.Format("Error: Failed to load SSH library, system error {0}",Marshal.GetLastWin32Error()));
                     bResult = false;
                 }
                 else
                 {
-                    pFunctionAddress = GetProcAddress(m_hHHApiModule, "SSHCreateInstance");
-                    m_pSSHCreateInstanceProc = (SHHClientWrapper.SSHCreateInstanceDelegate)Marshal.GetDelegateForFunctionPointer(pFunctionAddress, typeof(SHHClientWrapper.SSHCreateInstanceDelegate));
+                    pFunctionAddress = GetProcAddress(m_hSSHApiModule, "SSHCreateInstance");
+                    m_pSSHCreateInstanceProc = (SSHClientWrapper.SSHCreateInstanceDelegate)Marshal.GetDelegateForFunctionPointer(pFunctionAddress, typeof(SSHClientWrapper.SSHCreateInstanceDelegate));
 
-                    pFunctionAddress = GetProcAddress(m_hHHApiModule, "SSHConnect");
-                    m_pSSHConnectProc = (SHHClientWrapper.SSHConnectDelegate)Marshal.GetDelegateForFunctionPointer(pFunctionAddress, typeof(SHHClientWrapper.SSHConnectDelegate));
+                    pFunctionAddress = GetProcAddress(m_hSSHApiModule, "SSHConnect");
+                    m_pSSHConnectProc = (SSHClientWrapper.SSHConnectDelegate)Marshal.GetDelegateForFunctionPointer(pFunctionAddress, typeof(SSHClientWrapper.SSHConnectDelegate));
 
-                    pFunctionAddress = GetProcAddress(m_hHHApiModule, "SSHDisconnect");
-                    m_pSSHDisconnectProc = (SHHClientWrapper.SSHDisconnectDelegate)Marshal.GetDelegateForFunctionPointer(pFunctionAddress, typeof(SHHClientWrapper.SSHDisconnectDelegate));
+                    pFunctionAddress = GetProcAddress(m_hSSHApiModule, "SSHDisconnect");
+                    m_pSSHDisconnectProc = (SSHClientWrapper.SSHDisconnectDelegate)Marshal.GetDelegateForFunctionPointer(pFunctionAddress, typeof(SSHClientWrapper.SSHDisconnectDelegate));
 
-                    pFunctionAddress = GetProcAddress(m_hHHApiModule, "SSHSendFile");
-                    m_pSSHSendFileProc = (SHHClientWrapper.SSHSendFileDelegate)Marshal.GetDelegateForFunctionPointer(pFunctionAddress, typeof(SHHClientWrapper.SSHSendFileDelegate));
+                    pFunctionAddress = GetProcAddress(m_hSSHApiModule, "SSHSendFile");
+                    m_pSSHSendFileProc = (SSHClientWrapper.SSHSendFileDelegate)Marshal.GetDelegateForFunctionPointer(pFunctionAddress, typeof(SSHClientWrapper.SSHSendFileDelegate));
 
-                    pFunctionAddress = GetProcAddress(m_hHHApiModule, "SSHExecuteCommand");
-                    m_pSSHExecuteCommandProc = (SHHClientWrapper.SSHExecuteCommandDelegate)Marshal.GetDelegateForFunctionPointer(pFunctionAddress, typeof(SHHClientWrapper.SSHExecuteCommandDelegate));
+                    pFunctionAddress = GetProcAddress(m_hSSHApiModule, "SSHExecuteCommand");
+                    m_pSSHExecuteCommandProc = (SSHClientWrapper.SSHExecuteCommandDelegate)Marshal.GetDelegateForFunctionPointer(pFunctionAddress, typeof(SSHClientWrapper.SSHExecuteCommandDelegate));
 
-                    pFunctionAddress = GetProcAddress(m_hHHApiModule, "SSHFreeMemory");
-                    m_pSSHFreeMemoryProc = (SHHClientWrapper.SSHFreeMemoryDelegate)Marshal.GetDelegateForFunctionPointer(pFunctionAddress, typeof(SHHClientWrapper.SSHFreeMemoryDelegate));
+                    pFunctionAddress = GetProcAddress(m_hSSHApiModule, "SSHFreeMemory");
+                    m_pSSHFreeMemoryProc = (SSHClientWrapper.SSHFreeMemoryDelegate)Marshal.GetDelegateForFunctionPointer(pFunctionAddress, typeof(SSHClientWrapper.SSHFreeMemoryDelegate));
                 }
             }
-            Log4cplus.DEBUG_LogMessage("Leave SHHClientWrapper:Init");
+            Log4cplus.DEBUG_LogMessage("Leave SSHClientWrapper:Init");
             return bResult;
         }
 
-        public bool Connect(string a_szShhServerAddress, string a_szUserName, string a_szPassword)
+        public bool Connect(string a_szSSHServerAddress, string a_szUserName, string a_szPassword)
         {
-            Log4cplus.DEBUG_LogMessage("Enter SHHClientWrapper:Connect");
+            Log4cplus.DEBUG_LogMessage("Enter SSHClientWrapper:Connect");
             bool bResult = true;
-            IntPtr pShhServerAddress = IntPtr.Zero;
+            IntPtr pSSHServerAddress = IntPtr.Zero;
             IntPtr pUserName = IntPtr.Zero;
             IntPtr pPassword = IntPtr.Zero;
             IntPtr pErrorDescription = IntPtr.Zero;
@@ -105,12 +105,12 @@ namespace NetworkDiscovery.UnmanagedInterface
             {
                 l_StartTime = DateTime.Now;
 
-                if (m_SeesionID == 0)
+                if (m_SessionID == 0)
                 {
-                    pShhServerAddress = Marshal.StringToCoTaskMemAnsi(a_szShhServerAddress);
+                    pSSHServerAddress = Marshal.StringToCoTaskMemAnsi(a_szSSHServerAddress);
                     pUserName = Marshal.StringToCoTaskMemAnsi(a_szUserName);
                     pPassword = Marshal.StringToCoTaskMemAnsi(a_szPassword);
-                    if (m_pSSHCreateInstanceProc(pShhServerAddress, pUserName, pPassword, ref m_SeesionID, ref pErrorDescription) == 0)
+                    if (m_pSSHCreateInstanceProc(pSSHServerAddress, pUserName, pPassword, ref m_SessionID, ref pErrorDescription) == 0)
                     {
                         string szErrorDescription = Marshal.PtrToStringAnsi(pErrorDescription);
                         Log4cplus.ERROR_LogMessage(String.Format("Error: Failed to create SSH instance, {0}", szErrorDescription));
@@ -118,14 +118,14 @@ namespace NetworkDiscovery.UnmanagedInterface
                         pErrorDescription = IntPtr.Zero;
                         bResult = false;
                     }
-                    else if (m_pSSHConnectProc(m_SeesionID, ref pErrorDescription) == 0)
+                    else if (m_pSSHConnectProc(m_SessionID, ref pErrorDescription) == 0)
                     {
                         string szErrorDescription = Marshal.PtrToStringAnsi(pErrorDescription);
                         Log4cplus.ERROR_LogMessage(String.Format("Error: Failed to connect SSH, {0}", szErrorDescription));
                         m_pSSHFreeMemoryProc(pErrorDescription);
                         pErrorDescription = IntPtr.Zero;
                         // No session is connected, so a later Connect tries again.
-                        m_SeesionID = 0;
+                        m_SessionID = 0;
                         bResult = false;
                     }
                 }
@@ -133,9 +133,9 @@ namespace NetworkDiscovery.UnmanagedInterface
                 {
                     m_pSSHFreeMemoryProc(pErrorDescription);
                 }
-                if (pShhServerAddress != IntPtr.Zero)
+                if (pSSHServerAddress != IntPtr.Zero)
                 {
-                    Marshal.FreeCoTaskMem(pShhServerAddress);
+                    Marshal.FreeCoTaskMem(pSSHServerAddress);
                 }
                 if (pUserName != IntPtr.Zero)
                 {
@@ -154,19 +154,19 @@ namespace NetworkDiscovery.UnmanagedInterface
             finally 
             {
                 l_EndTime = DateTime.Now;
-                Log4cplus.INFO_LogMessage(String.Format("SHH total work time on {0}: {1} Milliseconds", a_szShhServerAddress, (l_EndTime - l_StartTime).TotalMilliseconds));
+                Log4cplus.INFO_LogMessage(String.Format("SHH total work time on {0}: {1} Milliseconds", a_szSSHServerAddress, (l_EndTime - l_StartTime).TotalMilliseconds));
             }
-            Log4cplus.DEBUG_LogMessage("Leave SHHClientWrapper:Connect");
+            Log4cplus.DEBUG_LogMessage("Leave SSHClientWrapper:Connect");
             return bResult;
         }
 
         public bool Disconnect()
         {
-            Log4cplus.DEBUG_LogMessage("Enter SHHClientWrapper:Disconnect");
+            Log4cplus.DEBUG_LogMessage("Enter SSHClientWrapper:Disconnect");
             bool bResult = true;
             IntPtr pErrorDescription = IntPtr.Zero;
 
-            if (m_pSSHDisconnectProc(m_SeesionID, ref pErrorDescription) == 0)
+            if (m_pSSHDisconnectProc(m_SessionID, ref pErrorDescription) == 0)
             {
                 String szErrorDescription = Marshal.PtrToStringAnsi(pErrorDescription);
                 m_pSSHFreeMemoryProc(pErrorDescription);
@@ -174,17 +174,17 @@ namespace NetworkDiscovery.UnmanagedInterface
             }
             else
             {
-                m_SeesionID = 0;
-                FreeLibrary(m_hHHApiModule);
-                m_hHHApiModule = IntPtr.Zero;
+                m_SessionID = 0;
+                FreeLibrary(m_hSSHApiModule);
+                m_hSSHApiModule = IntPtr.Zero;
             }
-            Log4cplus.DEBUG_LogMessage("Leave SHHClientWrapper:Disconnect");
+            Log4cplus.DEBUG_LogMessage("Leave SSHClientWrapper:Disconnect");
             return bResult;
         }
 
         public bool SendFile(string a_szSourceFilePath, string a_szDestinationFilePath)
         {
-            Log4cplus.DEBUG_LogMessage("Enter SHHClientWrapper:SendFile");
+            Log4cplus.DEBUG_LogMessage("Enter SSHClientWrapper:SendFile");
             bool bResult = true;
             IntPtr pSourceFilePath = IntPtr.Zero;
             IntPtr pDestinationFilePath = IntPtr.Zero;
@@ -192,7 +192,7 @@ namespace NetworkDiscovery.UnmanagedInterface
 
             pSourceFilePath = Marshal.StringToCoTaskMemAnsi(a_szSourceFilePath);
             pDestinationFilePath = Marshal.StringToCoTaskMemAnsi(a_szDestinationFilePath);
-            if (m_pSSHSendFileProc(m_SeesionID, pSourceFilePath, pDestinationFilePath, ref pErrorDescription) == 0)
+            if (m_pSSHSendFileProc(m_SessionID, pSourceFilePath, pDestinationFilePath, ref pErrorDescription) == 0)
             {
                 string szErrorDescription = Marshal.PtrToStringAnsi(pErrorDescription);
                 bResult = false;
@@ -209,20 +209,20 @@ namespace NetworkDiscovery.UnmanagedInterface
             {
                 Marshal.FreeCoTaskMem(pDestinationFilePath);
             }
-            Log4cplus.DEBUG_LogMessage("Leave SHHClientWrapper:SendFile");
+            Log4cplus.DEBUG_LogMessage("Leave SSHClientWrapper:SendFile");
             return bResult;
         }
 
         protected bool RunCommand(string a_szCommand, ref string a_szCommandResult)
         {
-            Log4cplus.DEBUG_LogMessage("Enter SHHClientWrapper:RunCommand");
+            Log4cplus.DEBUG_LogMessage("Enter SSHClientWrapper:RunCommand");
             bool bResult = true;
             IntPtr pCommandResult = IntPtr.Zero;
             IntPtr pCommand = IntPtr.Zero;
             IntPtr pErrorDescription = IntPtr.Zero;
 
             pCommand = Marshal.StringToCoTaskMemAnsi(a_szCommand);
-            if (m_pSSHExecuteCommandProc(m_SeesionID, pCommand, ref pCommandResult, ref pErrorDescription) == 0)
+            if (m_pSSHExecuteCommandProc(m_SessionID, pCommand, ref pCommandResult, ref pErrorDescription) == 0)
             {
                 string szErrorDescription = Marshal.PtrToStringAnsi(pErrorDescription);
                 bResult = false;
@@ -243,13 +243,13 @@ namespace NetworkDiscovery.UnmanagedInterface
             {
                 Marshal.FreeCoTaskMem(pCommand);
             }
-            Log4cplus.DEBUG_LogMessage("Leave SHHClientWrapper:RunCommand");
+            Log4cplus.DEBUG_LogMessage("Leave SSHClientWrapper:RunCommand");
             return bResult;
         }
 
         public bool ExecuteCommand(string a_szCommand, ref string a_szCommandResult)
         {
-            Log4cplus.DEBUG_LogMessage("Enter SHHClientWrapper:ExecuteCommand");
+            Log4cplus.DEBUG_LogMessage("Enter SSHClientWrapper:ExecuteCommand");
             bool bResult = true;
             string szRawCommandResult = null;
             string[] l_QueryCurrentDateAndTimeResult = null;
@@ -268,44 +268,44 @@ namespace NetworkDiscovery.UnmanagedInterface
                 }
                 a_szCommandResult = a_szCommandResult.Trim();
             }
-            Log4cplus.DEBUG_LogMessage("Leave SHHClientWrapper:ExecuteCommand");
+            Log4cplus.DEBUG_LogMessage("Leave SSHClientWrapper:ExecuteCommand");
             return bResult;
         }
 
-        protected string GetSHHApiLibraryPath()
+        protected string GetSSHApiLibraryPath()
         {
-            Log4cplus.DEBUG_LogMessage("Enter SHHClientWrapper:GetSHHApiLibraryPath");
-            string szSHHApiLibraryPath = null;
-            string szSHHApiLibraryPath1 = null;
+            Log4cplus.DEBUG_LogMessage("Enter SSHClientWrapper:GetSSHApiLibraryPath");
+            string szSSHApiLibraryPath = null;
+            string szDeployLibraryPath = null;
 
-            szSHHApiLibraryPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            szSHHApiLibraryPath1 = Path.Combine(szSHHApiLibraryPath, "..\\deploy\\FenbeRexSHHApi.dll");
-            if(File.Exists(szSHHApiLibraryPath1))
+            szSSHApiLibraryPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            szDeployLibraryPath = Path.Combine(szSSHApiLibraryPath, "..\\deploy\\FenbeRexSHHApi.dll");
+            if(File.Exists(szDeployLibraryPath))
             {
-                szSHHApiLibraryPath = szSHHApiLibraryPath1;
+                szSSHApiLibraryPath = szDeployLibraryPath;
             }
             else
             {
-                szSHHApiLibraryPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "FenbeRexSHHApi.dll");
+                szSSHApiLibraryPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "FenbeRexSHHApi.dll");
             }
-            Log4cplus.DEBUG_LogMessage("Leave SHHClientWrapper:GetSHHApiLibraryPath");
-            return szSHHApiLibraryPath;
+            Log4cplus.DEBUG_LogMessage("Leave SSHClientWrapper:GetSSHApiLibraryPath");
+            return szSSHApiLibraryPath;
         }
 
         public void Dispose()
         {
-            Log4cplus.DEBUG_LogMessage("Enter SHHClientWrapper:Dispose");
-            if (m_SeesionID != 0)
+            Log4cplus.DEBUG_LogMessage("Enter SSHClientWrapper:Dispose");
+            if (m_SessionID != 0)
             {
                 Disconnect();
             }
             // Loaded without a session, or kept by a failed Disconnect, the library is freed here.
-            if (m_hHHApiModule != IntPtr.Zero)
+            if (m_hSSHApiModule != IntPtr.Zero)
             {
-                FreeLibrary(m_hHHApiModule);
-                m_hHHApiModule = IntPtr.Zero;
+                FreeLibrary(m_hSSHApiModule);
+                m_hSSHApiModule = IntPtr.Zero;
             }
-            Log4cplus.DEBUG_LogMessage("Leave SHHClientWrapper:Dispose");
+            Log4cplus.DEBUG_LogMessage("Leave SSHClientWrapper:Dispose");
         }
     }
 }
