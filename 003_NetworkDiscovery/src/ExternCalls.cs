@@ -65,12 +65,12 @@ namespace NetworkDiscovery
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     internal struct SERVER_INFO_101
     {
-        public int sv102_platform_id;
-        public string sv102_name;
-        public int sv102_version_major;
-        public int sv102_version_minor;
-        public uint sv102_type;
-        public string sv102_comment;
+        public int sv101_platform_id;
+        public string sv101_name;
+        public int sv101_version_major;
+        public int sv101_version_minor;
+        public uint sv101_type;
+        public string sv101_comment;
     }
 
     /// <summary>

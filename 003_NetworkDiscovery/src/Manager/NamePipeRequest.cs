@@ -31,11 +31,11 @@ namespace NetworkDiscovery.Manager
 
         public delegate bool UpDateDomainListPipe(IntPtr a_hUpDatePipe, string a_szDiscoveryServiceName);
 
-        public delegate bool UnunregisterDomainListPipe(string a_szDiscoveryServiceName);
+        public delegate bool UnregisterDomainListPipe(string a_szDiscoveryServiceName);
 
         public event UpDateDomainListPipe OnUpDataDomainListPipeChange;
 
-        public event UnunregisterDomainListPipe OnUnunregisterDomainListPipe;
+        public event UnregisterDomainListPipe OnUnregisterDomainListPipe;
 
         protected FileStream m_oFileStream;
 
@@ -241,7 +241,7 @@ namespace NetworkDiscovery.Manager
                 }
                 else if (oXSDNdsRequest.command != null && oXSDNdsRequest.command.ToLower() == "unregister")
                 {
-                    OnUnunregisterDomainListPipe(oXSDNdsRequest.discoveryServiceName);
+                    OnUnregisterDomainListPipe(oXSDNdsRequest.discoveryServiceName);
 
                     Disconnect();
                     oGetDomainsResp = null;
@@ -377,9 +377,9 @@ namespace NetworkDiscovery.Manager
 
             byte[] CurrentIp = IPAddress.Parse(a_oXSDNdsRequest.GetHostsByIp.startIp).GetAddressBytes();
 
-            int StartIpMemeber5 = StartIpBuffer[3];
+            int StartIpMember4 = StartIpBuffer[3];
 
-            int EndIpMemeber5 = EndIpBuffer[3];
+            int EndIpMember4 = EndIpBuffer[3];
 
             IPAddress oCurrentIPAddress = null;
 
@@ -390,7 +390,7 @@ namespace NetworkDiscovery.Manager
 
             TimeSpan span = TimeSpan.Zero;
 
-            for (int i = StartIpMemeber5; i <= EndIpMemeber5; i++)
+            for (int i = StartIpMember4; i <= EndIpMember4; i++)
             {
                 if (!a_oIgnorIPAddress.ContainsKey(i))
                 {

@@ -100,7 +100,7 @@ namespace NetworkDiscovery.Manager
             m_oNamePipeRequest = new NamePipeRequest(m_oNetWorkMapping, a_oAppDomainPingManager);
             m_oNamePipeRequest.OnFinshWork += new NamePipeRequest.FinshWorkCallback(OnFinshWork);
             m_oNamePipeRequest.OnUpDataDomainListPipeChange += new NamePipeRequest.UpDateDomainListPipe(OnUpDataDomainListPipeChange);
-            m_oNamePipeRequest.OnUnunregisterDomainListPipe += new NamePipeRequest.UnunregisterDomainListPipe(OnUnunregisterDomainListPipe);
+            m_oNamePipeRequest.OnUnregisterDomainListPipe += new NamePipeRequest.UnregisterDomainListPipe(OnUnregisterDomainListPipe);
             m_oUpDataDomainsPipeDictionary = new Dictionary<string, IntPtr>();
             // Created here but started only when the first update pipe registers, since a Thread
             // can be started only once.
@@ -132,14 +132,14 @@ namespace NetworkDiscovery.Manager
         /// On Connect-Upadate Pipe Removed
         /// </summary>
         /// <param name="a_szDiscoveryServiceName"></param>
-        private bool OnUnunregisterDomainListPipe(String a_szDiscoveryServiceName)
+        private bool OnUnregisterDomainListPipe(String a_szDiscoveryServiceName)
         {
             // Returns true only when a handle was closed. Stopping is recorded in a flag and run
             // after the lock is released, so OnFinshWork is not called while holding the
             // dictionary.
             bool l_bRV = false;
             bool l_bStopWork = false;
-            Log4cplus.DEBUG_LogMessage("Enter NamePipeServer::OnUnunregisterDomainListPipe");
+            Log4cplus.DEBUG_LogMessage("Enter NamePipeServer::OnUnregisterDomainListPipe");
             lock (m_oUpDataDomainsPipeDictionary)
             {
                 // This name, compared in lower case, drops every registered pipe and stops the
@@ -177,7 +177,7 @@ namespace NetworkDiscovery.Manager
             {
                 OnFinshWork();
             }
-            Log4cplus.DEBUG_LogMessage("Exit NamePipeServer::OnUnunregisterDomainListPipe");
+            Log4cplus.DEBUG_LogMessage("Exit NamePipeServer::OnUnregisterDomainListPipe");
             return l_bRV;
         }
         /// <summary>
@@ -378,7 +378,7 @@ namespace NetworkDiscovery.Manager
                         // Runs on the thread that already holds the dictionary lock, which is
                         // reentrant, and only after the enumeration has ended, so removing the
                         // entry here is allowed.
-                        OnUnunregisterDomainListPipe(l_szServiceName);
+                        OnUnregisterDomainListPipe(l_szServiceName);
                     }
                 }
                 // The wait is outside the lock, so broadcasts and registrations go on meanwhile.

@@ -19,7 +19,7 @@ namespace NetworkDiscovery.DiscoveryEngine.ActiveDirectory
     {
         protected Thread m_oWoringThread = null;
         protected AutoResetEvent m_oAtiveDirectoryThreadEvent = null;
-        protected ManualResetEvent m_oAutoResetEvent = null;
+        protected ManualResetEvent m_oStopEvent = null;
         protected NetWorkMapping m_oNetWorkMapping = null;
         protected AppDomainPingManager m_oAppDomainPingManager = null;
         protected string m_szAppDomainKey = null;
@@ -31,7 +31,7 @@ namespace NetworkDiscovery.DiscoveryEngine.ActiveDirectory
         {
             Log4cplus.DEBUG_LogMessage("Enter ActiveDirectoryEngine::Constructor");
             this.m_iSpanSleepTime = ReadTimeOutVaueFromConfig("ACTIVE_DIRECTORY_SPAN_TIME", 300000);
-            this.m_oAutoResetEvent = new ManualResetEvent(false);
+            this.m_oStopEvent = new ManualResetEvent(false);
             this.m_oNetWorkMapping = a_oNetWorkMapping;
             this.m_OffLineList = new Dictionary<string, List<string>>();
             this.m_bActiveDirectoryDeadIPRecheck = ReadTimeOutVaueFromConfig("ACTIVE_DIRECTORY_DEADIP_RECHECK", 0);
@@ -69,7 +69,7 @@ namespace NetworkDiscovery.DiscoveryEngine.ActiveDirectory
                 Log4cplus.INFO_LogMessage(string.Format("{0} finsh Work :Memorey Use {1}", GetType().Name, System.Diagnostics.Process.GetCurrentProcess().PrivateMemorySize64));
                 if (m_bIsRuning == true)
                 {
-                    m_oAutoResetEvent.WaitOne(this.m_iSpanSleepTime);
+                    m_oStopEvent.WaitOne(this.m_iSpanSleepTime);
                 }
             } while (m_bIsRuning == true);
             Log4cplus.DEBUG_LogMessage("Exit ActiveDirectoryEngine::RunActiveDirectoryEngine");
@@ -127,7 +127,7 @@ namespace NetworkDiscovery.DiscoveryEngine.ActiveDirectory
                     {
                         SERVER_INFO_101 info_101 = (SERVER_INFO_101)Marshal.PtrToStructure(bufptr, typeof(SERVER_INFO_101));
                         ExternCalls.NetApiBufferFree(bufptr);
-                        oComputer.OSType = (PlatformId)(int)info_101.sv102_platform_id;
+                        oComputer.OSType = (PlatformId)(int)info_101.sv101_platform_id;
                     }
                     m_oNetWorkMapping.Enqueue(oComputer, GetType().Name);
                 }
@@ -139,11 +139,11 @@ namespace NetworkDiscovery.DiscoveryEngine.ActiveDirectory
         {
             Log4cplus.DEBUG_LogMessage("Enter ActiveDirectoryEngine::InvokeActiveDirectoryThread");
             Thread objWorkingThread = new Thread(new ParameterizedThreadStart(InvokeActiveDirectory));
-            AutoResetEvent m_oAutoResetEvnet = new AutoResetEvent(false);
-            object[] Args = new object[4] { a_oXSDNdsRequest, a_oComputerNameList, a_oIgnorDictionaryList, m_oAutoResetEvnet };
+            AutoResetEvent oFinishEvent = new AutoResetEvent(false);
+            object[] Args = new object[4] { a_oXSDNdsRequest, a_oComputerNameList, a_oIgnorDictionaryList, oFinishEvent };
             int iResult = 0;
             objWorkingThread.Start(Args);
-            WaitHandle[] oWaitHandle = new WaitHandle[2] { m_oAutoResetEvnet, m_oAutoResetEvent };
+            WaitHandle[] oWaitHandle = new WaitHandle[2] { oFinishEvent, m_oStopEvent };
             iResult = WaitHandle.WaitAny(oWaitHandle, m_iActiveDirectoryThreadTimeout);
             switch (iResult)
             {
@@ -169,7 +169,7 @@ namespace NetworkDiscovery.DiscoveryEngine.ActiveDirectory
             getNds oXSDNdsRequest = (getNds)Args[0];
             List<ComputerInfo> oComputerNameList = (List<ComputerInfo>)Args[1];
             Dictionary<string, string> oIgnorDictionaryList = (Dictionary<string, string>)Args[2];
-            AutoResetEvent m_oAutoResetEvent = (AutoResetEvent)Args[3];
+            AutoResetEvent oFinishEvent = (AutoResetEvent)Args[3];
             string szDomain = null;
             string szUserName = null;
             string szPassword = null;
@@ -206,7 +206,7 @@ namespace NetworkDiscovery.DiscoveryEngine.ActiveDirectory
                         oOffLineComputersInDomain, szDomain);
                 }
             }
-            m_oAutoResetEvent.Set();
+            oFinishEvent.Set();
             Log4cplus.DEBUG_LogMessage("Exit ActiveDirectoryEngine::InvokeActiveDirectory");
         }
 
@@ -244,7 +244,7 @@ namespace NetworkDiscovery.DiscoveryEngine.ActiveDirectory
             DirectorySearcher oSearcher = null;
             SearchResultCollection oAllComputers = null;
             string[] arrNames = null;
-            int iSlashIndex = 0;
+            int iEqualsIndex = 0;
             string szChildName = null;
             string szPlatformId = string.Empty;
             ResultPropertyValueCollection oOsPropery = null;
@@ -277,10 +277,10 @@ namespace NetworkDiscovery.DiscoveryEngine.ActiveDirectory
                     arrNames = oComputerResult.Path.Split(delimiterChars);
 
                     // Look for child name after the ( = ) character.
-                    iSlashIndex = arrNames[0].LastIndexOf('=');
-                    if (iSlashIndex != -1)
+                    iEqualsIndex = arrNames[0].LastIndexOf('=');
+                    if (iEqualsIndex != -1)
                     {
-                        szChildName = arrNames[0].Substring(iSlashIndex + 1);
+                        szChildName = arrNames[0].Substring(iEqualsIndex + 1);
                         // Look for Platform Version
                         // OperatingSystem property
                         try
@@ -331,22 +331,22 @@ namespace NetworkDiscovery.DiscoveryEngine.ActiveDirectory
         protected string BuildLDAPPath(string a_szDomain)
         {
             Log4cplus.DEBUG_LogMessage("Enter ActiveDirectoryEngine::BuildLDAPPath");
-            IntPtr pDummy = IntPtr.Zero;
+            IntPtr pBuffer = IntPtr.Zero;
             uint pdwEntriesRead = 0;
             uint pdwTotalEntries = 0;
             uint pdwResumeHandle = 0;
-            const uint resumeHandle = 8;
+            const uint sv101_type = 8;
 
             SERVER_INFO_101 oDomainFound;
             string szGetLDAPPath = null;
 
-            ExternCalls.NetServerEnum(null, 101, out pDummy, UInt32.MaxValue,
-                out pdwEntriesRead, out pdwTotalEntries, resumeHandle, a_szDomain, new IntPtr(0));
-            if (pDummy != IntPtr.Zero && pdwTotalEntries > 0)
+            ExternCalls.NetServerEnum(null, 101, out pBuffer, UInt32.MaxValue,
+                out pdwEntriesRead, out pdwTotalEntries, sv101_type, a_szDomain, new IntPtr(0));
+            if (pBuffer != IntPtr.Zero && pdwTotalEntries > 0)
             {
-                oDomainFound = (SERVER_INFO_101)Marshal.PtrToStructure(pDummy, typeof(SERVER_INFO_101));
-                ExternCalls.NetApiBufferFree(pDummy);
-                szGetLDAPPath = string.Format("LDAP://{0}", oDomainFound.sv102_name);
+                oDomainFound = (SERVER_INFO_101)Marshal.PtrToStructure(pBuffer, typeof(SERVER_INFO_101));
+                ExternCalls.NetApiBufferFree(pBuffer);
+                szGetLDAPPath = string.Format("LDAP://{0}", oDomainFound.sv101_name);
             }
             else
             {
@@ -488,7 +488,7 @@ namespace NetworkDiscovery.DiscoveryEngine.ActiveDirectory
             Log4cplus.DEBUG_LogMessage("Enter ActiveDirectoryEngine::Start");
             m_bIsRuning = true;
             // The stop signal of an earlier stop is cleared, so the waits wait again.
-            m_oAutoResetEvent.Reset();
+            m_oStopEvent.Reset();
             m_oWoringThread = new Thread(RunActiveDirectoryEngine);
             if(this.m_bActiveDirectoryDeadIPRecheck !=0)
             {
@@ -501,7 +501,7 @@ namespace NetworkDiscovery.DiscoveryEngine.ActiveDirectory
         {
             Log4cplus.DEBUG_LogMessage("Enter ActiveDirectoryEngine::Stop");
             m_bIsRuning = false;
-            m_oAutoResetEvent.Set();
+            m_oStopEvent.Set();
             if (m_szAppDomainKey != null)
             {
                 m_oAppDomainPingManager.UnLoadAppDomain(m_szAppDomainKey);
@@ -516,7 +516,7 @@ namespace NetworkDiscovery.DiscoveryEngine.ActiveDirectory
         public override void PreparationToStop()
         {
             base.PreparationToStop();
-            m_oAutoResetEvent.Set();
+            m_oStopEvent.Set();
         }
 
     }

@@ -137,9 +137,9 @@ namespace NetworkDiscovery.DiscoveryEngine.NetServerEnum
                         // Both key and value are the domain name, so duplicates are ignored.
                         lock (m_DomainList)
                         {
-                            if (false == m_DomainList.ContainsKey(arrServerInfo[i].sv102_name))
+                            if (false == m_DomainList.ContainsKey(arrServerInfo[i].sv101_name))
                             {
-                                m_DomainList.Add(arrServerInfo[i].sv102_name, arrServerInfo[i].sv102_name);
+                                m_DomainList.Add(arrServerInfo[i].sv101_name, arrServerInfo[i].sv101_name);
                             }
                         }
                         if (false == m_bIsRuning)
@@ -182,8 +182,8 @@ namespace NetworkDiscovery.DiscoveryEngine.NetServerEnum
                     Log4cplus.INFO_LogMessage(string.Format("Found {0} Computers For Domain {1}", arrServerInfo.Length, a_szDomainName));
                     for (int i = 0; i < arrServerInfo.Length; i++)
                     {
-                        SmartList.ComputerInfo oTempComputerInfo =  new SmartList.ComputerInfo(arrServerInfo[i].sv102_name, a_szDomainName, m_iPingTimeOut,m_iDNSTimeOut);
-                        oTempComputerInfo.OSType = (PlatformId)arrServerInfo[i].sv102_platform_id;
+                        SmartList.ComputerInfo oTempComputerInfo =  new SmartList.ComputerInfo(arrServerInfo[i].sv101_name, a_szDomainName, m_iPingTimeOut,m_iDNSTimeOut);
+                        oTempComputerInfo.OSType = (PlatformId)arrServerInfo[i].sv101_platform_id;
                         // A stop before the last item means no save flag is sent in this pass.
                         if (true == a_bIsLast && i == arrServerInfo.Length - 1)
                         {
