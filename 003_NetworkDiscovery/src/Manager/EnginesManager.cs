@@ -83,12 +83,12 @@ namespace NetworkDiscovery.Manager
             NetworkDiscovery.UnmanagedInterface.Log4cplus.DEBUG_LogMessage("Exit EnginesManager::Constructor");
         }
 
-        void InvokeActiveDirectory(getNds a_oXSDNdsRequest, List<ComputerInfo> l_oComputerNameList, Dictionary<string, string> a_oIgnorDictionaryList)
+        void InvokeActiveDirectory(getNds a_oXSDNdsRequest, List<ComputerInfo> a_oComputerNameList, Dictionary<string, string> a_oIgnorDictionaryList)
         {
             NetworkDiscovery.UnmanagedInterface.Log4cplus.DEBUG_LogMessage("Enter EnginesManager::InvokeActiveDirectory");
             if (m_oActiveDirectoryEngine != null)
             {
-                m_oActiveDirectoryEngine.InvokeActiveDirectoryThread(a_oXSDNdsRequest, l_oComputerNameList, a_oIgnorDictionaryList);
+                m_oActiveDirectoryEngine.InvokeActiveDirectoryThread(a_oXSDNdsRequest, a_oComputerNameList, a_oIgnorDictionaryList);
             }
             NetworkDiscovery.UnmanagedInterface.Log4cplus.DEBUG_LogMessage("Exit EnginesManager::InvokeActiveDirectory");
         }

@@ -432,15 +432,15 @@ namespace NetworkDiscovery.Manager
 
             ComputerInfo[] oOnlineComputers = null;
 
-            VerifyOnLineListManager m_VerifyOnLineListManager = new VerifyOnLineListManager(m_oNetWorkMapping.PingTimeOut, m_oAppDomainPingManager);
+            VerifyOnLineListManager oVerifyOnLineListManager = new VerifyOnLineListManager(m_oNetWorkMapping.PingTimeOut, m_oAppDomainPingManager);
 
             // Each pass checks the hosts still left: VerifyOnLine takes every host that answers out
             // of the list, so no host is added twice.
             for (int j = 0; j < m_IPRangeTestsCount; j++)
             {
-                m_VerifyOnLineListManager.VerifyOnLine(a_oNeedToChakeOnLineList, false, false);
+                oVerifyOnLineListManager.VerifyOnLine(a_oNeedToChakeOnLineList, false, false);
 
-                oOnlineComputers = m_VerifyOnLineListManager.OnlineComputersList;
+                oOnlineComputers = oVerifyOnLineListManager.OnlineComputersList;
 
                 foreach (ComputerInfo oComputerInfo in oOnlineComputers)
                 {
@@ -466,7 +466,7 @@ namespace NetworkDiscovery.Manager
 
             ComputerInfo[] oOnlineComputers = null;
 
-            VerifyOnLineListManager m_VerifyOnLineListManager = new VerifyOnLineListManager(m_oNetWorkMapping.PingTimeOut, m_oAppDomainPingManager);
+            VerifyOnLineListManager oVerifyOnLineListManager = new VerifyOnLineListManager(m_oNetWorkMapping.PingTimeOut, m_oAppDomainPingManager);
 
             try
             {
@@ -500,9 +500,9 @@ namespace NetworkDiscovery.Manager
                         break;
                     }
 
-                    m_VerifyOnLineListManager.VerifyOnLine(oNeedToChakeOnLineList, false, false);
+                    oVerifyOnLineListManager.VerifyOnLine(oNeedToChakeOnLineList, false, false);
 
-                    oOnlineComputers = m_VerifyOnLineListManager.OnlineComputersList;
+                    oOnlineComputers = oVerifyOnLineListManager.OnlineComputersList;
 
                     foreach (ComputerInfo oComputerInfo in oOnlineComputers)
                     {
@@ -512,7 +512,7 @@ namespace NetworkDiscovery.Manager
 
 				// VerifyOnLine takes every host that answers out of the list to check, so a later
 				// pass adds no host twice.
-				oGetNdsResp = m_VerifyOnLineListManager.BuildDNSList(oLastActiveTime);
+				oGetNdsResp = oVerifyOnLineListManager.BuildDNSList(oLastActiveTime);
             }
             catch (Exception oEx)
             {

@@ -35,7 +35,7 @@ namespace NetworkDiscovery.SmartList
 		/// once it completes.
 		/// </summary>
 		private List<IAsyncResult> m_oDNSQuery = null;
-		private DateTime l_oStartDNSOverloadTime;
+		private DateTime m_oStartDNSOverloadTime;
 		bool m_bIsDNSOverload;
 		#endregion
 		#region Constructors
@@ -44,7 +44,7 @@ namespace NetworkDiscovery.SmartList
 			m_oHostEntryDelegate = new GetHostEntryHandler(Dns.GetHostEntry);
 			m_oDNSQuery = new List<IAsyncResult>();
 			m_bIsDNSOverload = false;
-			l_oStartDNSOverloadTime = DateTime.MinValue;
+			m_oStartDNSOverloadTime = DateTime.MinValue;
 		}
 		#endregion
 
@@ -103,16 +103,16 @@ namespace NetworkDiscovery.SmartList
 				{
 					Log4cplus.INFO_LogMessage("DNS Is in Overload mode");
 					m_bIsDNSOverload = true;
-					l_oStartDNSOverloadTime = DateTime.Now;
+					m_oStartDNSOverloadTime = DateTime.Now;
 					l_oHostEntry = InvokQueryDNS(a_IPOrDNSName, a_iDNSTimeOut);
 				}
 				else
 				{
 					DateTime t_Now = DateTime.Now;
-					TimeSpan t_IntervalTime = t_Now - l_oStartDNSOverloadTime;
+					TimeSpan t_IntervalTime = t_Now - m_oStartDNSOverloadTime;
 					if (t_IntervalTime.TotalHours >= MAX_TIME_INTERVAL_BETWEEN_QUERY_IN_OVERLOAD_MODE)
 					{
-						l_oStartDNSOverloadTime = t_Now;
+						m_oStartDNSOverloadTime = t_Now;
 						l_oHostEntry = InvokQueryDNS(a_IPOrDNSName, a_iDNSTimeOut);
 					}
 				}

@@ -27,7 +27,7 @@ namespace NetworkDiscovery.SmartList
 		public event DomainListChangeDelegate OnDomainListChange;
 
 		/// <summary>Define delegate to handle Active Directory from c#</summary>
-		public delegate void InvokeActiveDirectory(getNds a_oXSDNdsRequest, List<ComputerInfo> l_oComputerNameList, Dictionary<string, string> a_oIgnorDictionaryList);
+		public delegate void InvokeActiveDirectory(getNds a_oXSDNdsRequest, List<ComputerInfo> a_oComputerNameList, Dictionary<string, string> a_oIgnorDictionaryList);
 		/// <summary>Define a event to handle active directory feath if it's need</summary>
 		public event InvokeActiveDirectory OnInvokeActiveDirectory;
 

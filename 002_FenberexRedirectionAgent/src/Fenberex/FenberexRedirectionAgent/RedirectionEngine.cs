@@ -192,12 +192,12 @@ namespace Fenberex.FenberexRedirectionAgent
         /// Steps run in order and stop at the first failure. RollBack then runs for every failure,
         /// including ones before the agent was touched.
         /// </summary>
-        public bool DoRedirection(string l_szInputSchema)
+        public bool DoRedirection(string a_szInputSchema)
         {
             SimpleLoger.WriteToLog("Start Redirection");
             bool bRetStatus = true;
             //First init the engine
-            if (!Init(l_szInputSchema))
+            if (!Init(a_szInputSchema))
             {
                 SimpleLoger.WriteToLog("Failed Init Redirection Engine");
                 bRetStatus = false;

@@ -235,13 +235,13 @@ namespace NetworkDiscovery.DiscoveryEngine.ARPEngine
 		/// Retries once a minute until the ping manager grants the request or the engine stops, so
 		/// after a stop it can return without access.
 		/// </summary>
-		protected void GetArpAccess(bool m_bMode)
+		protected void GetArpAccess(bool a_bMode)
 		{
 			Log4cplus.DEBUG_LogMessage("Enter ARPEngine::GetArpAccess");
 			bool l_bIsGetAccess = false;
 			do
 			{
-				l_bIsGetAccess = m_oAppDomainPingManager.ARPAcessControl(m_bMode);
+				l_bIsGetAccess = m_oAppDomainPingManager.ARPAcessControl(a_bMode);
 				if(l_bIsGetAccess == false)
 				{
 					m_oEvent.WaitOne(1000 * 60);

@@ -254,7 +254,7 @@ namespace NetworkDiscovery.DiscoveryEngine.IPRange
 			Log4cplus.DEBUG_LogMessage( "Exit AppDomainPing::FastPing");
 		}
 
-		public void FastPing ( List<string> a_oComputeToCheck, ref Dictionary<IPAddress, string> a_OnLineList, Int32 a_iTimeOut, ref bool m_bIsRuning )
+		public void FastPing ( List<string> a_oComputeToCheck, ref Dictionary<IPAddress, string> a_OnLineList, Int32 a_iTimeOut, ref bool a_bIsRuning )
 		{
 			// The caller's dictionary is rebuilt from DNS results; names that fail to resolve are
 			// skipped.
@@ -263,7 +263,7 @@ namespace NetworkDiscovery.DiscoveryEngine.IPRange
 			{
 				try
 				{
-					if ( ! m_bIsRuning )
+					if ( ! a_bIsRuning )
 					{
 						break;
 					}
@@ -285,7 +285,7 @@ namespace NetworkDiscovery.DiscoveryEngine.IPRange
 				}
 			}
 			
-			if ( m_bIsRuning)
+			if ( a_bIsRuning)
 			{
 				// Return mode leaves only the addresses that answered.
 				FastPing ( ref a_OnLineList, a_iTimeOut, true);

@@ -86,22 +86,22 @@ namespace NetworkDiscovery.DiscoveryEngine.NetServerEnum
         {
             Log4cplus.DEBUG_LogMessage("Enter NetServerEnumEngine::ExtractStructArray");
             SERVER_INFO_101 tTempStruct = new SERVER_INFO_101();
-            SERVER_INFO_101 [] a_oSERVER_INFO_ArrayList = null;
+            SERVER_INFO_101 [] oServerInfoArray = null;
 
             Int64 iIncrement = Marshal.SizeOf(tTempStruct);
             IntPtr _Addr = a_pBuffer;
-            a_oSERVER_INFO_ArrayList = new SERVER_INFO_101[a_uiNmberOfItems];
+            oServerInfoArray = new SERVER_INFO_101[a_uiNmberOfItems];
 
             for (uint i = 0; i < a_uiNmberOfItems; i++)
             {
-                a_oSERVER_INFO_ArrayList[i] = (SERVER_INFO_101)Marshal.PtrToStructure(_Addr, typeof(SERVER_INFO_101));
+                oServerInfoArray[i] = (SERVER_INFO_101)Marshal.PtrToStructure(_Addr, typeof(SERVER_INFO_101));
                 // Steps by the managed size of the struct, which must match the unmanaged element
                 // size.
                 _Addr = new IntPtr(_Addr.ToInt64() + iIncrement);
             }
             Log4cplus.DEBUG_LogMessage("Exit NetServerEnumEngine::ExtractStructArray");
 
-            return a_oSERVER_INFO_ArrayList;
+            return oServerInfoArray;
 
         }
         protected bool GetDomains()

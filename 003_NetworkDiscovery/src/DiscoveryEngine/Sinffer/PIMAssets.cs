@@ -26,14 +26,14 @@ namespace NetworkDiscovery.DiscoveryEngine.Sinffer
             set
             {
                 // GetBytes gives the int's bytes in machine order, so on little-endian hardware
-                // a_Temp[0] is the least significant bit of the value.
-                BitArray a_Temp = new BitArray(System.BitConverter.GetBytes(value));
+                // oTemp[0] is the least significant bit of the value.
+                BitArray oTemp = new BitArray(System.BitConverter.GetBytes(value));
                 int iTotal = 0;
                 // Only the low 4 bits of the value are kept; higher bits are silently dropped,
                 // e.g. Type 0x15 is stored as 5.
                 for (int i = 0; i < 4; i++)
                 {
-                    m_PimHeade[i] = a_Temp[i];
+                    m_PimHeade[i] = oTemp[i];
                     iTotal++;
                 }
             }
@@ -43,13 +43,13 @@ namespace NetworkDiscovery.DiscoveryEngine.Sinffer
         {
             set
             {
-                BitArray a_Temp = new BitArray(System.BitConverter.GetBytes(value));
+                BitArray oTemp = new BitArray(System.BitConverter.GetBytes(value));
                 // Version starts at bit 4, the high nibble of byte 0, so a header with Type 0 and
                 // Version 2 yields 0x20 in byte 0.
                 int iTotal = 4;
                 for (int i = 0; i < 4; i++)
                 {
-                    m_PimHeade[iTotal] = a_Temp[i];
+                    m_PimHeade[iTotal] = oTemp[i];
                     iTotal++;
                 }
             }
@@ -59,12 +59,12 @@ namespace NetworkDiscovery.DiscoveryEngine.Sinffer
         {
             set
             {
-                BitArray a_Temp = new BitArray(System.BitConverter.GetBytes(value));
+                BitArray oTemp = new BitArray(System.BitConverter.GetBytes(value));
                 int iTotal = 8;
                 // Only the low 8 bits of the value are written, filling byte 1 of the header.
                 for (int i = 0; i < 8; i++)
                 {
-                    m_PimHeade[iTotal] = a_Temp[i];
+                    m_PimHeade[iTotal] = oTemp[i];
                     iTotal++;
                 }
             }
@@ -74,13 +74,13 @@ namespace NetworkDiscovery.DiscoveryEngine.Sinffer
         {
             set
             {
-                BitArray a_Temp = new BitArray(System.BitConverter.GetBytes(value));
+                BitArray oTemp = new BitArray(System.BitConverter.GetBytes(value));
                 // The low 16 bits go into bytes 2 and 3 in the int's own byte order, not swapped
                 // to network order.
                 int iTotal = 16;
                 for (int i = 0; i < 16; i++)
                 {
-                    m_PimHeade[iTotal] = a_Temp[i];
+                    m_PimHeade[iTotal] = oTemp[i];
                     iTotal++;
                 }
             }
@@ -88,11 +88,11 @@ namespace NetworkDiscovery.DiscoveryEngine.Sinffer
 
         public byte[] GetBuffer()
         {
-            byte[] a_bytsArray = new byte[4];
+            byte[] bytsArray = new byte[4];
             // BitArray.CopyTo packs 8 bits per byte, lowest index into the lowest bit, so the 32
             // bits map exactly onto 4 bytes.
-            m_PimHeade.CopyTo(a_bytsArray, 0);
-            return a_bytsArray;
+            m_PimHeade.CopyTo(bytsArray, 0);
+            return bytsArray;
         }
     }
 
@@ -113,13 +113,13 @@ namespace NetworkDiscovery.DiscoveryEngine.Sinffer
         {
             set
             {
-                BitArray a_Temp = new BitArray(System.BitConverter.GetBytes(value));
+                BitArray oTemp = new BitArray(System.BitConverter.GetBytes(value));
                 int iTotal = 0;
                 // Each 16-bit field is copied in the int's own byte order; with Type 1 on
                 // little-endian hardware bytes 0 and 1 come out as 01 00.
                 for (int i = 0; i < 16; i++)
                 {
-                    m_PimHeade[iTotal] = a_Temp[i];
+                    m_PimHeade[iTotal] = oTemp[i];
                     iTotal++;
                 }
             }
@@ -129,11 +129,11 @@ namespace NetworkDiscovery.DiscoveryEngine.Sinffer
         {
             set
             {
-                BitArray a_Temp = new BitArray(System.BitConverter.GetBytes(value));
+                BitArray oTemp = new BitArray(System.BitConverter.GetBytes(value));
                 int iTotal = 16;
                 for (int i = 0; i < 16; i++)
                 {
-                    m_PimHeade[iTotal] = a_Temp[i];
+                    m_PimHeade[iTotal] = oTemp[i];
                     iTotal++;
                 }
             }
@@ -143,12 +143,12 @@ namespace NetworkDiscovery.DiscoveryEngine.Sinffer
         {
             set
             {
-                BitArray a_Temp = new BitArray(System.BitConverter.GetBytes(value));
+                BitArray oTemp = new BitArray(System.BitConverter.GetBytes(value));
                 int iTotal = 32;
                 // Only 16 bits of Value are written, filling bytes 4 and 5.
                 for (int i = 0; i < 16; i++)
                 {
-                    m_PimHeade[iTotal] = a_Temp[i];
+                    m_PimHeade[iTotal] = oTemp[i];
                     iTotal++;
                 }
             }
@@ -156,9 +156,9 @@ namespace NetworkDiscovery.DiscoveryEngine.Sinffer
 
         public byte[] GetBuffer()
         {
-            byte[] a_bytsArray = new byte[6];
-            m_PimHeade.CopyTo(a_bytsArray, 0);
-            return a_bytsArray;
+            byte[] bytsArray = new byte[6];
+            m_PimHeade.CopyTo(bytsArray, 0);
+            return bytsArray;
         }
     }
 
@@ -178,11 +178,11 @@ namespace NetworkDiscovery.DiscoveryEngine.Sinffer
         {
             set
             {
-                BitArray a_Temp = new BitArray(System.BitConverter.GetBytes(value));
+                BitArray oTemp = new BitArray(System.BitConverter.GetBytes(value));
                 int iTotal = 0;
                 for (int i = 0; i < 16; i++)
                 {
-                    m_PimHeade[iTotal] = a_Temp[i];
+                    m_PimHeade[iTotal] = oTemp[i];
                     iTotal++;
                 }
             }
@@ -192,11 +192,11 @@ namespace NetworkDiscovery.DiscoveryEngine.Sinffer
         {
             set
             {
-                BitArray a_Temp = new BitArray(System.BitConverter.GetBytes(value));
+                BitArray oTemp = new BitArray(System.BitConverter.GetBytes(value));
                 int iTotal = 16;
                 for (int i = 0; i < 16; i++)
                 {
-                    m_PimHeade[iTotal] = a_Temp[i];
+                    m_PimHeade[iTotal] = oTemp[i];
                     iTotal++;
                 }
             }
@@ -206,13 +206,13 @@ namespace NetworkDiscovery.DiscoveryEngine.Sinffer
         {
             set
             {
-                BitArray a_Temp = new BitArray(System.BitConverter.GetBytes(value));
+                BitArray oTemp = new BitArray(System.BitConverter.GetBytes(value));
                 int iTotal = 32;
                 // All 32 bits of the int are copied, so the whole value is kept, again in machine
                 // byte order.
                 for (int i = 0; i < 32; i++)
                 {
-                    m_PimHeade[iTotal] = a_Temp[i];
+                    m_PimHeade[iTotal] = oTemp[i];
                     iTotal++;
                 }
             }
@@ -220,9 +220,9 @@ namespace NetworkDiscovery.DiscoveryEngine.Sinffer
 
         public byte[] GetBuffer()
         {
-            byte[] a_bytsArray = new byte[8];
-            m_PimHeade.CopyTo(a_bytsArray, 0);
-            return a_bytsArray;
+            byte[] bytsArray = new byte[8];
+            m_PimHeade.CopyTo(bytsArray, 0);
+            return bytsArray;
         }
     }
 
