@@ -104,9 +104,9 @@ namespace Sort
 
         static void Main(string[] args)
         {
-            string[] file;string[] f1;
-            bool s = true;
-            file = new string[1];int h = 0;
+            string[] file;string[] kept;
+            bool found = true;
+            file = new string[1];int count = 0;
             try
             {
                 // A missing argument also lands here and prints the same message.
@@ -114,37 +114,37 @@ namespace Sort
             }
             catch (Exception)
             {
-                s = false;
+                found = false;
                 Console.WriteLine("File Not Found");
             }
-            if (s)
+            if (found)
             {
                 
                 // Blank lines are sorted too (their key is empty, so they gather at the start) and
                 // are only dropped afterwards.
                 file = Quicksort(file, 0, file.Length - 1);
-                f1 = new string[file.Length];
+                kept = new string[file.Length];
                 for(int i = 0; i < file.Length; i++)
                 {
                     if (file[i].Trim() != "")
                     {
-                        f1[h] = file[i];
-                        h++;
+                        kept[count] = file[i];
+                        count++;
                     }
                     
                 }
-                // Shrinks the buffer to the h non-blank lines actually copied.
-                Array.Resize(ref f1, h);
+                // Shrinks the buffer to the count non-blank lines actually copied.
+                Array.Resize(ref kept, count);
                    
                 // With one argument the input file is overwritten in place; a second argument
                 // names the output file.
                 if (args.Length == 1)
                 {
-                    File.WriteAllLines(args[0], f1);
+                    File.WriteAllLines(args[0], kept);
                 }
                 else
                 {
-                    File.WriteAllLines(args[1], f1);
+                    File.WriteAllLines(args[1], kept);
                 }
                   
             }

@@ -91,7 +91,7 @@ namespace NetworkDiscovery.SmartList
 			bool bIsWinOS   = false;
 			if ( m_oIPAddress == null)
 			{
-				bSucceeded = GetAddAddressByName();
+				bSucceeded = GetAddressByName();
 				if ( !bSucceeded)
 				{
 					return bSucceeded;
@@ -131,7 +131,7 @@ namespace NetworkDiscovery.SmartList
 			return bSucceeded;
 		}
 
-		public bool GetAddAddressByName()
+		public bool GetAddressByName()
 		{
 			bool bSucceeded = false;
 			IPHostEntry hostEntry = null; 

@@ -390,7 +390,7 @@ namespace NetworkDiscovery.SmartList
 			a_oNewComputer.DNSManagerObjet = m_oDNSManager;
 			// A computer with no IP is dropped unless its address can be looked up by name;
 			// everything later keys on IP.ToString().
-			if (a_oNewComputer.IP == null && !a_oNewComputer.GetAddAddressByName())
+			if (a_oNewComputer.IP == null && !a_oNewComputer.GetAddressByName())
 			{
 				Log4cplus.DEBUG_LogMessage("Exit NetWorkMapping::Enqueue");
 				return;

@@ -33,13 +33,13 @@ namespace NetworkDiscovery.UnmanagedInterface
 
         public static void InitLogger()
         {
-            IntPtr p1 = IntPtr.Zero;
-            IntPtr p2 = IntPtr.Zero;
-            IntPtr p3 = IntPtr.Zero;
-            IntPtr p4 = IntPtr.Zero;
-            IntPtr p5 = IntPtr.Zero;
-            IntPtr p6 = IntPtr.Zero;
-            IntPtr p7 = IntPtr.Zero;
+            IntPtr pInitLogger = IntPtr.Zero;
+            IntPtr pTraceMessage = IntPtr.Zero;
+            IntPtr pDebugMessage = IntPtr.Zero;
+            IntPtr pInfoMessage = IntPtr.Zero;
+            IntPtr pWarnMessage = IntPtr.Zero;
+            IntPtr pErrorMessage = IntPtr.Zero;
+            IntPtr pFatalMessage = IntPtr.Zero;
 
             string DllFolderPath = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             string DllFilePath = System.IO.Path.Combine(DllFolderPath, "SALog4cplus.dll");
@@ -51,24 +51,24 @@ namespace NetworkDiscovery.UnmanagedInterface
             if (m_hInst == IntPtr.Zero)
                 return;
 
-            p1 = ExternCalls.GetProcAddress(m_hInst, "InitLogger");
-            p2 = ExternCalls.GetProcAddress(m_hInst, "TraceMessage");
-		    p3 = ExternCalls.GetProcAddress(m_hInst, "DebugMessage");
-            p4 = ExternCalls.GetProcAddress(m_hInst, "InfoMessage");
-            p5 = ExternCalls.GetProcAddress(m_hInst, "WarnMessage");
-            p6 = ExternCalls.GetProcAddress(m_hInst, "ErrorMessage");
-            p7 = ExternCalls.GetProcAddress(m_hInst, "FatalMessage");
+            pInitLogger = ExternCalls.GetProcAddress(m_hInst, "InitLogger");
+            pTraceMessage = ExternCalls.GetProcAddress(m_hInst, "TraceMessage");
+		    pDebugMessage = ExternCalls.GetProcAddress(m_hInst, "DebugMessage");
+            pInfoMessage = ExternCalls.GetProcAddress(m_hInst, "InfoMessage");
+            pWarnMessage = ExternCalls.GetProcAddress(m_hInst, "WarnMessage");
+            pErrorMessage = ExternCalls.GetProcAddress(m_hInst, "ErrorMessage");
+            pFatalMessage = ExternCalls.GetProcAddress(m_hInst, "FatalMessage");
 
                  
 
             // The export addresses are not checked for zero before they are turned into delegates.
-            m_pInitLoggerProc = (InitLoggerDelegate)Marshal.GetDelegateForFunctionPointer(p1, typeof(InitLoggerDelegate));
-            m_pTraceLogMessageProc = (TraceLogMessageDelegate)Marshal.GetDelegateForFunctionPointer(p2, typeof(TraceLogMessageDelegate));
-            m_pDebugLogMessageProc = (DebugLogMessageDelegate)Marshal.GetDelegateForFunctionPointer(p3, typeof(DebugLogMessageDelegate));
-            m_pInfoLogMessageProc = (InfoLogMessageDelegate)Marshal.GetDelegateForFunctionPointer(p4, typeof(InfoLogMessageDelegate));
-            m_pWarnLogMessageProc = (WarnLogMessageDelegate)Marshal.GetDelegateForFunctionPointer(p5, typeof(WarnLogMessageDelegate));
-            m_pErrorLogMessageProc = (ErrorLogMessageDelegate)Marshal.GetDelegateForFunctionPointer(p6, typeof(ErrorLogMessageDelegate));
-            m_pFatalLogMessageProc = (FatalLogMessageDelegate)Marshal.GetDelegateForFunctionPointer(p7, typeof(FatalLogMessageDelegate));
+            m_pInitLoggerProc = (InitLoggerDelegate)Marshal.GetDelegateForFunctionPointer(pInitLogger, typeof(InitLoggerDelegate));
+            m_pTraceLogMessageProc = (TraceLogMessageDelegate)Marshal.GetDelegateForFunctionPointer(pTraceMessage, typeof(TraceLogMessageDelegate));
+            m_pDebugLogMessageProc = (DebugLogMessageDelegate)Marshal.GetDelegateForFunctionPointer(pDebugMessage, typeof(DebugLogMessageDelegate));
+            m_pInfoLogMessageProc = (InfoLogMessageDelegate)Marshal.GetDelegateForFunctionPointer(pInfoMessage, typeof(InfoLogMessageDelegate));
+            m_pWarnLogMessageProc = (WarnLogMessageDelegate)Marshal.GetDelegateForFunctionPointer(pWarnMessage, typeof(WarnLogMessageDelegate));
+            m_pErrorLogMessageProc = (ErrorLogMessageDelegate)Marshal.GetDelegateForFunctionPointer(pErrorMessage, typeof(ErrorLogMessageDelegate));
+            m_pFatalLogMessageProc = (FatalLogMessageDelegate)Marshal.GetDelegateForFunctionPointer(pFatalMessage, typeof(FatalLogMessageDelegate));
         
         
             // The native logger is set up only after all delegates are bound.

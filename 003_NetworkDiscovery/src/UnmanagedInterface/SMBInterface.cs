@@ -27,16 +27,16 @@ namespace NetworkDiscovery.UnmanagedInterface {
         /// <summary>
         /// 模块指针
         /// </summary>
-        private IntPtr m_hModel = IntPtr.Zero;
+        private IntPtr m_hModule = IntPtr.Zero;
 
         public SMBInterface() {
             string szPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             string szDllPath = Path.Combine(szPath, "SmbEngine.dll");
 
             IntPtr pProc = IntPtr.Zero;
-            m_hModel = ExternCalls.LoadLibrary(szDllPath);
-            if (m_hModel != IntPtr.Zero) {
-                pProc = ExternCalls.GetProcAddress(m_hModel, "Smb");
+            m_hModule = ExternCalls.LoadLibrary(szDllPath);
+            if (m_hModule != IntPtr.Zero) {
+                pProc = ExternCalls.GetProcAddress(m_hModule, "Smb");
                 if (pProc != IntPtr.Zero) {
                     m_pSMBProc = (SMBDelegate)Marshal.GetDelegateForFunctionPointer(pProc, typeof(SMBDelegate));
                 }
@@ -48,8 +48,8 @@ namespace NetworkDiscovery.UnmanagedInterface {
         /// not be called after that.
         /// </summary>
         ~SMBInterface() {
-            if (m_hModel != IntPtr.Zero) {
-                ExternCalls.FreeLibrary(m_hModel);
+            if (m_hModule != IntPtr.Zero) {
+                ExternCalls.FreeLibrary(m_hModule);
             }
         }
 

@@ -24,7 +24,7 @@ namespace NetworkDiscovery.UnmanagedInterface
         protected BuildSinfferEngineDelegate    m_pBuildSinfferEngineProc;
         protected GetAddressesListDelegate      m_pGetAddressesListProc;
         protected CloseSinfferEngineDelegate    m_pCloseSinfferEngineProc;
-        protected IntPtr                        m_hModel = IntPtr.Zero;
+        protected IntPtr                        m_hModule = IntPtr.Zero;
 
         public UnManageSinffer()
         {
@@ -34,21 +34,21 @@ namespace NetworkDiscovery.UnmanagedInterface
 
             // Neither the load nor the lookups are checked for zero here; the DLL stays loaded
             // until the finalizer frees it.
-            m_hModel = ExternCalls.LoadLibrary(DllFilePath);
-            hProc = ExternCalls.GetProcAddress(m_hModel, "BuildSinfferEngine");
+            m_hModule = ExternCalls.LoadLibrary(DllFilePath);
+            hProc = ExternCalls.GetProcAddress(m_hModule, "BuildSinfferEngine");
             m_pBuildSinfferEngineProc = (BuildSinfferEngineDelegate)Marshal.GetDelegateForFunctionPointer(hProc, typeof(BuildSinfferEngineDelegate));
 
-            hProc = ExternCalls.GetProcAddress(m_hModel, "GetAddressesList");
+            hProc = ExternCalls.GetProcAddress(m_hModule, "GetAddressesList");
             m_pGetAddressesListProc = (GetAddressesListDelegate)Marshal.GetDelegateForFunctionPointer(hProc, typeof(GetAddressesListDelegate));
 
-            hProc = ExternCalls.GetProcAddress(m_hModel, "CloseSinfferEngine");
+            hProc = ExternCalls.GetProcAddress(m_hModule, "CloseSinfferEngine");
             m_pCloseSinfferEngineProc = (CloseSinfferEngineDelegate)Marshal.GetDelegateForFunctionPointer(hProc, typeof(CloseSinfferEngineDelegate));
         }
 
         ~UnManageSinffer()
         {
-            ExternCalls.FreeLibrary(m_hModel);
-            m_hModel = IntPtr.Zero;
+            ExternCalls.FreeLibrary(m_hModule);
+            m_hModule = IntPtr.Zero;
         }
 
         public IntPtr BuildSinfferEngine()

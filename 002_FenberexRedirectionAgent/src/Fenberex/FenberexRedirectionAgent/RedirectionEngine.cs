@@ -480,15 +480,15 @@ namespace Fenberex.FenberexRedirectionAgent
                     {
                         try
                         {
-                            string szMessage4 = string.Format("Kill Process {0} ID {1}", proc.ProcessName, proc.Id);
-                            SimpleLoger.WriteToLog(szMessage4);
+                            string szMessage = string.Format("Kill Process {0} ID {1}", proc.ProcessName, proc.Id);
+                            SimpleLoger.WriteToLog(szMessage);
                             proc.Kill();
                         }
                         catch (Exception e)
                         {
-                            string szMessage5 = string.Format("Exception Happened when try to Kill  Process  {0} ,System Error {1},System Description {2} ",
+                            string szMessage = string.Format("Exception Happened when try to Kill  Process  {0} ,System Error {1},System Description {2} ",
                                 proc.ProcessName, Marshal.GetLastWin32Error(), e.Message);
-                            SimpleLoger.WriteToLog(szMessage5);
+                            SimpleLoger.WriteToLog(szMessage);
 
                         }
                     }
@@ -636,9 +636,9 @@ namespace Fenberex.FenberexRedirectionAgent
                 }
                 catch (Exception e)
                 {
-                    string szMessage5 = string.Format("Exception Happened when try to Start Service ,System Error {0},System Description {1} ",
+                    string szMessage = string.Format("Exception Happened when try to Start Service ,System Error {0},System Description {1} ",
                       Marshal.GetLastWin32Error(), e.Message);
-                    SimpleLoger.WriteToLog(szMessage5);
+                    SimpleLoger.WriteToLog(szMessage);
                     bRetStatus = false;
                     Thread.Sleep(MAX_CONNECTIVITY_TIMEOUT_FAILURE);
                 }

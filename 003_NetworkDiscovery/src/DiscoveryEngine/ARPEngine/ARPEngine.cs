@@ -258,26 +258,26 @@ namespace NetworkDiscovery.DiscoveryEngine.ARPEngine
 
 			Log4cplus.DEBUG_LogMessage("Enter ARPEngine::GetArpTable");
 			MIB_IPNETROW[] l_arrARpList = null;
-			IntPtr l_hBuffer1 = IntPtr.Zero;
+			IntPtr l_hBuffer = IntPtr.Zero;
 			int l_iBuffSZ = 0;
 			// The first call, with a size of zero, only reports the size the buffer needs; the
 			// second call fills the buffer. Unless it succeeds (an empty table, or one that grew
 			// in between), the buffer holds no rows.
-			GetIpNetTable(l_hBuffer1, ref l_iBuffSZ, true);
-			l_hBuffer1 = Marshal.AllocHGlobal(l_iBuffSZ);
-			int l_iResult = ARPEngine.GetIpNetTable(l_hBuffer1, ref l_iBuffSZ, true);
-			IntPtr l_hBuffer2 = l_hBuffer1;
+			GetIpNetTable(l_hBuffer, ref l_iBuffSZ, true);
+			l_hBuffer = Marshal.AllocHGlobal(l_iBuffSZ);
+			int l_iResult = ARPEngine.GetIpNetTable(l_hBuffer, ref l_iBuffSZ, true);
+			IntPtr l_hRow = l_hBuffer;
 			// The buffer starts with a 32-bit entry count, and the rows follow it.
-			int l_iEntries = (l_iResult == 0) ? Marshal.ReadInt32(l_hBuffer2) : 0;
-			l_hBuffer2 = new IntPtr(l_hBuffer2.ToInt64() + 4);
+			int l_iEntries = (l_iResult == 0) ? Marshal.ReadInt32(l_hRow) : 0;
+			l_hRow = new IntPtr(l_hRow.ToInt64() + 4);
 			l_arrARpList = new MIB_IPNETROW[l_iEntries];
 			for (int i = 0; i < l_iEntries; i++)
 			{
 				l_arrARpList[i] = (MIB_IPNETROW)
-							   Marshal.PtrToStructure(l_hBuffer2, typeof(MIB_IPNETROW));
-				l_hBuffer2 = new IntPtr(l_hBuffer2.ToInt64() + m_MIB_IPNETROW_SIZE);
+							   Marshal.PtrToStructure(l_hRow, typeof(MIB_IPNETROW));
+				l_hRow = new IntPtr(l_hRow.ToInt64() + m_MIB_IPNETROW_SIZE);
 			}
-			Marshal.FreeHGlobal(l_hBuffer1);
+			Marshal.FreeHGlobal(l_hBuffer);
 			Log4cplus.DEBUG_LogMessage("Exit ARPEngine::GetArpTable");
 			return l_arrARpList;
 		}

@@ -325,7 +325,7 @@ namespace NetworkDiscovery.DiscoveryEngine.IPRange
 			Log4cplus.DEBUG_LogMessage( "Exit AppDomainPing::FastPingForAD");
 		}
 		
-		public void SetProsessAndThreadProitey( System.Threading.ThreadPriority  a_eThreadPriority)
+		public void SetProcessAndThreadPriority( System.Threading.ThreadPriority  a_eThreadPriority)
 		{
 			Process oProcess = System.Diagnostics.Process.GetCurrentProcess();
 			Thread.CurrentThread.Priority= a_eThreadPriority;

@@ -111,7 +111,7 @@ namespace NetworkDiscovery.DiscoveryEngine.IPRange
         protected void BuildClassBSubnet()
         {
             Log4cplus.DEBUG_LogMessage("Enter IPRangeEngines::BuildClassBSubnet");
-            SmartList.ComputerInfo[] oIputerInfoList = null;
+            SmartList.ComputerInfo[] oComputerInfoList = null;
             byte[] bBytes = null;
             Byte bCurrnetByte = 0;
             String szSubnetToUpdate = null;
@@ -128,10 +128,10 @@ namespace NetworkDiscovery.DiscoveryEngine.IPRange
             // below then adds the mapped computers.
             BuildClassBSubnetFromNetWorkCard();
 
-            oIputerInfoList = m_oNetWorkMapping.ComputerInfoList;
+            oComputerInfoList = m_oNetWorkMapping.ComputerInfoList;
 
 
-            foreach (SmartList.ComputerInfo oInfo in oIputerInfoList)
+            foreach (SmartList.ComputerInfo oInfo in oComputerInfoList)
             {
                 bBytes = oInfo.IP.GetAddressBytes();
                 szSubnetToUpdate = string.Format("{0}.{1}.0.0", bBytes[0], bBytes[1]);

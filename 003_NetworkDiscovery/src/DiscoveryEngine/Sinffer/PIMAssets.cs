@@ -277,15 +277,15 @@ namespace NetworkDiscovery.DiscoveryEngine.Sinffer
             // order.
             byte[] Pim = new byte[head.Length + hold.Length + gen.Length];
 
-            int totat = 0;
-            System.Array.Copy(head, 0, Pim, totat, head.Length);
-            totat = totat + head.Length;
+            int iTotal = 0;
+            System.Array.Copy(head, 0, Pim, iTotal, head.Length);
+            iTotal = iTotal + head.Length;
 
-            System.Array.Copy(hold, 0, Pim, totat, hold.Length);
-            totat = totat + hold.Length;
+            System.Array.Copy(hold, 0, Pim, iTotal, hold.Length);
+            iTotal = iTotal + hold.Length;
 
-            System.Array.Copy(gen, 0, Pim, totat, gen.Length);
-            totat = totat + gen.Length;
+            System.Array.Copy(gen, 0, Pim, iTotal, gen.Length);
+            iTotal = iTotal + gen.Length;
             return Pim;
         }
     }
