@@ -127,7 +127,7 @@ namespace NetworkDiscovery.DiscoveryEngine.ActiveDirectory
                     {
                         SERVER_INFO_101 info_101 = (SERVER_INFO_101)Marshal.PtrToStructure(bufptr, typeof(SERVER_INFO_101));
                         ExternCalls.NetApiBufferFree(bufptr);
-                        oComputer.OSType = (PlatformId)(int)info_101.sv101_platform_id;
+                        oComputer.OSType = (PlatformId)info_101.sv101_platform_id;
                     }
                     m_oNetWorkMapping.Enqueue(oComputer, GetType().Name);
                 }

@@ -206,7 +206,7 @@ namespace NetworkDiscovery.DiscoveryEngine.IPRange
 
             for (int i = 0; i < oSubSetBits.Length; i++)
             {
-                oSubSetBits[i] = (Byte)((Byte)oLocalIP[i] & (Byte)oMaskBytes[i]);
+                oSubSetBits[i] = (Byte)(oLocalIP[i] & oMaskBytes[i]);
             }
             Log4cplus.DEBUG_LogMessage("Exit ARPEngine::GetSubNetAddress");
             return new IPAddress(oSubSetBits);

@@ -114,7 +114,7 @@ namespace NetworkDiscovery.DiscoveryEngine.NetServerEnum
             uint uiNumOfElements = 0;
             uint uiOutTotalCount = 0;
             // With a null domain this type flag enumerates domains instead of servers.
-            uint sv101_type = (uint) 0x80000000;
+            uint sv101_type = 0x80000000;
             IntPtr iResumeHandle = IntPtr.Zero;
             SERVER_INFO_101[] arrServerInfo = null;
             int iRetVal;

@@ -36,7 +36,7 @@ namespace NetworkDiscovery.DiscoveryEngine.Sinffer
 
                 subTotal = (ushort)(firstByte | secondByte);
 
-                checkSum += (uint)subTotal;
+                checkSum += subTotal;
             }
             //If payLoad has odd number of bytes, then add the last byte as the high byte of a halfword
             if ((payLoad.Length % 2) != 0)

@@ -105,7 +105,7 @@ namespace NetworkDiscovery.DiscoveryEngine.Sinffer
             {
                 // Each uint from the native side is turned into an IPAddress through the long
                 // constructor.
-                IPAdress = new IPAddress((long)a_AddressesArray[i]);
+                IPAdress = new IPAddress(a_AddressesArray[i]);
 
                 l_oComputer = new ComputerInfo(IPAdress, m_iPingTimeOut,m_iDNSTimeOut);
 
@@ -174,7 +174,7 @@ namespace NetworkDiscovery.DiscoveryEngine.Sinffer
 
             PacketObject.GenerationID.Type = IPAddress.HostToNetworkOrder((short)20);
             PacketObject.GenerationID.Length = IPAddress.HostToNetworkOrder((short)4);
-            PacketObject.GenerationID.Value = IPAddress.HostToNetworkOrder((int)564);
+            PacketObject.GenerationID.Value = IPAddress.HostToNetworkOrder(564);
 
             // The checksum covers the whole hello, taken with its own field zero.
             PacketObject.Header.Checksum = IPAddress.HostToNetworkOrder((short)ProtocolHeader.ComputeChecksum(PacketObject.GetBuffer()));
