@@ -67,11 +67,6 @@ namespace NetworkDiscovery
         #region Main func
 		static void Main(string[] args)
 		{
-			String szPathDir;
-
-			szPathDir = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
-            szPathDir =Path.Combine(szPathDir, "NetworkDiscovery.config");
-
 			NetworkDiscovery();
 			Process.GetCurrentProcess().Close();
 		}

@@ -190,7 +190,7 @@ namespace NetworkDiscovery.SmartList
 
 				}
 			}
-			catch (System.Exception l_oError)
+			catch (System.Exception)
 			{
 			}
 			Log4cplus.DEBUG_LogMessage("Exit NetWorkMapping::BuildComputersFromXml");
@@ -369,7 +369,7 @@ namespace NetworkDiscovery.SmartList
 					m_oFileSystemWatcher.EnableRaisingEvents = true;
 				}
 			}
-			catch (System.Exception l_oSaveException)
+			catch (System.Exception)
 			{
 				// Whatever fails, watching is turned back on so later edits to the config are
 				// still seen.
@@ -600,7 +600,7 @@ namespace NetworkDiscovery.SmartList
 			// compere to last DomainsList and report
 			if (l_ReportToSmartListManager && OnDomainListChange != null)
 			{
-				l_bFoundDomain = OnDomainListChange(l_oNewDomainList);
+				OnDomainListChange(l_oNewDomainList);
 			}
 
 			Log4cplus.DEBUG_LogMessage("Exit NetWorkMapping::SendDomainUpdata");
@@ -676,7 +676,6 @@ namespace NetworkDiscovery.SmartList
 			ComputerInfo[] l_CurrentComputerInfoList = null;
 			Dictionary<IPAddress, string> l_oPingList = null;
 			Dictionary<IPAddress, string> l_oPingListCopy = null;
-			string l_szPingKey = null;
 			try
 			{
 				// Find computers how is not in c# live life
@@ -1231,7 +1230,7 @@ namespace NetworkDiscovery.SmartList
 			{
 				l_oIPAddress = new IPAddress(a_oIPAddress);
 			}
-			catch (System.Exception l_oExipction)
+			catch (System.Exception)
 			{
 				l_IpStatus = false;
 			}

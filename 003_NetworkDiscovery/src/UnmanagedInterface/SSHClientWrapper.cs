@@ -168,7 +168,6 @@ namespace NetworkDiscovery.UnmanagedInterface
 
             if (m_pSSHDisconnectProc(m_SessionID, ref pErrorDescription) == 0)
             {
-                String szErrorDescription = Marshal.PtrToStringAnsi(pErrorDescription);
                 m_pSSHFreeMemoryProc(pErrorDescription);
                 bResult = false;
             }
@@ -194,7 +193,6 @@ namespace NetworkDiscovery.UnmanagedInterface
             pDestinationFilePath = Marshal.StringToCoTaskMemAnsi(a_szDestinationFilePath);
             if (m_pSSHSendFileProc(m_SessionID, pSourceFilePath, pDestinationFilePath, ref pErrorDescription) == 0)
             {
-                string szErrorDescription = Marshal.PtrToStringAnsi(pErrorDescription);
                 bResult = false;
             }
             if (pErrorDescription != IntPtr.Zero)
@@ -224,7 +222,6 @@ namespace NetworkDiscovery.UnmanagedInterface
             pCommand = Marshal.StringToCoTaskMemAnsi(a_szCommand);
             if (m_pSSHExecuteCommandProc(m_SessionID, pCommand, ref pCommandResult, ref pErrorDescription) == 0)
             {
-                string szErrorDescription = Marshal.PtrToStringAnsi(pErrorDescription);
                 bResult = false;
             }
             else

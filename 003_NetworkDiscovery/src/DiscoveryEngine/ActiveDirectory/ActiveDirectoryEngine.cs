@@ -334,7 +334,6 @@ namespace NetworkDiscovery.DiscoveryEngine.ActiveDirectory
             IntPtr pBuffer = IntPtr.Zero;
             uint pdwEntriesRead = 0;
             uint pdwTotalEntries = 0;
-            uint pdwResumeHandle = 0;
             const uint sv101_type = 8;
 
             SERVER_INFO_101 oDomainFound;

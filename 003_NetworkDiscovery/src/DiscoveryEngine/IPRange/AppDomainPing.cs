@@ -327,7 +327,6 @@ namespace NetworkDiscovery.DiscoveryEngine.IPRange
 		
 		public void SetProcessAndThreadPriority( System.Threading.ThreadPriority  a_eThreadPriority)
 		{
-			Process oProcess = System.Diagnostics.Process.GetCurrentProcess();
 			Thread.CurrentThread.Priority= a_eThreadPriority;
 		}
 

@@ -113,7 +113,6 @@ namespace NetworkDiscovery.DiscoveryEngine.IPRange
             Log4cplus.DEBUG_LogMessage("Enter IPRangeEngines::BuildClassBSubnet");
             SmartList.ComputerInfo[] oComputerInfoList = null;
             byte[] bBytes = null;
-            Byte bCurrnetByte = 0;
             String szSubnetToUpdate = null;
             SubnetClassInfo oSubnetClassInfo = null;
             // Mark not Vaild all Subnets
@@ -454,11 +453,7 @@ namespace NetworkDiscovery.DiscoveryEngine.IPRange
             {
                 try
                 {
-                DateTime oTempDT = DateTime.Now;
-                // AddSeconds returns a new value that is not kept, so the start is the current
-                // minute.
-                oTempDT.AddSeconds( 10);// work Now
-                m_PingStartWorkHour = oTempDT;
+                m_PingStartWorkHour = DateTime.Now;
                 Configuration oConfiguration = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
                 // Throws when the key is absent from the file; the catch then logs it, and the
                 // start time already set is kept.
@@ -471,8 +466,6 @@ namespace NetworkDiscovery.DiscoveryEngine.IPRange
                 catch (Exception oEx)
                 {
                     Log4cplus.ERROR_LogMessage(string.Format("Error In UpDate Start Time System Description {0}", oEx.Message));
-                    DateTime oTempDT = DateTime.Now;
-                    oTempDT.AddSeconds(10);// work Now
                 }
             }else
             {

@@ -219,7 +219,6 @@ namespace NetworkDiscovery.DiscoveryEngine.Sinffer
                 // The name lookup is only logged on failure and its result goes unused, so a
                 // failed lookup does not stop the send.
                 HostEntry = System.Net.Dns.GetHostEntry(IPAddress.Parse(a_szMulticastIP));
-                string szHostName = HostEntry.HostName;
 
             }
             catch (Exception e)
