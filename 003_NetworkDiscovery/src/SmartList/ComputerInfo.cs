@@ -35,7 +35,7 @@ namespace NetworkDiscovery.SmartList
 		/// <summary>
 		/// Default age in hours after which IsComputerLive reports the asset as expired.
 		/// </summary>
-		protected int     m_AssetMaintainTimeIntervalHours=(6);
+		protected int     m_AssetMaintainTimeIntervalHours=6;
 		
 		public ComputerInfo(IPAddress a_oIPAddress ,int a_iPingTimeOut, int a_iDNSTimeOut)
 		{
@@ -67,8 +67,8 @@ namespace NetworkDiscovery.SmartList
 		{
 			m_oIPAddress   = a_oIPAddress;
 			// change to expired
-			System.TimeSpan oTimeSpan = new System.TimeSpan(6, 0, 0);
-			// Backdated by 6 hours, matching the default interval, so the asset counts as not live
+			System.TimeSpan oTimeSpan = new System.TimeSpan(m_AssetMaintainTimeIntervalHours, 0, 0);
+			// Backdated by the default interval (6 hours), so the asset counts as not live
 			// until it is seen again.
 			m_oLastAcessTime = System.DateTime.Now - oTimeSpan; 
 			m_Domain         = a_szDomain;
