@@ -247,15 +247,15 @@ namespace NetworkDiscovery.Manager
         protected bool IsNeedEnableEngines(string a_szEnginesKey)
         {
             NetworkDiscovery.UnmanagedInterface.Log4cplus.DEBUG_LogMessage("Enter EnginesManager::IsNeedEnableEngines");
-            string szActiveDirectoryEngineValue = null;
+            string szEngineValue = null;
             bool bRetValue = false;
-            szActiveDirectoryEngineValue = ConfigurationManager.AppSettings[a_szEnginesKey];
+            szEngineValue = ConfigurationManager.AppSettings[a_szEnginesKey];
 
-            if (szActiveDirectoryEngineValue == null || szActiveDirectoryEngineValue.Length == 0)
+            if (szEngineValue == null || szEngineValue.Length == 0)
             {
                 bRetValue = false;
             }
-            else if (szActiveDirectoryEngineValue == "1" || szActiveDirectoryEngineValue.ToLower() == "true")
+            else if (szEngineValue == "1" || szEngineValue.ToLower() == "true")
             {
                 bRetValue = true;
             }

@@ -116,8 +116,8 @@ namespace NetworkDiscovery.DiscoveryEngine.ARPEngine
 		{
 			Log4cplus.DEBUG_LogMessage("Enter ARPEngine::RunArp");
 			NetworkInterface[] l_arrNetWorkInterFaces = NetworkInterface.GetAllNetworkInterfaces();
-			IPAddress l_iLocalIP = null;
-			IPAddress l_iMaskIP = null;
+			IPAddress l_oLocalIP = null;
+			IPAddress l_oMaskIP = null;
 			IPAddress l_SubNetAddress = null;
 		   for(int i=0; i < l_arrNetWorkInterFaces.Length; i++)
 			{
@@ -126,14 +126,14 @@ namespace NetworkDiscovery.DiscoveryEngine.ARPEngine
 					foreach(UnicastIPAddressInformation l_oUnicastIPAddressInformation in l_arrNetWorkInterFaces[i].GetIPProperties().UnicastAddresses)
 					{
 
-						l_iLocalIP = l_oUnicastIPAddressInformation.Address;
-						l_iMaskIP = l_oUnicastIPAddressInformation.IPv4Mask;
+						l_oLocalIP = l_oUnicastIPAddressInformation.Address;
+						l_oMaskIP = l_oUnicastIPAddressInformation.IPv4Mask;
 						// Only IPv4 addresses that have a mask are scanned; every such address on
 						// an interface that is up is scanned on its own.
-						if(l_iLocalIP.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork && l_iMaskIP != null)
+						if(l_oLocalIP.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork && l_oMaskIP != null)
 						{
-							l_SubNetAddress = this.GetSubNetAddress(l_iLocalIP, l_iMaskIP);
-							RunArp(l_SubNetAddress, l_iMaskIP);
+							l_SubNetAddress = this.GetSubNetAddress(l_oLocalIP, l_oMaskIP);
+							RunArp(l_SubNetAddress, l_oMaskIP);
 						}
 					}
 					if(m_bIsRuning == false)
@@ -146,10 +146,10 @@ namespace NetworkDiscovery.DiscoveryEngine.ARPEngine
 			Log4cplus.DEBUG_LogMessage("Exit ARPEngine::RunIPRange");
 		}
 
-		protected IPAddress GetSubNetAddress(IPAddress a_iLocalIP, IPAddress  a_MaskIP)
+		protected IPAddress GetSubNetAddress(IPAddress a_oLocalIP, IPAddress  a_MaskIP)
 		{
 			Log4cplus.DEBUG_LogMessage("Enter ARPEngine::GetSubNetAddress");
-			byte[]  l_arrLocalIP = a_iLocalIP.GetAddressBytes();
+			byte[]  l_arrLocalIP = a_oLocalIP.GetAddressBytes();
 			byte[] l_arrMaskIP = a_MaskIP.GetAddressBytes();
 			byte[] l_arrSubNetAddress = new byte[l_arrMaskIP.Length];
 			for (int i = 0; i < l_arrSubNetAddress.Length; i++)

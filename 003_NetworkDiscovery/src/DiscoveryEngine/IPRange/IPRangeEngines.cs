@@ -196,10 +196,10 @@ namespace NetworkDiscovery.DiscoveryEngine.IPRange
             }
             Log4cplus.DEBUG_LogMessage("Exit IPRangeEngines::BuildClassBSubnetFromNetWorkCard");
         }
-        protected IPAddress GetSubNetAddress(IPAddress a_iLocalIP, IPAddress a_MaskIP)
+        protected IPAddress GetSubNetAddress(IPAddress a_oLocalIP, IPAddress a_MaskIP)
         {
             Log4cplus.DEBUG_LogMessage("Enter ARPEngine::GetSubNetAddress");
-            Byte[] oLocalIP = a_iLocalIP.GetAddressBytes();
+            Byte[] oLocalIP = a_oLocalIP.GetAddressBytes();
             Byte[] oMaskBytes = a_MaskIP.GetAddressBytes();
             Byte[] oSubSetBits = new Byte[oMaskBytes.Length];
 
@@ -232,7 +232,7 @@ namespace NetworkDiscovery.DiscoveryEngine.IPRange
             
             int iCheckedSubNet = 0;
             int iSubnetCounter = 0;
-            IPAddress iSubnet = null;
+            IPAddress oSubnet = null;
 
             // Works on a copy of the values so the MarkUsRun flags can be changed while looping.
             SubnetClassInfo[] oTemp = new SubnetClassInfo[m_oClassCSubnet.Count];
@@ -256,8 +256,8 @@ namespace NetworkDiscovery.DiscoveryEngine.IPRange
 
                 if (false == oSubnetClassInfo.MarkUsRun )
                 {
-                    iSubnet = IPAddress.Parse(oSubnetClassInfo.Subnet);
-                    if (false == m_oNetWorkMapping.IsValidIPAddress(iSubnet.GetAddressBytes()))
+                    oSubnet = IPAddress.Parse(oSubnetClassInfo.Subnet);
+                    if (false == m_oNetWorkMapping.IsValidIPAddress(oSubnet.GetAddressBytes()))
                     {
                         // Ranges the mapping rejects are marked done so they count toward
                         // completing the cycle next time.
@@ -336,8 +336,8 @@ namespace NetworkDiscovery.DiscoveryEngine.IPRange
                 // the start value.
                 bTempArray[2]++;
                 DateTime dtEnd = DateTime.Now;
-                TimeSpan iDifferceTime = dtEnd - dtStart;
-                iAllowableWorkTime = iAllowableWorkTime - (int) iDifferceTime.TotalMilliseconds;
+                TimeSpan oDifferceTime = dtEnd - dtStart;
+                iAllowableWorkTime = iAllowableWorkTime - (int) oDifferceTime.TotalMilliseconds;
                 if (false == m_bIsRuning) {
                     break;
                 }
@@ -416,12 +416,12 @@ namespace NetworkDiscovery.DiscoveryEngine.IPRange
 
             //Estimated Work
             DateTime dtEnd = DateTime.Now;
-            TimeSpan iDelta = dtEnd - dtStart;
+            TimeSpan oDelta = dtEnd - dtStart;
             // Pads each piece to at least 3515 ms, e.g. a 1200 ms piece waits 2315 ms more; a stop
             // signal ends the wait early.
-            if (ESTIMATED_PING_WORK_TIME_PER_QUARTER_CLASS_D > (int)iDelta.TotalMilliseconds)
+            if (ESTIMATED_PING_WORK_TIME_PER_QUARTER_CLASS_D > (int)oDelta.TotalMilliseconds)
             {
-                int iSleepTime = ESTIMATED_PING_WORK_TIME_PER_QUARTER_CLASS_D - (int)iDelta.TotalMilliseconds;
+                int iSleepTime = ESTIMATED_PING_WORK_TIME_PER_QUARTER_CLASS_D - (int)oDelta.TotalMilliseconds;
                 m_oEvent.WaitOne(iSleepTime);
             }
             Log4cplus.DEBUG_LogMessage("Exit  IPRangeEngines::RunPieceFromClassD");
