@@ -216,7 +216,7 @@ namespace NetworkDiscovery.DiscoveryEngine.ActiveDirectory
             byte[] bKey = Encoding.ASCII.GetBytes("TRIPLE_DES_KEY_PLACEHOLDER");
             TripleDESCryptoServiceProvider m_TripleDESCrypto = null;
             ICryptoTransform m_Decrypter = null;
-            byte[] oDesPassword = null; ;
+            byte[] oDesPassword = null;
             string szPassword = null;
             try
             {

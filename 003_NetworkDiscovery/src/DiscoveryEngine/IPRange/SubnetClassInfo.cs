@@ -15,14 +15,14 @@ namespace NetworkDiscovery.DiscoveryEngine.IPRange
         {
             m_szSubnet = a_Subnet;
             m_bMarkUsRun = false;
-            m_iFoundAssetInSubNet = 0; ;
+            m_iFoundAssetInSubNet = 0;
         }
 
         public SubnetClassInfo()
         {
             m_szSubnet = null;
             m_bMarkUsRun = false;
-            m_iFoundAssetInSubNet = 0; ;
+            m_iFoundAssetInSubNet = 0;
         }
 
         public string Subnet

@@ -28,13 +28,11 @@ namespace NetworkDiscovery.DiscoveryEngine.Sinffer
                 // GetBytes gives the int's bytes in machine order, so on little-endian hardware
                 // oTemp[0] is the least significant bit of the value.
                 BitArray oTemp = new BitArray(System.BitConverter.GetBytes(value));
-                int iTotal = 0;
                 // Only the low 4 bits of the value are kept; higher bits are silently dropped,
                 // e.g. Type 0x15 is stored as 5.
                 for (int i = 0; i < 4; i++)
                 {
                     m_PimHeade[i] = oTemp[i];
-                    iTotal++;
                 }
             }
         }
